@@ -81,12 +81,12 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
         // A node that is not a DeviceNode also takes this branch, so any addressable node without
         // device type information gets the repeated command.
-        if (device == null || device.DeviceType.Contains((NetworkLayout.DeviceType)ConstantTable.kh(4)))
+        if (device == null || device.DeviceType.Contains((NetworkLayout.DeviceType)ConstantTable.GetValue(4)))
         {
             // The command is sent twice in a row; both sends are kept deliberately, as
             // FinalizeCommunication does the same for its own command.
-            _comm.CommandSend(daliAddress.Address, ConstantTable.kh(5), (byte)0);
-            _comm.CommandSend(daliAddress.Address, ConstantTable.kh(5), (byte)0);
+            _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(5), (byte)0);
+            _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(5), (byte)0);
         }
         else if (IsLcpDevice(device))
         {
@@ -98,8 +98,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // Factory mode is on by default; callers pass false to open the session without it.
         if (setFactoryMode)
         {
-            _comm.CommandSend(daliAddress.Address, ConstantTable.kh(6), (byte)ConstantTable.kh(7));
-            _comm.CommandSend(daliAddress.Address, ConstantTable.kh(8), (byte)0);
+            _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(6), (byte)ConstantTable.GetValue(7));
+            _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(8), (byte)0);
         }
 
         // The data register is reset on every successful path, after any factory-mode commands,
@@ -120,8 +120,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             return;
         }
 
-        _comm.CommandSend(daliAddress.Address, ConstantTable.kh(9), (byte)0);
-        _comm.CommandSend(daliAddress.Address, ConstantTable.kh(9), (byte)0);
+        _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(9), (byte)0);
+        _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(9), (byte)0);
         RaiseCommStatusEvent(true);
     }
 

@@ -195,7 +195,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
         // Every device hangs under a single Legacy group node with address 0, not directly under
         // the node passed in.
-        var newNode = new NetworkNode(ProtocolType.Dali);
+        var newNode = new NetworkNode(ProtocolType.DALI);
         newNode.Name = "noname";
         newNode.Address = new DaliAddress(DaliGroupType.Legacy, 0);
         node.AddNode(newNode);
@@ -203,7 +203,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         foreach (var value in devices)
         {
             // value.Key - short address of device, value.Value - whether the device is commissioned
-            var newDeviceNode = new DeviceNode(ProtocolType.Dali);
+            var newDeviceNode = new DeviceNode(ProtocolType.DALI);
             newDeviceNode.Address = new DaliAddress(value.Key);
             newDeviceNode.Name = "noname";
             newDeviceNode.NodeInfo = new DaliNodeInfo();

@@ -85,7 +85,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     {
         // Clearing a short address is done by writing a fixed value through the same
         // set-and-confirm sequence.
-        return TrySetShortAddress(addressToSendTo, (byte)ConstantTable.kh(16));
+        return TrySetShortAddress(addressToSendTo, (byte)ConstantTable.GetValue(16));
     }
 
     /// <summary>
@@ -100,13 +100,13 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // set; for example, address 5 gives 11 and address 63 gives 127.
         byte dataByte = (byte)((newShortAddress << 1) + 1);
 
-        var daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.kh(6), dataByte);
+        var daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.GetValue(6), dataByte);
 
         if ((int)daliResponse.Result == 0)
         {
             // The second command goes out only when the first one succeeded, and the method
             // returns the result of the last command sent, so true means both steps were accepted.
-            daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.kh(7), 0);
+            daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.GetValue(7), 0);
         }
 
         return (int)daliResponse.Result == 0;

@@ -190,11 +190,11 @@ internal sealed partial class DaliCommLayer : ICommissioning,
     {
         var daliAddress = ((DaliAddress) node.Address).Address;
 
-        var command = ConstantTable.kh(18);
+        var command = ConstantTable.GetValue(18);
 
         // The command value and the third argument both come from ConstantTable; each is narrowed
         // to a byte, as the send call requires.
-        var result = _comm.CommandSend((byte) daliAddress, command, (byte) ConstantTable.kh(2));
+        var result = _comm.CommandSend((byte) daliAddress, command, (byte) ConstantTable.GetValue(2));
 
         switch (result.Result)
         {

@@ -134,7 +134,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     continue;
                 }
                 var res = _comm.RemoveFromGroup(deviceAddress.Address, groupId);
-                bool removed = res.Result == CommResult.SUCCESS;
+                bool removed = res.Result == CommunicationResult.Success;
                 result &= removed;
                 //remove from the original loaded device list
                 if (removed)
@@ -153,17 +153,17 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         {
             if (node is DeviceNode)
             {
-                var data = _comm.CommandSend(((DaliAddress)node.Address).Address, NetworkCommands.QueryGroupsLow, 0);
+                var data = _comm.CommandSend(((DaliAddress)node.Address).Address, QUERY_GROUPS_0_7, 0);
                 var dataBytes = new byte[4];
                 // A failed query leaves its byte at zero, so the device is treated as belonging to
                 // none of those eight groups while the overall result still records the failure.
-                if (data.Result == CommResult.SUCCESS)
+                if (data.Result == CommunicationResult.Success)
                     dataBytes[0] = data.Data[0];
-                result &= data.Result == CommResult.SUCCESS;
-                data = _comm.CommandSend(((DaliAddress)node.Address).Address, NetworkCommands.QueryGroupsHigh, 0);
-                if (data.Result == CommResult.SUCCESS)
+                result &= data.Result == CommunicationResult.Success;
+                data = _comm.CommandSend(((DaliAddress)node.Address).Address, QUERY_GROUPS_8_15, 0);
+                if (data.Result == CommunicationResult.Success)
                     dataBytes[1] = data.Data[0];
-                result &= data.Result == CommResult.SUCCESS;
+                result &= data.Result == CommunicationResult.Success;
 
                 // The low query fills bits 0-7 and the high query fills bits 8-15. The two
                 // trailing bytes stay zero, so only indexes 0..15 can be set, which matches the 16
@@ -237,7 +237,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         var groupNumber = ShortAddressToGroupNumber(groupAddress.Address);
         var data = _comm.AddToGroup(e, groupNumber);
 
-        return data.Result == CommResult.SUCCESS;
+        return data.Result == CommunicationResult.Success;
     }
     /// <summary>
     /// Remove group number from a device
@@ -250,7 +250,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         var groupNumber = ShortAddressToGroupNumber(groupAddress.Address);
         var data = _comm.RemoveFromGroup(e, groupNumber);
 
-        return data.Result == CommResult.SUCCESS;
+        return data.Result == CommunicationResult.Success;
     }
     /// <summary>
     /// Gets the integer group number from the group node address and converts it into its original value,
@@ -282,8 +282,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             byte group = GroupNumberToShortAddress(i);
             // A group address that times out on QueryReply has no device answering to it, so that
             // number is taken as free. Any other result, including a failure, counts as in use.
-            var data = this._comm.CommandSend(group, NetworkCommands.QueryReply, (byte)0x00);
-            if (data.Result == CommResult.TIMEOUT)
+            var data = this._comm.CommandSend(group, QUERY_CONTROL_GEAR, (byte)0x00);
+            if (data.Result == CommunicationResult.NoDataAvail)
             {
                 groupNumber = i;
                 return true;

@@ -123,43 +123,43 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             {
                 // The same major-version test decides both how memory bank numbers are converted
                 // and which identifier and hardware reads follow below.
-                bool deviceUses8BitShortAddress = info.SupportedDaliVersionMajor > ConstantTable.kh(1);
+                bool deviceUses8BitShortAddress = info.SupportedDaliVersionMajor > ConstantTable.GetValue(1);
 
                 CommunicationData data;
 
                 // The manufacturer and device bytes read here select which entries the memory bank
                 // database supplies; this read's result is not checked before its bytes are
                 // indexed.
-                data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.kh(2), (byte)ConstantTable.kh(4));
-                byte manufacturerId = data.Data[ConstantTable.kh(11)];
-                byte deviceId = data.Data[ConstantTable.kh(2)];
+                data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(2), (byte)ConstantTable.GetValue(4));
+                byte manufacturerId = data.Data[ConstantTable.GetValue(11)];
+                byte deviceId = data.Data[ConstantTable.GetValue(2)];
 
                 // If the database does not list this bank for the reported pair, a fixed fallback
                 // pair is used for every later lookup in this method.
-                if (!_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.kh(22), manufacturerId, deviceId))
+                if (!_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.GetValue(22), manufacturerId, deviceId))
                 {
-                    manufacturerId = (byte)ConstantTable.kh(1);
-                    deviceId = (byte)ConstantTable.kh(23);
+                    manufacturerId = (byte)ConstantTable.GetValue(1);
+                    deviceId = (byte)ConstantTable.GetValue(23);
                 }
 
                 // Read 12 numbered code
-                MemoryBanksDatabaseHandler.ParameterValues parameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.kh(22), manufacturerId, deviceId, ResourceStrings.GetString(36434));
+                MemoryBanksDatabaseHandler.ParameterValues parameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.GetValue(22), manufacturerId, deviceId, ResourceStrings.GetString(36434));
                 // Each optional read is attempted only when the database returns parameter values
                 // for the current pair; a null entry leaves that property as it was.
                 if (parameterValues != null)
                 {
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(parameterValues.Offset), Convert.ToByte(parameterValues.BytesToRead));
-                    if (data.Result == ResultType.Success)
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(parameterValues.Offset), Convert.ToByte(parameterValues.BytesToRead));
+                    if (data.Result == CommunicationResult.Success)
                     {
                         info.TwelveNumberedCode = data.Data;
                     }
                 }
 
-                if (info.SupportedDaliVersionMajor > ConstantTable.kh(1))
+                if (info.SupportedDaliVersionMajor > ConstantTable.GetValue(1))
                 {
                     // Read device identifier
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.kh(24), (byte)ConstantTable.kh(25));
-                    if (data.Result == ResultType.Success)
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(24), (byte)ConstantTable.GetValue(25));
+                    if (data.Result == CommunicationResult.Success)
                     {
                         // The bytes are reversed before formatting, so the last byte read becomes
                         // the first part of the identifier string.
@@ -167,16 +167,16 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     }
 
                     // Read hardware version
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.kh(26), (byte)ConstantTable.kh(3));
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(26), (byte)ConstantTable.GetValue(3));
                     // Unlike the identifier read, this read is used without checking its result.
-                    info.HardwareVersionMajor = data.Data[ConstantTable.kh(2)];
-                    info.HardwareVersionMinor = data.Data[ConstantTable.kh(1)];
+                    info.HardwareVersionMajor = data.Data[ConstantTable.GetValue(2)];
+                    info.HardwareVersionMinor = data.Data[ConstantTable.GetValue(1)];
                 }
                 else
                 {
                     // Read device identifier
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.kh(24), (byte)ConstantTable.kh(4));
-                    if (data.Result == ResultType.Success)
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(24), (byte)ConstantTable.GetValue(4));
+                    if (data.Result == CommunicationResult.Success)
                     {
                         info.DeviceIdentifier = data.Data.Reverse().Aggregate(string.Empty, (current, value) => current + value.ToString(ResourceStrings.GetString(36409)));
                     }
@@ -186,16 +186,16 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     info.HardwareVersionMinor = null;
                 }
 
-                MemoryBanksDatabaseHandler.ParameterValues oemParameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.kh(22), manufacturerId, deviceId, ResourceStrings.GetString(36439));
+                MemoryBanksDatabaseHandler.ParameterValues oemParameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.GetValue(22), manufacturerId, deviceId, ResourceStrings.GetString(36439));
                 if (oemParameterValues != null)
                 {
                     // Read firmware revision
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(oemParameterValues.Offset), Convert.ToByte(oemParameterValues.BytesToRead));
-                    if (data.Result == ResultType.Success)
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(oemParameterValues.Offset), Convert.ToByte(oemParameterValues.BytesToRead));
+                    if (data.Result == CommunicationResult.Success)
                     {
                         // Two bytes are combined into one value: the byte at the first index is
                         // shifted up and the other is ORed in below it.
-                        info.FirmwareRevision = (data.Data[ConstantTable.kh(2)] << ConstantTable.kh(25) | data.Data[ConstantTable.kh(1)]);
+                        info.FirmwareRevision = (data.Data[ConstantTable.GetValue(2)] << ConstantTable.GetValue(25) | data.Data[ConstantTable.GetValue(1)]);
                     }
                     else
                     {
@@ -205,16 +205,16 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     }
                 }
 
-                MemoryBanksDatabaseHandler.ParameterValues manufacturerParameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.kh(22), manufacturerId, deviceId, ResourceStrings.GetString(36420));
+                MemoryBanksDatabaseHandler.ParameterValues manufacturerParameterValues = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.GetValue(22), manufacturerId, deviceId, ResourceStrings.GetString(36420));
                 if (manufacturerParameterValues != null)
                 {
                     // Read firmware release level
-                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.kh(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(manufacturerParameterValues.Offset), Convert.ToByte(manufacturerParameterValues.BytesToRead));
+                    data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(manufacturerParameterValues.Offset), Convert.ToByte(manufacturerParameterValues.BytesToRead));
                     // This checks only that data is not null, not the result, so a failed read
                     // with data present still sets the release level.
                     if (data != null)
                     {
-                        var parameterValue = data.Data[ConstantTable.kh(2)];
+                        var parameterValue = data.Data[ConstantTable.GetValue(2)];
                         // The single byte is taken as a character code and stored as a
                         // one-character string.
                         var firmware = (char)parameterValue;

@@ -75,6 +75,20 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     private EventHandler<EventArgs> genericEventHandler;
 
+    internal DaliCommLayer(IMemoryBanksDatabaseHandler memoryBanksDatabaseHandler, IDaliCommunicationModule comm, Utility.Types.CancellationToken cancellationToken)
+    {
+        _memoryBanksDatabaseHandler = memoryBanksDatabaseHandler;
+        _comm = comm;
+        _cancellationToken = cancellationToken;
+        _messageQueue = new Queue<CommunicationMessage>();
+        _lcpDevices = new List<string>();
+
+        _comm.OnLoggingEvent += OnLogMessage;
+        _comm.OnSniffingDataEvent += OnSniffingData;
+        _comm.OnDiscoverEvent += OnDiscoverStatusChanged;
+        _comm.OnCommissioningEvent += OnDiscoverStatus;
+    }
+
     public event EventHandler<CommissioningResultEventArgs> CommissioningDone
     {
         add { CommissioningResult += value; }

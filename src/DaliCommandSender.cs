@@ -9,7 +9,7 @@ internal class DaliCommandSender : CommandModule
 	private readonly List<CommLayerBase> _comm;
 	internal DaliCommandSender(List<CommLayerBase> handlers)
 	{
-		// The list is kept as given, not copied; First throws if no handler has od set.
+		// The list is kept as given, not copied; First throws if no handler has Detected set.
 		this._comm = handlers;
 	}
 	public CommunicationData SendDaliCommand(byte shortAddress, int cmdId, byte data)
@@ -20,23 +20,23 @@ internal class DaliCommandSender : CommandModule
 		DaliResults daliResults;
 		if (daliObjectFromIdentifier == null)
 		{
-			daliResults = (DaliResults)ConstantTable.kh(0);
+			daliResults = (DaliResults)ConstantTable.GetValue(0);
 		}
 		else if (daliObjectFromIdentifier.Query)
 		{
 			// A query passes data by ref, so the byte read back from the device replaces the one
 			// supplied and is what gets returned.
-			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.od).__n8b9794607bbcacfe485db95b(shortAddress, daliObjectFromIdentifier, ref data);
+			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.Detected).QueryDevice(shortAddress, daliObjectFromIdentifier, ref data);
 		}
 		else
 		{
-			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.od).__n54f6c2c8befae0d0c8ac7725(shortAddress, daliObjectFromIdentifier, data);
+			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.Detected).SendCommand(shortAddress, daliObjectFromIdentifier, data);
 		}
 		CommunicationData communicationData = new CommunicationData();
-		byte[] dataBytes = new byte[ConstantTable.kh(1)];
-		dataBytes[ConstantTable.kh(2)] = data;
+		byte[] dataBytes = new byte[ConstantTable.GetValue(1)];
+		dataBytes[ConstantTable.GetValue(2)] = data;
 		communicationData.Data = dataBytes;
-		communicationData.Result = DaliResultHelper.hk(daliResults);
+		communicationData.Result = DaliResultHelper.GetResultsEnum(daliResults);
 		return communicationData;
 	}
 }

@@ -26,14 +26,30 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     public event EventHandler<DiscoverEventArgs> OnDiscoverEvent;
     public event EventHandler<DiscoverEventArgs> OnCommissioningEvent;
 
+    internal DaliCommunicationService(List<CommLayerBase> daliIoHandlers, CommandModule command, MemoryBankModule mbModule, DaliDeviceDiscovery discovery)
+    {
+        _daliIoHandlers = daliIoHandlers;
+        _command = command;
+        _mbModule = mbModule;
+        _discovery = discovery;
+
+        foreach (var daliIoHandler in _daliIoHandlers)
+        {
+            daliIoHandler.Logged += HandleLoggingEvent;
+            daliIoHandler.SniffingDataReceived += HandleSniffingEvent;
+        }
+        _discovery.DiscoverFinished += HandleDiscoverEvent;
+        _discovery.CommissioningFinished += HandleCommissioningEvent;
+    }
+
     public string SelectedInterface
     {
         // Every member that picks the first detected handler throws InvalidOperationException when
         // no handler is detected.
-        get { return _daliIoHandlers.First(x => x.Detected).Selected; }
+        get { return _daliIoHandlers.First(x => x.Detected).SelectedInterface; }
         // The selection is written to every handler, so it still holds whichever handler is
         // detected later.
-        set { _daliIoHandlers.ForEach(x => x.Selected = value); }
+        set { _daliIoHandlers.ForEach(x => x.SelectedInterface = value); }
     }
 
     public bool IsConnected { get { return _daliIoHandlers.First(x => x.Detected).IsConnected; } }
@@ -47,7 +63,7 @@ internal class DaliCommunicationService : IDaliCommunicationModule
         // different values, ToDictionary throws ArgumentException. With no handlers the result is
         // empty.
         foreach (var daliIoHandler in _daliIoHandlers)
-            availablePorts = availablePorts.Union(daliIoHandler.GetInterfaces()).ToDictionary(k => k.Key, v => v.Value);
+            availablePorts = availablePorts.Union(daliIoHandler.GetKnownInterfaces()).ToDictionary(k => k.Key, v => v.Value);
         return availablePorts;
     }
 
@@ -56,12 +72,12 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     /// required type is in the list.
     /// </summary>
     public Dictionary<string, string> GetAvailablePorts(string daliInterface) { return daliInterface.Equals(ResourceStrings.GetString(36468)) ? _daliIoHandlers.First(y => y is LunatoneDaliDevice).GetPorts(daliInterface) : _daliIoHandlers.First(y => y is DaliCommunicator).GetPorts(daliInterface); }
-    public void Connect() { _daliIoHandlers.First(x => x.Detected).Connect(); }
+    public void Connect() { _daliIoHandlers.First(x => x.Detected).ConnectToBus(); }
     /// <summary>
     /// Every handler is disconnected, not only the detected one.
     /// </summary>
-    public void Disconnect() { _daliIoHandlers.ForEach(x => x.Disconnect()); }
-    public CommunicationData CommandSend(byte shortAddress, int cmdId, byte data) {CommunicationData returnValue = _command.SendCommand(shortAddress, cmdId, data); return returnValue;}
+    public void Disconnect() { _daliIoHandlers.ForEach(x => x.DisconnectBus()); }
+    public CommunicationData CommandSend(byte shortAddress, int cmdId, byte data) {CommunicationData returnValue = _command.SendDaliCommand(shortAddress, cmdId, data); return returnValue;}
     public CommunicationData Read(byte shortAddress, ushort memoryBank, byte address, byte nrOfBytes) {CommunicationData returnValue = _mbModule.ReadMemoryBank(shortAddress, memoryBank, address, nrOfBytes); return returnValue;}
     public CommunicationData Write(byte shortAddress, ushort memoryBank, byte address, byte[] data) {CommunicationData returnValue = _mbModule.WriteMemorybank(shortAddress, memoryBank, address, data); return returnValue;}
     public void ResetDtr() { _mbModule.ResetDataTransferRegister(); }
@@ -101,12 +117,12 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     }
 
     public Commands GetCommands() { return _daliIoHandlers.First(x => x.Detected).GetCommands(); }
-    public bool StartSniffing() { return _daliIoHandlers.First(x => x.Detected).InitSniffer(); }
-    public void StopSniffing() { _daliIoHandlers.First(x => x.Detected).StopSniffer(); }
+    public bool StartSniffing() { return _daliIoHandlers.First(x => x.Detected).StartSniffing(); }
+    public void StopSniffing() { _daliIoHandlers.First(x => x.Detected).ResetSniffingState(); }
     /// <summary>
     /// Does nothing, and reports nothing, while disconnected or when no interface is selected.
     /// </summary>
-    public void SwitchPowerSupply(bool on) { if(IsConnected && SelectedInterface != null) _daliIoHandlers.First(x => x.Detected).SupplyPower(on); }
+    public void SwitchPowerSupply(bool on) { if(IsConnected && SelectedInterface != null) _daliIoHandlers.First(x => x.Detected).SetBusPower(on); }
     public string GetApplication() { return _daliIoHandlers.First(x => x.Detected).GetApplicationName(); }
     public string GetApplicationUniqueId(int? id = null) { return _daliIoHandlers.First(x => x.Detected).GetApplicationUniqueId(id); }
     public string GetVersion() { return _daliIoHandlers.First(x => x.Detected).GetVersion(); }

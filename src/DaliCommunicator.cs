@@ -98,7 +98,7 @@ internal class DaliCommunicator : CommLayerBase
         set => _daliSettings.SelectedInterface = value;
     }
 
-    public Boolean                                       IsActive
+    public Boolean                                       SnifferAvailable
     {
         get
         {
@@ -112,11 +112,11 @@ internal class DaliCommunicator : CommLayerBase
         }
     }
 
-    public Boolean                                       HasValidInterface =>
+    public Boolean                                       PowerSwitchable =>
         !String.IsNullOrEmpty(_daliSettings.SelectedInterface)
      && _daliSettings.SelectedInterface.Contains(ResourceStrings.GetString(35409));
 
-    public Boolean                                       IsSupportedInterface
+    public Boolean                                       Detected
     {
         get
         {
@@ -124,7 +124,7 @@ internal class DaliCommunicator : CommLayerBase
             if(String.IsNullOrWhiteSpace(SelectedInterface))
                 return true;
 
-            Char separator = (Char)ConstantTable.Get(32);
+            Char separator = (Char)ConstantTable.GetValue(32);
 
             // A selection such as "type<separator>detail" is matched only by the part before the
             // first separator against the known interface keys. Without a separator, either a key
@@ -208,7 +208,7 @@ internal class DaliCommunicator : CommLayerBase
     /// <summary>
     /// Runs on the sniffing thread until _sniffing is cleared. Precondition: _dali is a
     /// DaliBuster2Dali, otherwise the cast throws. StartSniffing guarantees this only as far as
-    /// IsActive does.
+    /// SnifferAvailable does.
     /// </summary>
     private void m_DaliForwardframes()
     {
@@ -269,14 +269,14 @@ internal class DaliCommunicator : CommLayerBase
 
                         // Commands whose meaning depends on the data byte, and unknown ids (-1),
                         // show that data byte appended to the name.
-                        if(commandId == -1 || commandId == ConstantTable.Get(36))
+                        if(commandId == -1 || commandId == ConstantTable.GetValue(36))
                         {
                             newValues.CommandName = newValues.CommandName
                                                   + ResourceStrings.GetString(35762)
                                                   + frame.Data1.ToString(CultureInfo.InvariantCulture);
                             newValues.CommandId   = ResourceStrings.GetString(35780);
                         }
-                        else if(commandId >= ConstantTable.Get(63))
+                        else if(commandId >= ConstantTable.GetValue(63))
                         {
                             newValues.CommandName = String.Concat(ResourceStrings.GetString(35768), commandId & 0xFF);
                             newValues.CommandId   = String.Concat(ResourceStrings.GetString(35738), commandId & 0xFF);
@@ -337,42 +337,42 @@ internal class DaliCommunicator : CommLayerBase
         ((CommLayerInterface.Commands)daliCommands).LightControl.Up   = 1;
         ((CommLayerInterface.Commands)daliCommands).LightControl.Down = 2;
         ((CommLayerInterface.Commands)daliCommands).LightControl.Max  = 5;
-        ((CommLayerInterface.Commands)daliCommands).LightControl.Min  = ConstantTable.Get(12);
+        ((CommLayerInterface.Commands)daliCommands).LightControl.Min  = ConstantTable.GetValue(12);
         ((CommLayerInterface.Commands)daliCommands).LightControl.On   = 8;
         ((CommLayerInterface.Commands)daliCommands).LightControl.Off  = 0;
-        ((CommLayerInterface.Commands)daliCommands).LightControl.DirectArcPower   = ConstantTable.Get(36);
-        ((CommLayerInterface.Commands)daliCommands).LightControl.QueryActualLevel = ConstantTable.Get(30);
+        ((CommLayerInterface.Commands)daliCommands).LightControl.DirectArcPower   = ConstantTable.GetValue(36);
+        ((CommLayerInterface.Commands)daliCommands).LightControl.QueryActualLevel = ConstantTable.GetValue(30);
 
-        daliCommands.GetDtr               = ConstantTable.Get(37);
-        daliCommands.GetDtr1              = ConstantTable.Get(38);
-        daliCommands.GetDtr2              = ConstantTable.Get(39);
-        daliCommands.SetDtr               = ConstantTable.Get(6);
-        daliCommands.SetDtr1              = ConstantTable.Get(40);
-        daliCommands.SetDtr2              = ConstantTable.Get(41);
-        daliCommands.DtrToMaxLevel        = ConstantTable.Get(42);
-        daliCommands.DtrToMinLevel        = ConstantTable.Get(43);
-        daliCommands.DtrToPowerOnLevel    = ConstantTable.Get(44);
-        daliCommands.DtrToFadeTime        = ConstantTable.Get(45);
-        daliCommands.DtrToFadeRate        = ConstantTable.Get(46);
-        daliCommands.DtrToSystemFailLevel = ConstantTable.Get(47);
-        daliCommands.ActualLevelToDtr     = ConstantTable.Get(48);
-        daliCommands.Reset                = ConstantTable.Get(49);
+        daliCommands.GetDtr               = ConstantTable.GetValue(37);
+        daliCommands.GetDtr1              = ConstantTable.GetValue(38);
+        daliCommands.GetDtr2              = ConstantTable.GetValue(39);
+        daliCommands.SetDtr               = ConstantTable.GetValue(6);
+        daliCommands.SetDtr1              = ConstantTable.GetValue(40);
+        daliCommands.SetDtr2              = ConstantTable.GetValue(41);
+        daliCommands.DtrToMaxLevel        = ConstantTable.GetValue(42);
+        daliCommands.DtrToMinLevel        = ConstantTable.GetValue(43);
+        daliCommands.DtrToPowerOnLevel    = ConstantTable.GetValue(44);
+        daliCommands.DtrToFadeTime        = ConstantTable.GetValue(45);
+        daliCommands.DtrToFadeRate        = ConstantTable.GetValue(46);
+        daliCommands.DtrToSystemFailLevel = ConstantTable.GetValue(47);
+        daliCommands.ActualLevelToDtr     = ConstantTable.GetValue(48);
+        daliCommands.Reset                = ConstantTable.GetValue(49);
         daliCommands.StepUp               = 3;
         daliCommands.StepDown             = 4;
 
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.Rest              = ConstantTable.Get(50);
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.Inhibit           = ConstantTable.Get(51);
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.ReLight           = ConstantTable.Get(52);
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StartFunctionTest = ConstantTable.Get(53);
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StartDurationTest = ConstantTable.Get(54);
-        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StopTest          = ConstantTable.Get(55);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.Rest              = ConstantTable.GetValue(50);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.Inhibit           = ConstantTable.GetValue(51);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.ReLight           = ConstantTable.GetValue(52);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StartFunctionTest = ConstantTable.GetValue(53);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StartDurationTest = ConstantTable.GetValue(54);
+        ((CommLayerInterface.Commands)daliCommands).ControlDevice.StopTest          = ConstantTable.GetValue(55);
 
-        daliCommands.ProlongTime          = ConstantTable.Get(56);
-        daliCommands.FunctionTestInterval = ConstantTable.Get(57);
-        daliCommands.DurationTestInterval = ConstantTable.Get(58);
-        daliCommands.TestDelayTimeHigh    = ConstantTable.Get(59);
-        daliCommands.TestDelayTimeLow     = ConstantTable.Get(60);
-        daliCommands.TestExecTimeout      = ConstantTable.Get(61);
+        daliCommands.ProlongTime          = ConstantTable.GetValue(56);
+        daliCommands.FunctionTestInterval = ConstantTable.GetValue(57);
+        daliCommands.DurationTestInterval = ConstantTable.GetValue(58);
+        daliCommands.TestDelayTimeHigh    = ConstantTable.GetValue(59);
+        daliCommands.TestDelayTimeLow     = ConstantTable.GetValue(60);
+        daliCommands.TestExecTimeout      = ConstantTable.GetValue(61);
 
         return daliCommands;
     }
@@ -419,7 +419,7 @@ internal class DaliCommunicator : CommLayerBase
         return CreateCommands(table);
     }
 
-    public void ChooseInterface()
+    public void ShowSettingsWindow()
     {
         // The current bus is stopped before the dialog so the selection dialog can open the
         // hardware itself. If the dialog is cancelled, the bus stays stopped.
@@ -440,7 +440,7 @@ internal class DaliCommunicator : CommLayerBase
         ConnectToBus();
     }
 
-    public Dictionary<String, String> ListAvailableInterfaces(String selectedInterface)
+    public Dictionary<String, String> GetPorts(String selectedInterface)
     {
         Dictionary<String, String> selectableItems = new Dictionary<String, String>();
 
@@ -460,7 +460,7 @@ internal class DaliCommunicator : CommLayerBase
 
                     String DeviceDescription;
 
-                    DeviceDescription = GetDeviceSerialNumber(HIDInterfaces[i].Key);
+                    DeviceDescription = GetApplicationUniqueId(HIDInterfaces[i].Key);
 
                     selectableItems.Add(HIDInterfaces[i].Key.ToString(CultureInfo.InvariantCulture),
                                         DeviceDescription);
@@ -548,7 +548,7 @@ internal class DaliCommunicator : CommLayerBase
     /// only when the read returns 0. Timeouts and invalid-operation errors, as well as a missing
     /// bus, return the failure constant instead of throwing.
     /// </summary>
-    public DaliResults m_DaliQueryResponse(Byte shortAddress, IDaliObject cmd, ref Byte data)
+    public DaliResults QueryDevice(Byte shortAddress, IDaliObject cmd, ref Byte data)
     {
         if(_dali != null)
         {
@@ -570,11 +570,11 @@ internal class DaliCommunicator : CommLayerBase
             }
             catch(InvalidOperationException)
             {
-                return (DaliResults)ConstantTable.Get(0);
+                return (DaliResults)ConstantTable.GetValue(0);
             }
             catch(TimeoutException)
             {
-                return (DaliResults)ConstantTable.Get(0);
+                return (DaliResults)ConstantTable.GetValue(0);
             }
 
             if(result == 0)
@@ -583,16 +583,16 @@ internal class DaliCommunicator : CommLayerBase
             return result;
         }
 
-        return (DaliResults)ConstantTable.Get(0);
+        return (DaliResults)ConstantTable.GetValue(0);
     }
 
     /// <summary>
     /// Address and data are set on cmd even when no bus is connected. In that case the failure
     /// constant is returned without sending anything.
     /// </summary>
-    public DaliResults m_DaliWrite(Byte shortAddress, IDaliObject cmd, Byte data)
+    public DaliResults SendCommand(Byte shortAddress, IDaliObject cmd, Byte data)
     {
-        DaliResults result = (DaliResults)ConstantTable.Get(0);
+        DaliResults result = (DaliResults)ConstantTable.GetValue(0);
 
         cmd.Address = DaliLongAddress(shortAddress);
         cmd.Data    = data;
@@ -605,11 +605,11 @@ internal class DaliCommunicator : CommLayerBase
             }
             catch (TimeoutException)
             {
-                return (DaliResults)ConstantTable.Get(0);
+                return (DaliResults)ConstantTable.GetValue(0);
             }
             catch (InvalidOperationException)
             {
-                return (DaliResults)ConstantTable.Get(0);
+                return (DaliResults)ConstantTable.GetValue(0);
             }
         }
 
@@ -618,7 +618,7 @@ internal class DaliCommunicator : CommLayerBase
 
     public Boolean StartSniffing()
     {
-        if(!IsActive)
+        if(!SnifferAvailable)
             return false;
 
         if(_sniffing)
@@ -644,25 +644,25 @@ internal class DaliCommunicator : CommLayerBase
     /// <summary>
     /// Writes 1 or 0 to the device register from the constant table.
     /// </summary>
-    public void m_SetC5Status(Boolean on)
+    public void SetBusPower(Boolean on)
     {
         if(on)
             DaliBuster2CommStack
                .Instance(m_ReturnCorrectDeviceId())
-               .WriteByte((Byte)ConstantTable.Get(33), 0, 0, 1);
+               .WriteByte((Byte)ConstantTable.GetValue(33), 0, 0, 1);
         else
             DaliBuster2CommStack
                .Instance(m_ReturnCorrectDeviceId())
-               .WriteByte((Byte)ConstantTable.Get(33), 0, 0, 0);
+               .WriteByte((Byte)ConstantTable.GetValue(33), 0, 0, 0);
     }
 
-    public void SetConfigFlag(Boolean on)
+    public void SetGlitchFilter(Boolean on)
     {
         // The boolean is written as 0 or 1.
-        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).WriteUInt32((Byte)ConstantTable.Get(34), 0, 8, Convert.ToUInt32(on));
+        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).WriteUInt32((Byte)ConstantTable.GetValue(34), 0, 8, Convert.ToUInt32(on));
     }
 
-    public String ReadDeviceName()
+    public String GetApplicationName()
     {
         String hardwareInfo;
 
@@ -678,7 +678,7 @@ internal class DaliCommunicator : CommLayerBase
         return hardwareInfo;
     }
 
-    public String GetDeviceSerialNumber(Int32? id = null)
+    public String GetApplicationUniqueId(Int32? id = null)
     {
         Int32? tempID;
 
@@ -696,7 +696,7 @@ internal class DaliCommunicator : CommLayerBase
         }
     }
 
-    public String ReadDeviceInfo()
+    public String GetVersion()
     {
         String hardwareInfo;
 
@@ -705,13 +705,13 @@ internal class DaliCommunicator : CommLayerBase
         return hardwareInfo;
     }
 
-    public Byte? ReadStatusByte()
+    public Byte? GetHardwareVersion()
     {
         Byte res;
 
         Byte? data = null;
 
-        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).ReadByte(16, 0, (Byte)ConstantTable.Get(12), out res);
+        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).ReadByte(16, 0, (Byte)ConstantTable.GetValue(12), out res);
 
         // A status byte of 0 is reported as null, the same as no data.
         if(res > 0)
@@ -720,7 +720,7 @@ internal class DaliCommunicator : CommLayerBase
         return data;
     }
 
-    public List<Byte> Commission(Boolean keepShortAddress, Boolean automatic)
+    public List<Byte> CommissionDevices(Boolean keepShortAddress, Boolean automatic)
     {
         DaliAddress[] newShortAddress = new DaliAddress[0];
         
@@ -753,7 +753,7 @@ internal class DaliCommunicator : CommLayerBase
     /// Returns the short addresses (0 based) of the devices found by one broadcast search with
     /// extra checks. Any exception gives an empty list.
     /// </summary>
-    public List<Byte> ScanShortAddresses()
+    public List<Byte> CommissionOneDevice()
     {
         DaliAddress[] newShortAddress;
         
@@ -772,11 +772,11 @@ internal class DaliCommunicator : CommLayerBase
         return myShortAddressList;
     }
 
-    public Boolean IsUsbDeviceConnected()
+    public Boolean IsDeviceAvailable()
     {
         UInt16[] usbData =
             {
-                (UInt16)ConstantTable.Get(35),
+                (UInt16)ConstantTable.GetValue(35),
                 3
             };
 
@@ -810,9 +810,9 @@ internal class DaliCommunicator : CommLayerBase
         // The default address is changed for the duration of the search and put back after the
         // final TERMINATE.
         oldDefault = DaliObjectBase.DefaultAddress;
-        DaliObjectBase.DefaultAddress = (Byte)ConstantTable.Get(64);
+        DaliObjectBase.DefaultAddress = (Byte)ConstantTable.GetValue(64);
 
-        oldANum = (UInt32)ConstantTable.Get(65);
+        oldANum = (UInt32)ConstantTable.GetValue(65);
 
         newShortAddress = new List<DaliAddress>();
 
@@ -825,13 +825,13 @@ internal class DaliCommunicator : CommLayerBase
         new Dali_RANDOMISE().Write(_dali);
 
         // This wait gives devices time to pick their random address before the first COMPARE.
-        Thread.Sleep(ConstantTable.Get(66));
+        Thread.Sleep(ConstantTable.GetValue(66));
 
         while(!same && running)
         {
-            UInt32 aNum = (UInt32)ConstantTable.Get(67);
+            UInt32 aNum = (UInt32)ConstantTable.GetValue(67);
 
-            for (Int32 i = ConstantTable.Get(68); i >= 0; i--)
+            for (Int32 i = ConstantTable.GetValue(68); i >= 0; i--)
             {
                 Application.DoEvents();
 
@@ -860,7 +860,7 @@ internal class DaliCommunicator : CommLayerBase
 
                 responseData = new Dali_COMPARE().Read(_dali, 0);
 
-                if(responseData == (DaliResults)ConstantTable.Get(0))
+                if(responseData == (DaliResults)ConstantTable.GetValue(0))
                     return false;
 
                 Boolean addressBitIsZero = (responseData == DaliResults.NoDataAvail);
@@ -922,7 +922,7 @@ internal class DaliCommunicator : CommLayerBase
                     // A short-address answer that still has bits set in the masked range means
                     // programming did not take effect, so no address is recorded.
                     if(responseData == 0)
-                        if((commandDate.Value & ConstantTable.Get(62)) != 0)
+                        if((commandDate.Value & ConstantTable.GetValue(62)) != 0)
                             same = true;
                         else
                         {
@@ -970,7 +970,7 @@ internal class DaliCommunicator : CommLayerBase
                 responseData = DaliUtils.SetAddress(new Dali_QUERY_RANDOM_ADDRESS_H(), (Byte)address)
                                         .Read(_dali, 0);
 
-                if(responseData == (DaliResults)ConstantTable.Get(0))
+                if(responseData == (DaliResults)ConstantTable.GetValue(0))
                     return false;
 
                 Boolean answered = responseData != 0;
@@ -980,7 +980,7 @@ internal class DaliCommunicator : CommLayerBase
                     responseData = DaliUtils.SetAddress(new Dali_QUERY_RANDOM_ADDRESS_M(), (Byte)address)
                                             .Read(_dali, 0);
 
-                    if(responseData == (DaliResults)ConstantTable.Get(0))
+                    if(responseData == (DaliResults)ConstantTable.GetValue(0))
                         return false;
 
                     answered = responseData != 0;
@@ -991,7 +991,7 @@ internal class DaliCommunicator : CommLayerBase
                     responseData = DaliUtils.SetAddress(new Dali_QUERY_RANDOM_ADDRESS_L(), (Byte)address)
                                             .Read(_dali, 0);
 
-                    if(responseData == (DaliResults)ConstantTable.Get(0))
+                    if(responseData == (DaliResults)ConstantTable.GetValue(0))
                         return false;
 
                     answered = responseData != 0;
@@ -1077,7 +1077,7 @@ internal class DaliCommunicator : CommLayerBase
     /// and the shift drops the lowest bit. For example, 11 gives 5.
     /// </summary>
     private static Byte DaliShortAddress(DaliAddress address) => 
-        (Byte)(((Byte)address & ConstantTable.Get(62)) >> 1);
+        (Byte)(((Byte)address & ConstantTable.GetValue(62)) >> 1);
 
     //This method converts addresses from short to long
     private static Byte DaliLongAddress(Byte shortAddress) =>

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DaliCommunicationModule;
-using IOLab.Dali;
+using DraviRix.Dali;
 
 // ReSharper disable once CheckNamespace
 internal class DaliDeviceController : MemoryBankModule {
@@ -28,7 +28,7 @@ internal class DaliDeviceController : MemoryBankModule {
 	/// <returns>
 	/// communication data object (data bytes read, result)
 	/// </returns>
-	public CommunicationData ReadMemory(byte shortAddress, ushort memoryBank, byte address, byte nrOfBytes) {
+	public CommunicationData ReadMemoryBank(byte shortAddress, ushort memoryBank, byte address, byte nrOfBytes) {
 
         var result = EnableMemoryTransfer(shortAddress, memoryBank, address);
 
@@ -45,14 +45,14 @@ internal class DaliDeviceController : MemoryBankModule {
 		var readData = new byte[nrOfBytes];
 		var data = new byte();
 
-		// This throws if no handler reports IsVoltage.
-		var daliCommunicationModule = _comm.First(x => x.IsVoltage);
+		// This throws if no handler reports Detected.
+		var daliCommunicationModule = _comm.First(x => x.Detected);
 
 		// Reading stops at the first failed read. Later slots stay zero, and Result holds that
 		// failure.
 		for (var i = 0; (i < nrOfBytes) && (result == DaliResults.OK); i++) {
 			var daliObject = new Dali_READ_MEMORY_LOCATION();
-			result = daliCommunicationModule.GetCommunication(shortAddress, daliObject, ref data);
+			result = daliCommunicationModule.QueryDevice(shortAddress, daliObject, ref data);
 			// The shared data byte is stored even when the read fails, so a failed slot can repeat
 			// the previous byte.
 			readData[i] = data;
@@ -75,7 +75,7 @@ internal class DaliDeviceController : MemoryBankModule {
 	/// <returns>
 	/// communication data object (data bytes written, result)
 	/// </returns>
-	public CommunicationData WriteMemory(byte shortAddress, ushort memoryBank, byte address, byte[] data) {
+	public CommunicationData WriteMemorybank(byte shortAddress, ushort memoryBank, byte address, byte[] data) {
         var result = EnableMemoryTransfer(shortAddress, memoryBank, address);
         var communicationData = new CommunicationData { Data = data };
 
@@ -84,10 +84,10 @@ internal class DaliDeviceController : MemoryBankModule {
 			return communicationData;
 		}
 
-        var daliCommunicationModule = _comm.First(x => x.IsVoltage);
+        var daliCommunicationModule = _comm.First(x => x.Detected);
 
         IDaliObject daliObject = new Dali_ENABLE_WRITE_MEMORY();
-        var results = daliCommunicationModule.GetCommunication(shortAddress, daliObject, (byte) 0);
+        var results = daliCommunicationModule.SendCommand(shortAddress, daliObject, (byte) 0);
 
 		// Location writes start only after the enable command succeeds.
 		if (results == DaliResults.OK) {
@@ -95,7 +95,7 @@ internal class DaliDeviceController : MemoryBankModule {
 			{
 				var dataByte = data[i];
 				daliObject = new Dali_WRITE_MEMORY_LOCATION();
-				results = daliCommunicationModule.GetCommunication(shortAddress, daliObject, dataByte);
+				results = daliCommunicationModule.SendCommand(shortAddress, daliObject, dataByte);
 			}
 		}
 
@@ -108,7 +108,7 @@ internal class DaliDeviceController : MemoryBankModule {
 	/// <summary>
 	/// Forgets the remembered data transfer register values so they are sent again.
 	/// </summary>
-	public void ResetDtrState() {
+	public void ResetDataTransferRegister() {
 		_dtr = null;
 		_dtr1 = null;
 		_dtr2 = null;
@@ -129,7 +129,7 @@ internal class DaliDeviceController : MemoryBankModule {
 		var addressLow = address;
 
 		// Every register is sent while any cached value is unknown, such as after construction or
-		// ResetDtrState. The device address is cached with them.
+		// ResetDataTransferRegister. The device address is cached with them.
 		var send = _dtr1 == null || _dtr2 == null || _dtr == null || _shortAddress == null;
 		// DTR1 carries the high byte of the bank. It is resent when that byte or the device
 		// changes, or when the new offset is not above the cached one. Example: bank 0x0102 gives
@@ -139,30 +139,30 @@ internal class DaliDeviceController : MemoryBankModule {
 		// byte is zero.
 		var sendDtr2 = send || _dtr2 != memBankLow || _shortAddress != shortAddress || (sendDtr1 && memBankLow != 0) || (_dtr >= addressLow && memBankLow > 0);
 
-        var daliCommunicationModule = _comm.First(x => x.IsVoltage);
+        var daliCommunicationModule = _comm.First(x => x.Detected);
 
 		// DTR1 is written whenever DTR2 is, so the pair always reaches the device together.
 		if (sendDtr1 || sendDtr2) {
 			_dtr1 = memBankHigh;
 			_shortAddress = shortAddress;
 			daliObject = new Dali_DATA_TRANSFER_REGISTER_1();
-			result = daliCommunicationModule.GetCommunication(shortAddress, daliObject, memBankHigh);
+			result = daliCommunicationModule.SendCommand(shortAddress, daliObject, memBankHigh);
 		}
 
 		if (sendDtr2) {
 			// Each cached value is updated before its command is sent. A failed send therefore
-			// still leaves it cached until ResetDtrState.
+			// still leaves it cached until ResetDataTransferRegister.
 			if (result == DaliResults.OK) {
 				_dtr2 = memBankLow;
 				daliObject = new Dali_DATA_TRANSFER_REGISTER_2();
-                result = daliCommunicationModule.GetCommunication(shortAddress, daliObject, memBankLow);
+                result = daliCommunicationModule.SendCommand(shortAddress, daliObject, memBankLow);
 			}
 		}
 		// The offset register is always written, and only if every earlier step returned OK.
 		if (result == DaliResults.OK) {
 			_dtr = addressLow;
 			daliObject = new Dali_DATA_TRANSFER_REGISTER();
-            result = daliCommunicationModule.GetCommunication(shortAddress, daliObject, addressLow);
+            result = daliCommunicationModule.SendCommand(shortAddress, daliObject, addressLow);
 			return result;
 		}
 		return result;

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using CommLayerInterface;
 using DaliCommunicationModule;
-using IOLab.Dali;
+using DraviRix.Dali;
 using Utility.Types;
 
 /// <summary>
 /// Scans the bus, probes device counts and commissions short addresses, always through the first
-/// handler in the list whose IsActive is set.
+/// handler in the list whose Detected is set.
 /// </summary>
 internal class DaliDeviceDiscovery
 {
@@ -39,7 +39,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     public bool HasDeviceOnBus()
     {
-        if (!_daliIoHandlers.First((CommLayerBase x) => x.IsActive).IsConnected)
+        if (!_daliIoHandlers.First((CommLayerBase x) => x.Detected).IsConnected)
         {
             return ConstantTable.GetValue(2) != 0;
         }
@@ -61,7 +61,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     public NumberOfDevices ProbeNumberOfDevices(byte customAddress = 255)
     {
-        if (!_daliIoHandlers.First((CommLayerBase x) => x.IsActive).IsConnected)
+        if (!_daliIoHandlers.First((CommLayerBase x) => x.Detected).IsConnected)
         {
             return (NumberOfDevices)ConstantTable.GetValue(2);
         }
@@ -154,7 +154,7 @@ internal class DaliDeviceDiscovery
 
     private DiscoveredDevices DiscoverDevices(bool stopAfterOneDevice)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.IsActive);
+        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         if (!handler.IsConnected)
         {
             return DiscoveredDevices.None;
@@ -236,7 +236,7 @@ internal class DaliDeviceDiscovery
 
     private List<byte> CommissionShortAddresses(bool stopAfterCommissioningOneDevice, bool keepExistingShortAddresses = false)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.IsActive);
+        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         if (!handler.IsConnected)
         {
             return new List<byte>();
@@ -272,7 +272,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     private DaliResults Randomise(byte address)
     {
-        DaliResults daliResults = _daliIoHandlers.First((CommLayerBase x) => x.IsActive).SendCommand(address, new Dali_RANDOMISE(), (byte)ConstantTable.GetValue(2));
+        DaliResults daliResults = _daliIoHandlers.First((CommLayerBase x) => x.Detected).SendCommand(address, new Dali_RANDOMISE(), (byte)ConstantTable.GetValue(2));
         WaitForBus();
         if (daliResults != 0)
         {
@@ -288,7 +288,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     private DaliResults CheckRandomAddress(byte daliAddress)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.IsActive);
+        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         byte queryResult = (byte)ConstantTable.GetValue(2);
         DaliResults daliResults = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_H(), ref queryResult);
         // A raw value of -1 is turned into NoDataAvail before any other check.
@@ -370,11 +370,11 @@ internal class DaliDeviceDiscovery
 
     private DaliResults ResetShortAddress(byte shortAddressToReset)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.IsActive);
+        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         // DTR0 is loaded first because SET SHORT ADDRESS takes its new value from DTR0. Both sends
         // always run, and either failing gives the generic failure.
-        DaliResults daliResults = handler.SendCommand(shortAddressToReset, new Dali_DTR0(), (byte)ConstantTable.GetValue(16));
-        DaliResults daliResults2 = handler.SendCommand(shortAddressToReset, new Dali_SET_SHORT_ADDRESS(), (byte)ConstantTable.GetValue(2));
+        DaliResults daliResults = handler.SendCommand(shortAddressToReset, new Dali_DATA_TRANSFER_REGISTER(), (byte)ConstantTable.GetValue(16));
+        DaliResults daliResults2 = handler.SendCommand(shortAddressToReset, new Dali_STORE_DTR_AS_SHORT_ADDRESS(), (byte)ConstantTable.GetValue(2));
         if (daliResults != 0 || daliResults2 != 0)
         {
             return (DaliResults)ConstantTable.GetValue(0);
@@ -384,7 +384,7 @@ internal class DaliDeviceDiscovery
 
     private DaliResults SendReset(byte shortAddress)
     {
-        DaliResults result = _daliIoHandlers.First((CommLayerBase x) => x.IsActive).SendCommand(shortAddress, new Dali_RESET(), (byte)ConstantTable.GetValue(2));
+        DaliResults result = _daliIoHandlers.First((CommLayerBase x) => x.Detected).SendCommand(shortAddress, new Dali_RESET(), (byte)ConstantTable.GetValue(2));
         WaitForBus();
         return result;
     }

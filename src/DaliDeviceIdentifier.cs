@@ -7,17 +7,17 @@ using DaliCommunicationModule;
 internal static class DaliDeviceIdentifier
 {
     private static ushort DALIMB0 = 0;
-    private static byte FAMILY_TYPE_ADDRESS = (byte)ConstantTable.kh(106);
-    private static byte FAMILY_SUB_TYPE_ADDRESS = (byte)ConstantTable.kh(107);
-    private static byte VERSION_MAJOR_ADDRESS = (byte)ConstantTable.kh(105);
-    private static byte VERSION_MINOR_ADDRESS = (byte)ConstantTable.kh(10);
-    private static byte REVISION_ADDRESS = (byte)ConstantTable.kh(123);
-    private static ushort OUTDOOR_IDENTIFICATION_MB = (ushort)ConstantTable.kh(125);
+    private static byte FAMILY_TYPE_ADDRESS = (byte)ConstantTable.GetValue(106);
+    private static byte FAMILY_SUB_TYPE_ADDRESS = (byte)ConstantTable.GetValue(107);
+    private static byte VERSION_MAJOR_ADDRESS = (byte)ConstantTable.GetValue(105);
+    private static byte VERSION_MINOR_ADDRESS = (byte)ConstantTable.GetValue(10);
+    private static byte REVISION_ADDRESS = (byte)ConstantTable.GetValue(123);
+    private static ushort OUTDOOR_IDENTIFICATION_MB = (ushort)ConstantTable.GetValue(125);
     private static byte OUTDOOR_PRESENT_OFFSET = 0;
     private static byte OUTDOOR_IDENTIFICATION_MB_OFFSET = 3;
-    private static byte OUTDOOR_IDENTIFICATION_MB_LENGTH = (byte)ConstantTable.kh(10);
-    private static byte OUTDOOR_VERSION_MB_OFFSET = (byte)ConstantTable.kh(126);
-    private static byte OUTDOOR_VERSION_MB_LENGTH = (byte)ConstantTable.kh(12);
+    private static byte OUTDOOR_IDENTIFICATION_MB_LENGTH = (byte)ConstantTable.GetValue(10);
+    private static byte OUTDOOR_VERSION_MB_OFFSET = (byte)ConstantTable.GetValue(126);
+    private static byte OUTDOOR_VERSION_MB_LENGTH = (byte)ConstantTable.GetValue(12);
     private const ushort INPUT_SELECTOR_MB = 53196;
     private const byte INPUT_SELECTOR_ADDRESS = 4;
 
@@ -37,7 +37,7 @@ internal static class DaliDeviceIdentifier
         // Success of this one-byte read is taken as the unit's presence. The data returned is not
         // inspected.
         CommunicationData data = comm.Read(shortAddress, OUTDOOR_IDENTIFICATION_MB, OUTDOOR_PRESENT_OFFSET, 1);
-        return data.Result == CommunicationResult.SUCCESS;
+        return data.Result == CommunicationResult.Success;
     }
 
     private static void SetBatteryNodeInformation(DeviceNode node, IDaliCommunicationModule comm)
@@ -52,22 +52,22 @@ internal static class DaliDeviceIdentifier
         data = comm.Read(shortAddress, DALIMB0, FAMILY_TYPE_ADDRESS, 1);
         // Each read's result is folded into resultOk. One failure anywhere marks the node as an
         // error once every read has run.
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         familyType = data.Data[0];
         data = comm.Read(shortAddress, DALIMB0, FAMILY_SUB_TYPE_ADDRESS, 1);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         subFamilyType = data.Data[0];
         data = comm.Read(shortAddress, DALIMB0, VERSION_MAJOR_ADDRESS, 1);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         int major = data.Data[0];
         data = comm.Read(shortAddress, DALIMB0, VERSION_MINOR_ADDRESS, 1);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         int minor = data.Data[0];
         // Major and minor become decimal text, so 1 and 4 give "1.4". GetBatteryNodeFamilyName
         // matches these exact strings.
         version = "" + major + "." + minor;
         data = comm.Read(shortAddress, DALIMB0, REVISION_ADDRESS, 4);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         // Each of the four revision bytes is cast directly to one char.
         string revision = string.Empty + (char)data.Data[0] + (char)data.Data[1] + (char)data.Data[2] + (char)data.Data[3];
         ((DaliNodeInfo)node.NodeInfo).FamilyType = familyType;
@@ -85,7 +85,7 @@ internal static class DaliDeviceIdentifier
         if (resultOk)
             return;
         node.Name = Utilities.Loc_No_Device;
-        node.State = NetworkState.ERROR;
+        node.State = NetworkState.Error;
     }
 
     private static string GetBatteryNodeName(int familyType, int subFamilyType, string version, int inputSelect)
@@ -111,7 +111,7 @@ internal static class DaliDeviceIdentifier
             name = "EMERGENCY ON/OFF";
         else if (subFamilyType == 5)
             name = "EMERGENCY SMART1";
-        else if (subFamilyType == ConstantTable.kh(12))
+        else if (subFamilyType == ConstantTable.GetValue(12))
             name = "EMERGENCY \"EASY\"";
         else
             name = Utilities.Loc_No_Device;
@@ -144,7 +144,7 @@ internal static class DaliDeviceIdentifier
         else if (version == "2.2")
         {
             // Within this version, only an input selector equal to this table value means master.
-            if (inputSelect == ConstantTable.kh(25))
+            if (inputSelect == ConstantTable.GetValue(25))
                 deviceName = "WELRIREX NPS350M3MT (MASTER)";
             else
                 deviceName = "WELRIREX NPS350M3MT (SLAVE)";
@@ -153,7 +153,7 @@ internal static class DaliDeviceIdentifier
             deviceName = "WELRIREX NPS350M3MT (SLAVE)";
         else if (version == "3.1")
         {
-            if (inputSelect == ConstantTable.kh(25))
+            if (inputSelect == ConstantTable.GetValue(25))
                 deviceName = "WELRIREX NPS350M3MT  (MASTER)";
             else
                 deviceName = "DEVICE TYPE 3";
@@ -164,7 +164,7 @@ internal static class DaliDeviceIdentifier
             deviceName = "DEVICE TYPE 4";
         else if (version == "4.0")
         {
-            if (inputSelect == ConstantTable.kh(25))
+            if (inputSelect == ConstantTable.GetValue(25))
                 deviceName = "WELRIREX 840822 (MASTER)";
             else
                 deviceName = "WELRIREX 840822 (SLAVE)";
@@ -204,12 +204,12 @@ internal static class DaliDeviceIdentifier
         name = System.Text.Encoding.Default.GetString(data.Data).Replace("\0", string.Empty);
         // Character substitution is applied after NUL removal and before the name is stored.
         name = ReplaceWrongHexaToLetters(name);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         node.Name = "" + name;
         data = comm.Read(shortAddress, OUTDOOR_IDENTIFICATION_MB, OUTDOOR_VERSION_MB_OFFSET, OUTDOOR_VERSION_MB_LENGTH);
         // The version bytes are decoded as they are, with no NUL removal.
         version = System.Text.Encoding.Default.GetString(data.Data);
-        resultOk &= (data.Result == CommunicationResult.SUCCESS);
+        resultOk &= (data.Result == CommunicationResult.Success);
         node.Version = "" + version;
         
         // The name and version are already set at this point. Failure of either outdoor read
@@ -218,7 +218,7 @@ internal static class DaliDeviceIdentifier
             return;
 
         node.Name = Utilities.Loc_No_Device;
-        node.State = NetworkState.ERROR;
+        node.State = NetworkState.Error;
     }
 
     //cambia lo caratteri es. dalla stringa 'îá' li rimpiazza con la lettera giusta

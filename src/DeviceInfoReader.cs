@@ -24,11 +24,11 @@ internal static class DeviceInfoReader
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_TYPE_ADDRESS, (byte)BlockLength._1BYTES);
         // Each result is folded into success without an early return, so all four reads are always
         // attempted.
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int familyType =(int) data.Data[0];
         
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_SUBTYPE_ADDRESS, (byte)BlockLength._1BYTES);
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int subFamilyType = (int)data.Data[0];
 
         // The name comes from family and subfamily only; firmware version has no effect on it.
@@ -36,11 +36,11 @@ internal static class DeviceInfoReader
 
         string version;
         data = comm.Read(deviceAddress, DALIMB0, VERSION_MAJOR_ADDRESS, (byte)BlockLength._1BYTES);
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int versionMaj = data.Data[0];
 
         data = comm.Read(deviceAddress, DALIMB0, VERSION_MINOR_ADDRESS, (byte)BlockLength._1BYTES);
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int versionMin = data.Data[0];
 
         // Major 3 and minor 7 give "3.7", stored even when a read failed.

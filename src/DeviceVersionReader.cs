@@ -24,16 +24,16 @@ internal static class DeviceVersionReader
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_TYPE_ADDRESS, (byte)BlockLength._1BYTES);
         // Failures accumulate with &=, so every read still runs and one bad result is enough to
         // mark the device unknown.
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int familyType =(int) data.Data[0];
         
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_SUBTYPE_ADDRESS, (byte)BlockLength._1BYTES);
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         int subFamilyType = (int)data.Data[0];
 
         string version;
         data = comm.Read(deviceAddress, DALIMB0, VERSION_ADDRESS, 4);
-        success &= data.Result == (UInt16)Result.DC_RES_OK;
+        success &= data.Result == CommunicationResult.Success;
         // Only bytes 1 and 2 of the four-byte block form the version; bytes 1=2, 2=3 give the
         // prefix plus "2.3".
         version = ResourceStrings.GetString(40254) + data.Data[1] + "." + data.Data[2];

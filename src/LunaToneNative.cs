@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using DaliCommunicationModule.LunaTone;
 
 // ReSharper disable once CheckNamespace
 // ReSharper disable InconsistentNaming

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DaliCommunicationModule;
 using DaliCommunicationModule.LunaTone;
-using IOLab.Dali;
+using DraviRix.Dali;
 using Utility.IO;
 
 /// <summary>
@@ -38,9 +38,9 @@ internal class LunatoneDaliDevice : CommLayerBase
 
     #region Events
 
-    public event EventHandler<LoggingEventArgs> Logging;
-    public event EventHandler<SniffingEventArgs> SniffingData;
-    public event EventHandler<DiscoverEventArgs> Commissioning;
+    public event EventHandler<LoggingEventArgs> Logged;
+    public event EventHandler<SniffingEventArgs> SniffingDataReceived;
+    public event EventHandler<DiscoverEventArgs> CommissioningProgress;
 
     #endregion
 
@@ -62,7 +62,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
     public LunatoneDaliDevice()
     {
-        Initialize();
+        ConnectToBus();
     }
 
     /// <summary>
@@ -71,8 +71,8 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// </summary>
     ~LunatoneDaliDevice()
     {
-        Cleanup();
-        Shutdown();
+        ResetSniffingState();
+        DisconnectBus();
     }
 
     #endregion
@@ -82,7 +82,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public void Initialize()
+    public void ConnectToBus()
     {
         // No serial token in SelectedInterface leaves the device closed.
         if (string.IsNullOrWhiteSpace(GetSelectedInterfaceType()))
@@ -91,9 +91,9 @@ internal class LunatoneDaliDevice : CommLayerBase
             return;
         }
 
-        // Closes any open handle before reopening so Initialize can be called again on another
+        // Closes any open handle before reopening so ConnectToBus can be called again on another
         // selection.
-        Shutdown();
+        DisconnectBus();
 
         IsConnected = LunaToneNative.OpenDevice(GetSelectedInterfaceType());
 
@@ -105,7 +105,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public void Shutdown()
+    public void DisconnectBus()
     {
         // Native close only runs when open; the flag is reset in any case.
         if (IsConnected)
@@ -114,7 +114,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         }
 
         IsConnected = false;
-        Cleanup();
+        ResetSniffingState();
     }
 
     /// <summary>
@@ -122,13 +122,13 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// </summary>
     /// <param name="selectedInterface"></param>
     /// <returns></returns>
-    public Dictionary<string, string> BuildInterfaceMap(string selectedInterface)
+    public Dictionary<string, string> GetPorts(string selectedInterface)
     {
         var itfList = new Dictionary<string, string>();
 
         // Serials are listed only for the one known interface type; Dictionary.Add throws if the
         // native call returns the same serial twice.
-        if (CreateDefaultInterfaceMap().Any(x => x.Key.Equals(selectedInterface)))
+        if (GetKnownInterfaces().Any(x => x.Key.Equals(selectedInterface)))
         {
             foreach (var devInterface in LunaToneNative.FindDeviceSerialNumbers())
             {
@@ -142,7 +142,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public void OnLoaded()
+    public void ShowSettingsWindow()
     {
     }
 
@@ -150,7 +150,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public CommLayerInterface.Commands CreateCommandTable()
+    public CommLayerInterface.Commands GetCommands()
     {
         var commands = new DataTable(ResourceStrings.GetString(35416));
 
@@ -209,7 +209,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public Dictionary<string, string> CreateDefaultInterfaceMap()
+    public Dictionary<string, string> GetKnownInterfaces()
     {
         var itfList = new Dictionary<string, string>
         {
@@ -228,7 +228,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <param name="cmd"></param>
     /// <param name="data"></param>
     /// <returns></returns>
-    public DaliResults DaliRead(byte shortAddress, IDaliObject cmd, ref byte data)
+    public DaliResults QueryDevice(byte shortAddress, IDaliObject cmd, ref byte data)
     {
         return DaliCmd(shortAddress, cmd, ref data);
     }
@@ -240,7 +240,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <param name="cmd"></param>
     /// <param name="data"></param>
     /// <returns></returns>
-    public DaliResults DaliWrite(byte shortAddress, IDaliObject cmd, byte data)
+    public DaliResults SendCommand(byte shortAddress, IDaliObject cmd, byte data)
     {
         return DaliCmd(shortAddress, cmd, data);
     }
@@ -249,7 +249,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public bool IsAvailable()
+    public bool StartSniffing()
     {
         // Always false regardless of connection state.
         return false;
@@ -258,7 +258,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public void Cleanup()
+    public void ResetSniffingState()
     {
     }
 
@@ -276,7 +276,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public void SetVerbose(bool on)
+    public void SetGlitchFilter(bool on)
     {
     }
 
@@ -284,7 +284,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public string GetName()
+    public string GetApplicationName()
     {
         return ResourceStrings.GetString(36468);
     }
@@ -294,7 +294,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// </summary>
     /// <param name="id"></param>
     /// <returns></returns>
-    public string GetInterfaceTypeIfConnected(int? id = null)
+    public string GetApplicationUniqueId(int? id = null)
     {
         if (!IsConnected)
         {
@@ -308,7 +308,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public string BuildSummary()
+    public string GetVersion()
     {
         // Empty when disconnected; otherwise the native DLL version string.
         if (!IsConnected)
@@ -327,7 +327,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public byte? GetNoWriteByte()
+    public byte? GetHardwareVersion()
     {
         return null;
     }
@@ -338,7 +338,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <param name="keepShortAddress"></param>
     /// <param name="automatic"></param>
     /// <returns></returns>
-    public List<byte> CommissionAddresses(bool keepShortAddress, bool automatic)
+    public List<byte> CommissionDevices(bool keepShortAddress, bool automatic)
     {
         if (!IsConnected)
         {
@@ -370,7 +370,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public List<byte> CommissionAllAddresses()
+    public List<byte> CommissionOneDevice()
     {
         if (!IsConnected)
         {
@@ -397,7 +397,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    public bool IsUsbConnected()
+    public bool IsDeviceAvailable()
     {
         // Vendor and product IDs for the USB presence check come from ConstantTable; this check
         // does not depend on IsConnected.
@@ -1539,7 +1539,7 @@ internal class LunatoneDaliDevice : CommLayerBase
             Message = error
         };
 
-        Logging?.Invoke(this, e);
+        Logged?.Invoke(this, e);
     }
 
     /// <summary>
@@ -1561,7 +1561,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                     ResourceStrings.GetString(33563) + address.ToString(ResourceStrings.GetString(36409)) +
                     ResourceStrings.GetString(33538) + resultString;
 
-        Logging?.Invoke(this, e);
+        Logged?.Invoke(this, e);
     }
 
     /// <summary>
@@ -1598,7 +1598,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                         ResourceStrings.GetString(33538) + resultString;
         }
 
-        Logging?.Invoke(this, e);
+        Logged?.Invoke(this, e);
     }
 
     /// <summary>
@@ -1607,7 +1607,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <param name="e"></param>
     private void OnCommissioningEventHandler(CommissioningEventArgs e)
     {
-        var onDiscoverEvent = Commissioning;
+        var onDiscoverEvent = CommissioningProgress;
 
         if (onDiscoverEvent != null)
         {
@@ -1673,7 +1673,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public bool IsSupported
+    public bool SnifferAvailable
     {
         get
         {
@@ -1684,7 +1684,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public bool IsReady
+    public bool PowerSwitchable
     {
         get
         {
@@ -1695,7 +1695,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <summary>
     /// 
     /// </summary>
-    public bool IsValidInterface
+    public bool Detected
     {
         get
         {
@@ -1710,15 +1710,15 @@ internal class LunatoneDaliDevice : CommLayerBase
             {
                 var selectedItfType = SelectedInterface.Split(' ')[0];
 
-                return CreateDefaultInterfaceMap().Any(x => x.Key.Equals(selectedItfType));
+                return GetKnownInterfaces().Any(x => x.Key.Equals(selectedItfType));
             }
 
-            if (CreateDefaultInterfaceMap().Any(SearchInterfaceItfType))
+            if (GetKnownInterfaces().Any(SearchInterfaceItfType))
             {
                 return true;
             }
 
-            if (CreateDefaultInterfaceMap().Any(SearchInterfaceItfName))
+            if (GetKnownInterfaces().Any(SearchInterfaceItfName))
             {
                 return true;
             }

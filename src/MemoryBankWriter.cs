@@ -93,14 +93,14 @@ internal class MemoryBankWriter
 
 			// This fallback runs only when the combined read reported a failure and the node's
 			// major is below the threshold.
-			if (supportedDaliVersionMajor < ConstantTable.kh(3))
+			if (supportedDaliVersionMajor < ConstantTable.GetValue(3))
 			{
 				//Get the version information
 				foreach (var deviceType in node.DeviceType)
 				{
 					// Each recorded device type calls its own reader. With several types, a later
 					// reader can overwrite the name and version set by an earlier one.
-					switch ((int)deviceType - ConstantTable.kh(1))
+					switch ((int)deviceType - ConstantTable.GetValue(1))
 					{
 						case 0:
 							DeviceInfoReader.ReadDeviceInfo(node, comm);
@@ -144,37 +144,37 @@ internal class MemoryBankWriter
 		// Get Supported DALI version in MAJOR.MINOR format
 		CommunicationData comRes = comm.CommandSend(
 			busAddress,
-			ConstantTable.kh(108),
+			ConstantTable.GetValue(108),
 			0);
 
-		int? supportedDaliVersionMajor = ConstantTable.kh(1);
-		int? supportedDaliVersionMinor = ConstantTable.kh(2);
+		int? supportedDaliVersionMajor = ConstantTable.GetValue(1);
+		int? supportedDaliVersionMinor = ConstantTable.GetValue(2);
 		byte versionNumber = comRes.Data[0];
 
 		// The raw reply is decoded in one of three ways. Small values keep the defaults set above.
 		// One special value becomes its own major with no minor. Any other value is split by shift
 		// and mask into major and minor.
-		if (versionNumber <= ConstantTable.kh(1) || versionNumber == ConstantTable.kh(16))
+		if (versionNumber <= ConstantTable.GetValue(1) || versionNumber == ConstantTable.GetValue(16))
 		{
-			if (versionNumber == ConstantTable.kh(16))
+			if (versionNumber == ConstantTable.GetValue(16))
 			{
-				supportedDaliVersionMajor = ConstantTable.kh(16);
+				supportedDaliVersionMajor = ConstantTable.GetValue(16);
 				supportedDaliVersionMinor = null;
 			}
 		}
 		else
 		{
-			supportedDaliVersionMajor = versionNumber >> ConstantTable.kh(3);
-			supportedDaliVersionMinor = versionNumber & ConstantTable.kh(11);
+			supportedDaliVersionMajor = versionNumber >> ConstantTable.GetValue(3);
+			supportedDaliVersionMinor = versionNumber & ConstantTable.GetValue(11);
 		}
 
 		DaliNodeInfo deviceInfo = (DaliNodeInfo)((NetworkNode)node).NodeInfo;
 		deviceInfo.SupportedDaliVersionMajor = supportedDaliVersionMajor;
 		deviceInfo.SupportedDaliVersionMinor = supportedDaliVersionMinor;
 
-		((NetworkNode)node).MemorybankType = (MemorybankType)(supportedDaliVersionMajor.Value <= ConstantTable.kh(1)
-			? ConstantTable.kh(1)
-			: ConstantTable.kh(3));
+		((NetworkNode)node).MemorybankType = (MemorybankType)(supportedDaliVersionMajor.Value <= ConstantTable.GetValue(1)
+			? ConstantTable.GetValue(1)
+			: ConstantTable.GetValue(3));
 	}
 
 	/// <summary>
@@ -190,12 +190,12 @@ internal class MemoryBankWriter
 			return;
 
 		// Nodes at or above the major threshold keep the type set in GetSupportedDaliVersion.
-		if (nodeInfo.SupportedDaliVersionMajor >= ConstantTable.kh(3))
+		if (nodeInfo.SupportedDaliVersionMajor >= ConstantTable.GetValue(3))
 			return;
 
-		((NetworkNode)node).MemorybankType = (MemorybankType)(identificationMemorybank == ConstantTable.kh(22)
-			? ConstantTable.kh(1)
-			: ConstantTable.kh(3));
+		((NetworkNode)node).MemorybankType = (MemorybankType)(identificationMemorybank == ConstantTable.GetValue(22)
+			? ConstantTable.GetValue(1)
+			: ConstantTable.GetValue(3));
 	}
 
 	/// <summary>
@@ -209,24 +209,24 @@ internal class MemoryBankWriter
 		// Nodes at or above the major threshold have a fixed identification bank and are not
 		// probed. Older nodes try one bank, then the other. If neither answers, the first is the
 		// default.
-		if (supportedDaliVersionMajor >= ConstantTable.kh(3))
-			return (ushort)ConstantTable.kh(109);
+		if (supportedDaliVersionMajor >= ConstantTable.GetValue(3))
+			return (ushort)ConstantTable.GetValue(109);
 
 		byte busAddress = ((DaliAddress)((NetworkNode)node).Address).Address;
 
-		var result = comm.Read(busAddress, (ushort)ConstantTable.kh(22), 0, 1);
+		var result = comm.Read(busAddress, (ushort)ConstantTable.GetValue(22), 0, 1);
 
 		// A result code other than Success also counts as the bank being present, so a device that
 		// replies in that way is still read from this bank.
-		if ((int)result.Result == ConstantTable.kh(3) || result.Result == CommunicationResult.Success)
-			return (ushort)ConstantTable.kh(22);
+		if ((int)result.Result == ConstantTable.GetValue(3) || result.Result == CommunicationResult.Success)
+			return (ushort)ConstantTable.GetValue(22);
 
-		var result2 = comm.Read(busAddress, (ushort)ConstantTable.kh(109), 0, 1);
+		var result2 = comm.Read(busAddress, (ushort)ConstantTable.GetValue(109), 0, 1);
 
-		if ((int)result2.Result == ConstantTable.kh(3) || result2.Result == CommunicationResult.Success)
-			return (ushort)ConstantTable.kh(109);
+		if ((int)result2.Result == ConstantTable.GetValue(3) || result2.Result == CommunicationResult.Success)
+			return (ushort)ConstantTable.GetValue(109);
 
-		return (ushort)ConstantTable.kh(22);
+		return (ushort)ConstantTable.GetValue(22);
 	}
 
 	/// <summary>
@@ -238,19 +238,19 @@ internal class MemoryBankWriter
 
 		byte busAddress = ((DaliAddress)((NetworkNode)node).Address).Address;
 
-		res = comm.CommandSend(busAddress, ConstantTable.kh(121), 0);
+		res = comm.CommandSend(busAddress, ConstantTable.GetValue(121), 0);
 
 		// This result code also changes the node state, and the node gets the fallback type.
-		if ((int)res.Result == ConstantTable.kh(3))
+		if ((int)res.Result == ConstantTable.GetValue(3))
 		{
-			((NetworkNode)node).State = (NetworkState)ConstantTable.kh(11);
-			node.DeviceType.Add((DeviceType)ConstantTable.kh(2));
+			((NetworkNode)node).State = (NetworkState)ConstantTable.GetValue(11);
+			node.DeviceType.Add((DeviceType)ConstantTable.GetValue(2));
 			return;
 		}
 
 		// For this result code the type is decided by whether a memory bank can be read, not by
 		// the reply.
-		if ((int)res.Result == ConstantTable.kh(11))
+		if ((int)res.Result == ConstantTable.GetValue(11))
 		{
 			node.DeviceType.Add(ReadDeviceTypeByMemoryBank(busAddress, comm));
 			return;
@@ -259,38 +259,38 @@ internal class MemoryBankWriter
 		// A reply that isn't exactly one byte can't be decoded and gets the fallback type.
 		if (res.Data.Length != 1)
 		{
-			node.DeviceType.Add((DeviceType)ConstantTable.kh(2));
+			node.DeviceType.Add((DeviceType)ConstantTable.GetValue(2));
 			return;
 		}
 
 		byte deviceType = res.Data[0];
 
-		if (deviceType <= ConstantTable.kh(3))
+		if (deviceType <= ConstantTable.GetValue(3))
 		{
 			// A zero type byte is resolved from the identification data in bank 0.
 			if (deviceType == 0)
 				node.DeviceType.Add(ReadDeviceTypeFromIdentification(busAddress, comm));
-			else if (deviceType == ConstantTable.kh(3))
-				node.DeviceType.Add((DeviceType)ConstantTable.kh(3));
+			else if (deviceType == ConstantTable.GetValue(3))
+				node.DeviceType.Add((DeviceType)ConstantTable.GetValue(3));
 			else
-				node.DeviceType.Add((DeviceType)ConstantTable.kh(2));
+				node.DeviceType.Add((DeviceType)ConstantTable.GetValue(2));
 			return;
 		}
 
 		// Types are matched relative to a base value. Case 1 and anything not listed fall through
 		// to the fallback type.
-		switch (deviceType - ConstantTable.kh(12))
+		switch (deviceType - ConstantTable.GetValue(12))
 		{
 			case 0:
-				node.DeviceType.Add((DeviceType)ConstantTable.kh(11));
+				node.DeviceType.Add((DeviceType)ConstantTable.GetValue(11));
 				return;
 
 			case 2:
-				node.DeviceType.Add((DeviceType)ConstantTable.kh(13));
+				node.DeviceType.Add((DeviceType)ConstantTable.GetValue(13));
 				return;
 
 			case 3:
-				node.DeviceType.Add((DeviceType)ConstantTable.kh(104));
+				node.DeviceType.Add((DeviceType)ConstantTable.GetValue(104));
 				return;
 
 			case 1:
@@ -298,13 +298,13 @@ internal class MemoryBankWriter
 
 			default:
 				// This accepts a small contiguous range of type bytes, not one value.
-				if (deviceType >= ConstantTable.kh(122) && deviceType - ConstantTable.kh(122) <= ConstantTable.kh(1))
+				if (deviceType >= ConstantTable.GetValue(122) && deviceType - ConstantTable.GetValue(122) <= ConstantTable.GetValue(1))
 				{
-					node.DeviceType.Add((DeviceType)ConstantTable.kh(4));
+					node.DeviceType.Add((DeviceType)ConstantTable.GetValue(4));
 					return;
 				}
 
-				if (deviceType == ConstantTable.kh(16))
+				if (deviceType == ConstantTable.GetValue(16))
 				{
 					// One type byte needs further probing to find out which device type is
 					// actually present.
@@ -314,7 +314,7 @@ internal class MemoryBankWriter
 				break;
 		}
 
-		node.DeviceType.Add((DeviceType)ConstantTable.kh(2));
+		node.DeviceType.Add((DeviceType)ConstantTable.GetValue(2));
 	}
 
 	/// <summary>
@@ -327,12 +327,12 @@ internal class MemoryBankWriter
 	{
 		// A successful read of this bank decides the type. Any other result gives the fallback
 		// type.
-		CommunicationData res = comm.Read(address, (ushort)ConstantTable.kh(110), 0, 1);
+		CommunicationData res = comm.Read(address, (ushort)ConstantTable.GetValue(110), 0, 1);
 
 		if (res.Result == CommunicationResult.Success)
-			return (DeviceType)ConstantTable.kh(11);
+			return (DeviceType)ConstantTable.GetValue(11);
 
-		return (DeviceType)ConstantTable.kh(2);
+		return (DeviceType)ConstantTable.GetValue(2);
 	}
 
 	/// <summary>
@@ -343,13 +343,13 @@ internal class MemoryBankWriter
 	private static DeviceType ConvertToDeviceType(int value)
 	{
 		// Only two values are mapped. Everything else becomes the fallback type.
-		if (value == ConstantTable.kh(1))
-			return (DeviceType)ConstantTable.kh(1);
+		if (value == ConstantTable.GetValue(1))
+			return (DeviceType)ConstantTable.GetValue(1);
 
-		if (value == ConstantTable.kh(25))
-			return (DeviceType)ConstantTable.kh(4);
+		if (value == ConstantTable.GetValue(25))
+			return (DeviceType)ConstantTable.GetValue(4);
 
-		return (DeviceType)ConstantTable.kh(2);
+		return (DeviceType)ConstantTable.GetValue(2);
 	}
 
 	/// <summary>
@@ -362,28 +362,28 @@ internal class MemoryBankWriter
 	{
 		List<DeviceType> deviceTypes = new List<DeviceType>();
 
-		CommunicationResult discoverCgRes = comm.CommandSend(address, ConstantTable.kh(111), 0).Result;
+		CommunicationResult discoverCgRes = comm.CommandSend(address, ConstantTable.GetValue(111), 0).Result;
 
 		if (discoverCgRes == CommunicationResult.Success)
 		{
-			deviceTypes.Add((DeviceType)ConstantTable.kh(12));
+			deviceTypes.Add((DeviceType)ConstantTable.GetValue(12));
 		}
 
-		CommunicationResult discoverCgRes2 = comm.CommandSend(address, ConstantTable.kh(112), 0).Result;
+		CommunicationResult discoverCgRes2 = comm.CommandSend(address, ConstantTable.GetValue(112), 0).Result;
 
 		if (discoverCgRes2 == CommunicationResult.Success)
 		{
-			deviceTypes.Add((DeviceType)ConstantTable.kh(3));
+			deviceTypes.Add((DeviceType)ConstantTable.GetValue(3));
 		}
 
-		if (comm.CommandSend(address, ConstantTable.kh(113), 0).Result == CommunicationResult.Success)
+		if (comm.CommandSend(address, ConstantTable.GetValue(113), 0).Result == CommunicationResult.Success)
 		{
-			deviceTypes.Add((DeviceType)ConstantTable.kh(11));
+			deviceTypes.Add((DeviceType)ConstantTable.GetValue(11));
 		}
 
-		if (comm.CommandSend(address, ConstantTable.kh(114), 0).Result == CommunicationResult.Success)
+		if (comm.CommandSend(address, ConstantTable.GetValue(114), 0).Result == CommunicationResult.Success)
 		{
-			deviceTypes.Add((DeviceType)ConstantTable.kh(13));
+			deviceTypes.Add((DeviceType)ConstantTable.GetValue(13));
 		}
 
 		// Only the first successful probe is returned, even if several answer. The order of the
@@ -393,7 +393,7 @@ internal class MemoryBankWriter
 			return deviceTypes[0];
 		}
 
-		return (DeviceType)ConstantTable.kh(2);
+		return (DeviceType)ConstantTable.GetValue(2);
 	}
 
 	/// <summary>
@@ -415,7 +415,7 @@ internal class MemoryBankWriter
 		byte deviceAddress = ((DaliAddress)((NetworkNode)node).Address).Address;
 
 		// Get the version information
-		response = comm.Read(deviceAddress, deviceIdentificationMemoryBank, (byte)ConstantTable.kh(11), 1);
+		response = comm.Read(deviceAddress, deviceIdentificationMemoryBank, (byte)ConstantTable.GetValue(11), 1);
 
 		if (response.Result != CommunicationResult.Success)
 			return false;
@@ -434,12 +434,12 @@ internal class MemoryBankWriter
 		if (_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(deviceIdentificationMemoryBank, identificationMemorybankVersionMajor, identificationMemorybankVersionMinor) == false)
 		{
 			identificationMemorybankVersionMajor = 1;
-			identificationMemorybankVersionMinor = (byte)ConstantTable.kh(23);
+			identificationMemorybankVersionMinor = (byte)ConstantTable.GetValue(23);
 		}
 
 		bool readingScucceded = true;
 
-		response = comm.Read(deviceAddress, MB_0, (byte)ConstantTable.kh(105), 1);
+		response = comm.Read(deviceAddress, MB_0, (byte)ConstantTable.GetValue(105), 1);
 		readingScucceded &= response.Result == CommunicationResult.Success;
 		// Data[0] is taken even when the read failed. This relies on the response always carrying
 		// at least one byte. readingScucceded keeps the failure either way.
@@ -449,29 +449,29 @@ internal class MemoryBankWriter
 		// version comes from a text field instead. The first bank is tried, then the second. The
 		// later read of each pair appends to the first, and trailing NULs are trimmed before the
 		// format check.
-		if (readingScucceded == false && node.DeviceType.Contains((DeviceType)ConstantTable.kh(4)))
+		if (readingScucceded == false && node.DeviceType.Contains((DeviceType)ConstantTable.GetValue(4)))
 		{
 			readingScucceded = true;
-			response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(115), (byte)ConstantTable.kh(116), 1);
+			response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(115), (byte)ConstantTable.GetValue(116), 1);
 			readingScucceded &= response.Result == CommunicationResult.Success;
 			versionString = Encoding.Default.GetString(response.Data);
 
 			if (readingScucceded)
 			{
-				response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(115), (byte)ConstantTable.kh(119), (byte)ConstantTable.kh(24));
+				response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(115), (byte)ConstantTable.GetValue(119), (byte)ConstantTable.GetValue(24));
 				readingScucceded &= response.Result == CommunicationResult.Success;
 				versionString += Encoding.Default.GetString(response.Data);
 			}
 			else
 			{
 				readingScucceded = true;
-				response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(117), (byte)ConstantTable.kh(118), 1);
+				response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(117), (byte)ConstantTable.GetValue(118), 1);
 				readingScucceded &= response.Result == CommunicationResult.Success;
 				versionString = Encoding.Default.GetString(response.Data);
 
 				if (readingScucceded)
 				{
-					response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(117), (byte)ConstantTable.kh(32), (byte)ConstantTable.kh(24));
+					response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(117), (byte)ConstantTable.GetValue(32), (byte)ConstantTable.GetValue(24));
 					readingScucceded &= response.Result == CommunicationResult.Success;
 					versionString += Encoding.Default.GetString(response.Data);
 				}
@@ -489,14 +489,14 @@ internal class MemoryBankWriter
 			{
 				// int.Parse throws on a part that is not a number. The regex match above is the
 				// only guard, so the two must stay consistent.
-				var versionParts = versionString.Split((char)ConstantTable.kh(45));
+				var versionParts = versionString.Split((char)ConstantTable.GetValue(45));
 				versionMajor = int.Parse(versionParts[0]);
 				versionMinor = int.Parse(versionParts[1]);
 			}
 		}
 		else
 		{
-			response = comm.Read(deviceAddress, MB_0, (byte)ConstantTable.kh(10), 1);
+			response = comm.Read(deviceAddress, MB_0, (byte)ConstantTable.GetValue(10), 1);
 			readingScucceded &= response.Result == CommunicationResult.Success;
 			versionMinor = response.Data[0];
 		}
@@ -550,21 +550,21 @@ internal class MemoryBankWriter
 
 		// The version pair of this bank is read first, major at one index and minor at index 0, to
 		// pick which layout to look up.
-		response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(120), 0, (byte)ConstantTable.kh(4));
+		response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(120), 0, (byte)ConstantTable.GetValue(4));
 
 		// Sub-bank support stays false when this bank can't be read. That alone does not fail the
 		// method.
 		if (response.Result == CommunicationResult.Success)
 		{
 			parameterValue = _memoryBanksDatabaseHandler.GetParameterValues(
-					ConstantTable.kh(120),
-					response.Data[ConstantTable.kh(11)],
+					ConstantTable.GetValue(120),
+					response.Data[ConstantTable.GetValue(11)],
 					response.Data[0],
 					ResourceStrings.GetString(40014));
 
 			if (parameterValue != null)
 			{
-				response = comm.Read(deviceAddress, (ushort)ConstantTable.kh(120), Convert.ToByte(parameterValue.Offset),
+				response = comm.Read(deviceAddress, (ushort)ConstantTable.GetValue(120), Convert.ToByte(parameterValue.Offset),
 					Convert.ToByte(parameterValue.BytesToRead));
 
 				readingScucceded &= response.Result == CommunicationResult.Success;
@@ -593,7 +593,7 @@ internal class MemoryBankWriter
 	/// <returns></returns>
 	private DeviceType ReadDeviceTypeFromIdentification(byte address, IDaliCommunicationModule comm)
 	{
-		CommunicationData response = comm.Read(address, MB_0, (byte)ConstantTable.kh(68), (byte)ConstantTable.kh(3));
+		CommunicationData response = comm.Read(address, MB_0, (byte)ConstantTable.GetValue(68), (byte)ConstantTable.GetValue(3));
 
 		if (response.Result == CommunicationResult.Success)
 		{
@@ -602,38 +602,38 @@ internal class MemoryBankWriter
 			// The two bytes are first combined as high-then-low. If that gives a value above the
 			// limit, they are recombined the other way round, which accepts devices storing the
 			// field in either byte order.
-			int deviceTypeValue = (firstByte << ConstantTable.kh(25)) + secondByte;
+			int deviceTypeValue = (firstByte << ConstantTable.GetValue(25)) + secondByte;
 
-			if (deviceTypeValue > ConstantTable.kh(7))
-				deviceTypeValue = (secondByte << ConstantTable.kh(25)) + firstByte;
+			if (deviceTypeValue > ConstantTable.GetValue(7))
+				deviceTypeValue = (secondByte << ConstantTable.GetValue(25)) + firstByte;
 
 			return ConvertToDeviceType(deviceTypeValue);
 		}
 
-		response = comm.Read(address, (ushort)ConstantTable.kh(22), 0, (byte)ConstantTable.kh(4));
+		response = comm.Read(address, (ushort)ConstantTable.GetValue(22), 0, (byte)ConstantTable.GetValue(4));
 		// This read's result is not checked before indexing into Data.
-		byte versionMajor = response.Data[ConstantTable.kh(11)];
+		byte versionMajor = response.Data[ConstantTable.GetValue(11)];
 		byte versionMinor = response.Data[0];
 
-		if (_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.kh(22), versionMajor, versionMinor) == false)
+		if (_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.GetValue(22), versionMajor, versionMinor) == false)
 		{
 			versionMajor = 1;
-			versionMinor = (byte)ConstantTable.kh(23);
+			versionMinor = (byte)ConstantTable.GetValue(23);
 		}
 
-		var parameterValue = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.kh(22), versionMajor, versionMinor, ResourceStrings.GetString(39999));
+		var parameterValue = _memoryBanksDatabaseHandler.GetParameterValues(ConstantTable.GetValue(22), versionMajor, versionMinor, ResourceStrings.GetString(39999));
 
 		if (parameterValue == null)
-			return (DeviceType)ConstantTable.kh(2);
+			return (DeviceType)ConstantTable.GetValue(2);
 
-		response = comm.Read(address, (ushort)ConstantTable.kh(22), Convert.ToByte(parameterValue.Offset), Convert.ToByte(parameterValue.BytesToRead));
+		response = comm.Read(address, (ushort)ConstantTable.GetValue(22), Convert.ToByte(parameterValue.Offset), Convert.ToByte(parameterValue.BytesToRead));
 
 		if (response.Result != CommunicationResult.Success)
-			return (DeviceType)ConstantTable.kh(2);
+			return (DeviceType)ConstantTable.GetValue(2);
 
 		// A two-byte field is combined high byte first. Other lengths use the first byte only.
-		if (parameterValue.BytesToRead == ConstantTable.kh(3))
-			return ConvertToDeviceType((response.Data[0] << ConstantTable.kh(25)) + response.Data[1]);
+		if (parameterValue.BytesToRead == ConstantTable.GetValue(3))
+			return ConvertToDeviceType((response.Data[0] << ConstantTable.GetValue(25)) + response.Data[1]);
 
 		return ConvertToDeviceType(response.Data[0]);
 	}

@@ -46,5 +46,23 @@ namespace DaliCommunicationModule
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The group number must be between 0 and 15..
+        /// </summary>
+        public static string DaliText3 {
+            get {
+                return ResourceManager.GetString("DaliText3", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The short address must be between 0 and 63..
+        /// </summary>
+        public static string DaliText4 {
+            get {
+                return ResourceManager.GetString("DaliText4", resourceCulture);
+            }
+        }
     }
 }
