@@ -230,7 +230,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <returns></returns>
     public DaliResults QueryDevice(byte shortAddress, IDaliObject cmd, ref byte data)
     {
-        return DaliCmd(shortAddress, cmd, ref data);
+        return DaliCmd((byte)(shortAddress << 1), cmd, ref data);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <returns></returns>
     public DaliResults SendCommand(byte shortAddress, IDaliObject cmd, byte data)
     {
-        return DaliCmd(shortAddress, cmd, data);
+        return DaliCmd((byte)(shortAddress << 1), cmd, data);
     }
 
     /// <summary>
