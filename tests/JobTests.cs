@@ -1,12 +1,24 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using CommLayerInterface;
 using DaliCommunicationModule;
+using NetworkLayout;
 using Xunit;
 
 /// <summary>One test a job, reached through the factory as the host reaches it, on the simulated bus.</summary>
 public class JobTests
 {
+    /// <summary>Gear A at short address 5 in groups 0 and 1, gear B and C without short address.</summary>
+    private static readonly string[] ThreeGear =
+    {
+        "0x300000 5 6 0x08 0x0003 0:1A00A5",
+        "0x100000 - 6 0x08 0x0000 0:1A00B1",
+        "0x200000 - 6 0x08 0x0000 0:1A00C2"
+    };
+
+    private static DeviceNode Device(byte shortAddress) => new DeviceNode(ProtocolType.DALI) { Address = new NetworkLayout.DaliAddress(shortAddress) };
+
     [Fact]
     public void SettingsListInterfacesWithPortsAndCommandTableHoldsCommands()
     {
@@ -24,5 +36,89 @@ public class JobTests
         Assert.Contains("READ_MEMORY_LOCATION", names);
         Assert.Contains("INITIALISE", names);
         Assert.Equal(0x101, commands.SetDtr);
+    }
+
+    [Fact]
+    public void CommissionAllGivesEveryGearItsOwnShortAddress()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            List<byte> commissioned = null;
+            DiscoveredDevices found = null;
+            bus.Handler.CommissioningDone += (s, e) => commissioned = e.CommissionedDevices;
+            bus.Handler.ScanByShortAddressDone += (s, e) => found = e.DiscoveredDevices;
+
+            bus.Handler.CommissionAllDevices();
+            bus.Handler.ScanByShortAddress();
+
+            Assert.Equal(3, commissioned.Distinct().Count());
+            Assert.Equal(commissioned.OrderBy(a => a), found.DevicesByShortAddress.Keys.OrderBy(a => a));
+        }
+    }
+
+    [Fact]
+    public void ScanByShortAddressFindsAddressedGearAndTheUnaddressed()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            DiscoveredDevices found = null;
+            bus.Handler.ScanByShortAddressDone += (s, e) => found = e.DiscoveredDevices;
+
+            bus.Handler.ScanByShortAddress();
+
+            Assert.Equal(NumberOfDevices.One, found.DevicesByShortAddress.Single(d => d.Key == 5).Value);
+            Assert.Equal(NumberOfDevices.One, found.UncommissionedDevices);
+        }
+    }
+
+    [Fact]
+    public void SendReadsTheMemoryBankOfTheAddressedGear()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            bus.Handler.Send(new CommunicationMessage { Type = MessageType.Read, Node = Device(5), DC = 0, Addr = 0, NrOfBytes = 3 });
+
+            var message = bus.Handler.GetLastMessage();
+            Assert.Equal(Result.Success, message.Result);
+            Assert.Equal(new byte[] { 0x1A, 0x00, 0xA5 }, message.Data);
+        }
+    }
+
+    [Fact]
+    public void QueryGroupsPutsTheDeviceIntoItsGroups()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            var network = new NetworkNode(ProtocolType.DALI) { Address = new NetworkLayout.DaliAddress(0) };
+            var device = Device(5);
+            network.AddNode(device);
+
+            Assert.True(bus.Handler.QueryGroups(network));
+
+            Assert.Equal(new[] { true, true, false }, network.Groups.Take(3).Select(g => g.Nodes.Contains(device)));
+        }
+    }
+
+    [Fact]
+    public void LunatoneInterfaceConnectsReadsTheAddressedGearAndCommissionsOneDevice()
+    {
+        using (new SimulatedBus(ThreeGear))
+        {
+            var module = DaliCommunicationFactory.CreateDaliCommunicationModule();
+            module.SelectedInterface = SimulatedBus.LunatoneSelection;
+            module.Connect();
+            try
+            {
+                Assert.True(module.IsConnected);
+                Assert.Equal(new byte[] { 0x1A, 0x00, 0xA5 }, module.Read(5, 0, 0, 3).Data);
+
+                Assert.Equal((byte)0, module.CommissionSingleDevice());
+                Assert.Equal(new[] { (byte)0 }, module.ScanByShortAddress().DevicesByShortAddress.Keys);
+            }
+            finally
+            {
+                module.Disconnect();
+            }
+        }
     }
 }
