@@ -100,7 +100,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // set; for example, address 5 gives 11 and address 63 gives 127.
         byte dataByte = (byte)((newShortAddress << 1) + 1);
 
-        var daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.GetValue(6), dataByte);
+        var daliResponse = _comm.CommandSend(addressToSendTo, ConstantTable.GetValue(6), dataByte);
 
         if ((int)daliResponse.Result == 0)
         {

@@ -121,4 +121,24 @@ public class JobTests
             }
         }
     }
+
+    [Fact]
+    public void SetAddressMovesTheGearToTheNewShortAddress()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            var device = Device(5);
+            bool? set = null;
+            DiscoveredDevices found = null;
+            bus.Handler.AddressSet += (s, e) => set = e.Result;
+            bus.Handler.ScanByShortAddressDone += (s, e) => found = e.DiscoveredDevices;
+
+            bus.Handler.SetAddress(device, new NetworkLayout.DaliAddress(9));
+            bus.Handler.ScanByShortAddress();
+
+            Assert.True(set);
+            Assert.Equal(9, ((NetworkLayout.DaliAddress)device.Address).Address);
+            Assert.Equal(new byte[] { 9 }, found.DevicesByShortAddress.Keys);
+        }
+    }
 }
