@@ -103,17 +103,17 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     #region Group Utility
     internal static byte GroupNumberToShortAddress(int groupNumber)
     {
-        // Group numbers map onto the short-address range from 0x0E upward. Group 0 gives 0x0E and
-        // group 15 gives 0x1D, which keeps every group inside the 0x0E..0x1F span that IsGroupNode
-        // accepts.
-        return (byte)(0x0E + groupNumber);
+        // Group numbers map onto the addresses after the 64 short addresses, which the bus handlers
+        // send as group addresses. Group 0 gives GROUP_0_ADDRESS and group 15 gives GROUP_15_ADDRESS,
+        // the span that IsGroupNode accepts.
+        return (byte)(GROUP_0_ADDRESS + groupNumber);
     }
 
     internal static int ShortAddressToGroupNumber(byte shortAddress)
     {
-        // This is the inverse of GroupNumberToShortAddress, so 0x0E gives 0 and 0x1D gives 15. A
-        // short address below 0x0E gives a negative number, for example 0 gives -14.
-        return shortAddress - 0x0E;
+        // This is the inverse of GroupNumberToShortAddress, so 64 gives 0 and 79 gives 15. A
+        // short address below 64 gives a negative number, for example 0 gives -64.
+        return shortAddress - GROUP_0_ADDRESS;
     }
 
     private void SyncGroupDevices(NetworkNode group, IEnumerable<DeviceNode> devices)
@@ -254,7 +254,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     }
     /// <summary>
     /// Gets the integer group number from the group node address and converts it into its original value,
-    /// that means if the group is identified by 0 that will result groupoeNumber = -14
+    /// that means if the group is identified by 0 that will result groupoeNumber = -64
     /// The validator function will care about fixing group numbers and converting it to the right value
     /// so, not here.
     /// </summary>
@@ -306,11 +306,10 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         var deviceAddress = node.Address as DaliAddress;
         if (deviceAddress == null)
             return false;
-        // This accepts short addresses 0x0E..0x1F, which is wider than the sixteen group addresses
-        // that CreateGroupNodes builds.
-        if (deviceAddress.Address < 0x0E)
+        // This accepts the sixteen group addresses that CreateGroupNodes builds.
+        if (deviceAddress.Address < GROUP_0_ADDRESS)
             return false;
-        if (deviceAddress.Address <= 0x1F)
+        if (deviceAddress.Address <= GROUP_15_ADDRESS)
             return true;
         return false;
     }

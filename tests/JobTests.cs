@@ -123,6 +123,23 @@ public class JobTests
     }
 
     [Fact]
+    public void AddToNewGroupTakesTheFirstGroupNoGearAnswersOn()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            var network = new NetworkNode(ProtocolType.DALI) { Address = new NetworkLayout.DaliAddress(0) };
+            var device = Device(5);
+            network.AddNode(device);
+            bus.Handler.QueryGroups(network);
+
+            Assert.True(bus.Handler.AddToNewGroup(network, device, GroupType.Dali));
+
+            Assert.Contains(device, network.Groups[2].Nodes);
+            Assert.Equal(new[] { true, true, true }, network.Groups.Take(3).Select(g => g.Nodes.Contains(device)));
+        }
+    }
+
+    [Fact]
     public void SetAddressMovesTheGearToTheNewShortAddress()
     {
         using (var bus = new SimulatedBus(ThreeGear))
