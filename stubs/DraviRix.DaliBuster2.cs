@@ -65,9 +65,11 @@ namespace DraviRix.DaliBuster2Driver
         private static extern int SendFrame(byte address, byte data, bool sendTwice);
     }
 
-    /// <summary>Access to the interface's registers, and the list of attached interfaces.</summary>
+    /// <summary>Access to the interface's registers, and the list of attached interfaces. Register 0xC5
+    /// switches the bus power supply.</summary>
     public class DaliBuster2CommStack
     {
+        private const byte BUS_POWER_REGISTER = 0xC5;
         private static readonly Dictionary<int, DaliBuster2CommStack> _stacks = new Dictionary<int, DaliBuster2CommStack>();
         private readonly Dictionary<int, object> _registers = new Dictionary<int, object>
         {
@@ -96,7 +98,12 @@ namespace DraviRix.DaliBuster2Driver
             }
         }
 
-        public bool WriteByte(byte objectId, byte index, byte subIndex, byte value) => Write(objectId, index, subIndex, value);
+        public bool WriteByte(byte objectId, byte index, byte subIndex, byte value)
+        {
+            if (objectId == BUS_POWER_REGISTER)
+                SetBusPower(value != 0);
+            return Write(objectId, index, subIndex, value);
+        }
 
         public bool WriteUInt32(byte objectId, byte index, byte subIndex, uint value) => Write(objectId, index, subIndex, value);
 
@@ -112,6 +119,9 @@ namespace DraviRix.DaliBuster2Driver
             value = register is byte b ? b : (byte)0;
             return register is byte;
         }
+
+        [DllImport("LunaToneWrapperWin32.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void SetBusPower(bool on);
 
         private static int Register(byte objectId, byte index, byte subIndex) => objectId << 16 | index << 8 | subIndex;
 
