@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using CommLayerInterface;
 using DaliCommunicationModule;
+using NetworkLayout;
 
 /// <summary>
 /// A bus file of the given gear lines (format at the top of stubs/LunaToneWrapper/LunaToneWrapper.c),
@@ -26,6 +27,35 @@ internal sealed class SimulatedBus : IDisposable
     }
 
     internal ICommHandler Handler { get; }
+
+    internal DiscoveredDevices Scan()
+    {
+        DiscoveredDevices found = null;
+        EventHandler<ScanByShortAddressEventArgs> scanned = (s, e) => found = e.DiscoveredDevices;
+        Handler.ScanByShortAddressDone += scanned;
+        Handler.ScanByShortAddress();
+        Handler.ScanByShortAddressDone -= scanned;
+        return found;
+    }
+
+    internal CommunicationMessage Send(CommunicationMessage message)
+    {
+        Handler.Send(message);
+        return Handler.GetLastMessage();
+    }
+
+    /// <summary>A network node holding device nodes at the given short addresses, with its groups queried.</summary>
+    internal NetworkNode Network(params byte[] shortAddresses)
+    {
+        var network = new NetworkNode(ProtocolType.DALI) { Address = new NetworkLayout.DaliAddress(255) };
+        foreach (var shortAddress in shortAddresses)
+            network.AddNode(Device(shortAddress));
+        Handler.QueryGroups(network);
+        return network;
+    }
+
+    internal static DeviceNode Device(byte shortAddress) =>
+        new DeviceNode(ProtocolType.DALI) { Address = new NetworkLayout.DaliAddress(shortAddress), NodeInfo = new DaliNodeInfo() };
 
     public void Dispose()
     {
