@@ -151,15 +151,13 @@ internal static class Program
         return Network.Groups[group];
     }
 
-    private static int Number(Queue<string> a)
-    {
-        var text = a.Dequeue();
-        return text.StartsWith("0x") ? int.Parse(text.Substring(2), NumberStyles.HexNumber) : int.Parse(text);
-    }
+    private static int Number(Queue<string> a) => Parse(a.Dequeue());
 
     /// <summary>A comma-separated list of numbers, e.g. 1,2,0x10.</summary>
-    private static byte[] Numbers(Queue<string> a) =>
-        a.Dequeue().Split(',').Select(n => (byte)Number(new Queue<string>(new[] { n }))).ToArray();
+    private static byte[] Numbers(Queue<string> a) => a.Dequeue().Split(',').Select(n => (byte)Parse(n)).ToArray();
+
+    private static int Parse(string text) =>
+        text.StartsWith("0x") ? int.Parse(text.Substring(2), NumberStyles.HexNumber) : int.Parse(text);
 
     private static void Send(CommunicationMessage message)
     {
