@@ -84,7 +84,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// </summary>
     public void ConnectToBus()
     {
-        // No serial token in SelectedInterface leaves the device closed.
+        // No port (the serial) after the separator in SelectedInterface leaves the device closed.
         if (string.IsNullOrWhiteSpace(GetSelectedInterfaceType()))
         {
             IsConnected = false;
@@ -1437,12 +1437,11 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <returns></returns>
     private string GetSelectedInterfaceType()
     {
-        if (!string.IsNullOrWhiteSpace(SelectedInterface) && SelectedInterface.Contains(' '))
+        if (!string.IsNullOrWhiteSpace(SelectedInterface) && SelectedInterface.Contains((char)ConstantTable.GetValue(32)))
         {
-            // Expects at least three space-separated tokens and takes the third as the device
-            // serial passed to OpenDevice; a value with one space only throws
-            // IndexOutOfRangeException.
-            return SelectedInterface.Split(' ')[2];
+            // Takes the port after the separator ("key:port") as the device serial passed to
+            // OpenDevice.
+            return SelectedInterface.Split((char)ConstantTable.GetValue(32))[1];
         }
 
         return string.Empty;
@@ -1704,11 +1703,11 @@ internal class LunatoneDaliDevice : CommLayerBase
                 return false;
             }
 
-            // With a space, only the first token is checked as the interface type; otherwise the
-            // whole value must match a map value or key.
-            if (SelectedInterface.Contains(' '))
+            // With a separator, only the part before it is checked as the interface type; otherwise
+            // the whole value must match a map value or key.
+            if (SelectedInterface.Contains((char)ConstantTable.GetValue(32)))
             {
-                var selectedItfType = SelectedInterface.Split(' ')[0];
+                var selectedItfType = SelectedInterface.Split((char)ConstantTable.GetValue(32))[0];
 
                 return GetKnownInterfaces().Any(x => x.Key.Equals(selectedItfType));
             }

@@ -447,25 +447,20 @@ public class JobTests
     }
 
     [Fact]
-    public void LunatoneInterfaceConnectsReadsTheAddressedGearAndCommissionsOneDevice()
+    public void LunatoneInterfaceChosenThroughSettingsReadsTheAddressedGearAndCommissionsOneDevice()
     {
-        using (new SimulatedBus(ThreeGear))
+        using (var bus = new SimulatedBus(SimulatedBus.LunatoneInterface, "00000001", ThreeGear))
         {
-            var module = DaliCommunicationFactory.CreateDaliCommunicationModule();
-            module.SelectedInterface = SimulatedBus.LunatoneSelection;
-            module.Connect();
-            try
-            {
-                Assert.True(module.IsConnected);
-                Assert.Equal(new byte[] { 0x1A, 0x00, 0xA5 }, module.Read(5, 0, 0, 3).Data);
+            List<byte> commissioned = null;
+            bus.Handler.CommissioningDone += (s, e) => commissioned = e.CommissionedDevices;
 
-                Assert.Equal((byte)0, module.CommissionSingleDevice());
-                Assert.Equal(new[] { (byte)0 }, module.ScanByShortAddress().DevicesByShortAddress.Keys);
-            }
-            finally
-            {
-                module.Disconnect();
-            }
+            Assert.Equal(InterfaceConnectionStatus.Connected, bus.Handler.GetConnectionStatus().InterfaceConnectionStatus);
+            Assert.Equal(new byte[] { 0x1A, 0x00, 0xA5 }, bus.Send(new CommunicationMessage { Type = MessageType.Read, Node = Device(5), DC = 0, Addr = 0, NrOfBytes = 3 }).Data);
+
+            bus.Handler.CommissionSingleDevice();
+
+            Assert.Equal(new byte[] { 0 }, commissioned);
+            Assert.Equal(new byte[] { 0 }, ShortAddresses(bus));
         }
     }
 }
