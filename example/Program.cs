@@ -90,7 +90,7 @@ internal static class Program
             case "power": _handler.SwitchPowerSupply(a.Dequeue() == "on"); Print(job, "requested"); break;
             case "sniffer-start": Print(job, "available " + _handler.SniffingAvailable); _handler.StartSniffer(); break;
             case "sniffer-stop": _handler.StopSniffer(); Print(job, "stopped"); break;
-            case "settings-window": CloseDialogsAfter(1000); _handler.ShowSettingsWindow(); Print(job, "closed"); break;
+            case "settings-window": AnswerDialogsAfter(1000); _handler.ShowSettingsWindow(); Print(job, "answered, " + _handler.GetConnectionStatus().InterfaceConnectionStatus); break;
             default: Print(job, "unknown job"); break;
         }
     }
@@ -179,14 +179,20 @@ internal static class Program
         }
     }
 
-    private static void CloseDialogsAfter(int milliseconds)
+    /// <summary>After the given time, selects the first entry of each open window's list and presses its OK button.</summary>
+    private static void AnswerDialogsAfter(int milliseconds)
     {
         var timer = new System.Windows.Forms.Timer { Interval = milliseconds };
         timer.Tick += (s, e) =>
         {
             timer.Stop();
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                form.Close();
+            {
+                var list = form.Controls.OfType<ListBox>().FirstOrDefault();
+                if (list?.Items.Count > 0)
+                    list.SelectedIndex = 0;
+                form.AcceptButton?.PerformClick();
+            }
         };
         timer.Start();
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using CommLayerInterface;
 using DaliCommunicationModule;
 using NetworkLayout;
@@ -60,6 +61,31 @@ public class JobTests
             Assert.Equal(InterfaceConnectionStatus.Disconnected, bus.Handler.GetConnectionStatus().InterfaceConnectionStatus);
             Assert.Equal(InterfaceConnectionStatus.Connected, bus.Handler.Connect());
             Assert.Equal(new List<InterfaceConnectionStatus> { InterfaceConnectionStatus.Disconnected, InterfaceConnectionStatus.Connected }, changes);
+        }
+    }
+
+    [Fact]
+    public void SettingsWindowAnsweredWithOkReconnectsToTheChosenInterface()
+    {
+        using (var bus = new SimulatedBus(ThreeGear))
+        {
+            // The window is answered as the example answers it: its first entry selected, OK pressed.
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    form.Controls.OfType<ListBox>().First().SelectedIndex = 0;
+                    form.AcceptButton.PerformClick();
+                }
+            };
+            timer.Start();
+
+            bus.Handler.ShowSettingsWindow();
+
+            Assert.Equal(InterfaceConnectionStatus.Connected, bus.Handler.GetConnectionStatus().InterfaceConnectionStatus);
+            Assert.Equal(new byte[] { 5 }, ShortAddresses(bus));
         }
     }
 
