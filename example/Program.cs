@@ -20,6 +20,7 @@ internal static class Program
     private static readonly NetworkNode Network = new NetworkNode(ProtocolType.DALI) { Name = "bus", Address = new NetworkLayout.DaliAddress(255) };
     private static readonly AutoResetEvent GroupRemoved = new AutoResetEvent(false);
     private static ICommHandler _handler;
+    private static string[] _selection;
 
     [STAThread]
     private static int Main(string[] args)
@@ -32,8 +33,8 @@ internal static class Program
 
         _handler = DaliCommunicationFactory.CreateDaliCommHandler();
         Subscribe(_handler);
-        var selection = args[0].Split(new[] { ':' }, 2);
-        _handler.Settings = _handler.ChangeInterfaceAndPortInSettings(selection[0], selection.Length > 1 ? selection[1] : null);
+        _selection = args[0].Split(new[] { ':' }, 2);
+        _handler.Settings = _handler.ChangeInterfaceAndPortInSettings(_selection[0], _selection.Length > 1 ? _selection[1] : null);
         Print("connect", _handler.Connect());
 
         var arguments = new Queue<string>(args.Skip(1));
@@ -201,6 +202,9 @@ internal static class Program
     {
         foreach (var itf in _handler.Settings.Groups[0].Values[0].Items)
             Print("settings", "interface " + itf.Name + " (key " + itf.Value + "), ports: " + Join(itf.Items[0].Items.Select(p => p.Name)));
+        var port = _selection.Length > 1 ? _selection[1] : null;
+        Print("settings", "connected ports: " + Join(_handler.GetConnectedPorts().Select(p => p.Name)) + "; first connected interface " + _handler.GetFirstConnectedInterface()?.Name
+            + ", its port " + _handler.GetPortOfFirstConnectedInterface()?.Name + "; chosen port " + port + " found " + _handler.FindSelectedPort(port, _selection[0]));
     }
 
     private static void PrintStatus()

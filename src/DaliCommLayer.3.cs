@@ -114,8 +114,9 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// </summary>
     public ItemValue[] GetConnectedPorts()
     {
-        // Ports come from two fixed places in the settings tree, item 0 and item 14 under the
-        // first value of the first group. Changing the settings layout breaks these indices.
+        // Ports come from two fixed places in the settings tree, item 0 (the USB interface) and
+        // item 1 (the first serial-port interface) under the first value of the first group.
+        // Changing the settings layout breaks these indices.
         var connectedPorts = new ItemValue[] { };
         //Get the Values Items of the DaliBus
         foreach (var port in Settings.Groups[0].Values[0].Items[0].Items[0].Items)
@@ -129,7 +130,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         }
 
         //Get the interfaces factory
-        foreach (var daliInterface in Settings.Groups[0].Values[0].Items[14].Items[0].Items)
+        foreach (var daliInterface in Settings.Groups[0].Values[0].Items[1].Items[0].Items)
         {
             //Check if interface has items (Ports) do not need to be checked. If it doesn't have, we can add it
             if (daliInterface.Items == null)
@@ -149,7 +150,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // Only the direct children of both branches are compared with selectedPort by name. Ports
         // nested deeper and selectedInterface are not looked at.
         if (Settings.Groups[0].Values[0].Items[0].Items[0].Items.FirstOrDefault(i => i.Name == selectedPort) == null)
-            return Settings.Groups[0].Values[0].Items[14].Items[0].Items.FirstOrDefault(i => i.Name == selectedPort) != null;
+            return Settings.Groups[0].Values[0].Items[1].Items[0].Items.FirstOrDefault(i => i.Name == selectedPort) != null;
         return true;
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -46,6 +47,19 @@ public class JobTests
         Assert.Contains("READ_MEMORY_LOCATION", names);
         Assert.Contains("INITIALISE", names);
         Assert.Equal(0x101, commands.SetDtr);
+    }
+
+    [Fact]
+    public void ConnectedPortsAreTheUsbInterfacePortsFollowedByTheSerialPorts()
+    {
+        var handler = DaliCommunicationFactory.CreateDaliCommHandler();
+        var usbPorts = handler.Settings.Groups[0].Values[0].Items[0].Items[0].Items.Select(p => p.Name);
+        var expected = usbPorts.Concat(SerialPort.GetPortNames()).ToList();
+
+        Assert.Equal(expected, handler.GetConnectedPorts().Select(p => p.Name).ToList());
+        Assert.Equal(expected.FirstOrDefault(), handler.GetPortOfFirstConnectedInterface()?.Name);
+        Assert.All(expected, port => Assert.True(handler.FindSelectedPort(port, SimulatedBus.DaliBusterInterface)));
+        Assert.False(handler.FindSelectedPort("no port", SimulatedBus.DaliBusterInterface));
     }
 
     [Fact]
