@@ -166,8 +166,9 @@ public class JobTests
             var compare = new CommunicationMessage { Type = MessageType.Command, Node = busNode, Cmd = new[] { 0x104 } };
             var dtr0 = new CommunicationMessage { Type = MessageType.Command, Node = Device(5), Cmd = new[] { 0x98 } };
 
+            // In initialise state the three gear answer COMPARE at once; after finalising none does.
             bus.Handler.InitializeCommunication(busNode, ReadWriteStatus.ReadWrite);
-            Assert.Equal(Result.Success, bus.Send(compare).Result);
+            Assert.Equal(Result.FrameCollision, bus.Send(compare).Result);
             Assert.Equal(new byte[] { 0x80 }, bus.Send(dtr0).Data);
 
             bus.Handler.FinalizeCommunication(busNode);
@@ -262,7 +263,7 @@ public class JobTests
             bus.Handler.ScanByShortAddress();
 
             Assert.Equal(NumberOfDevices.One, found.DevicesByShortAddress.Single(d => d.Key == 5).Value);
-            Assert.Equal(NumberOfDevices.One, found.UncommissionedDevices);
+            Assert.Equal(NumberOfDevices.Multiple, found.UncommissionedDevices);
         }
     }
 

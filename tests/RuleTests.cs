@@ -56,6 +56,18 @@ public class RuleTests
         }
     }
 
+    /// <summary>Two and more give Multiple: see the scan's job test.</summary>
+    [Theory]
+    [InlineData(1, NumberOfDevices.Zero)]
+    [InlineData(2, NumberOfDevices.One)]
+    public void ScanByShortAddressCountsTheGearWithoutShortAddress(int gear, NumberOfDevices expected)
+    {
+        using (var bus = new SimulatedBus(JobTests.ThreeGear.Take(gear).ToArray()))
+        {
+            Assert.Equal(expected, bus.Scan().UncommissionedDevices);
+        }
+    }
+
     [Fact]
     public void GearSharingAShortAddressCountAsSeveral()
     {

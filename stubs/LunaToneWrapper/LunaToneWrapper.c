@@ -16,8 +16,8 @@
  *   bank     memory bank number as DTR1 (high byte) and DTR2 (low byte) select it, e.g. 0 or 0x6432,
  *            then ':' and its bytes from offset 0 on as hex digits, e.g. 0:1A00020304
  *
- * Answers are a reply byte (0..255); SEND_NO_ANSWER when no gear answered, SEND_COLLISION when gear
- * gave different answers at once, SEND_ERROR when the interface is not open.
+ * Answers are a reply byte (0..255); SEND_NO_ANSWER when no gear answered, SEND_COLLISION when more
+ * than one gear answered at once (equal answers included), SEND_ERROR when the interface is not open.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -296,7 +296,7 @@ int SendFrame(unsigned char address, unsigned char data, int sendTwice)
         }
         if (reply == NO_ANSWER)
             continue;
-        collision |= answer != NO_ANSWER && answer != reply;
+        collision |= answer != NO_ANSWER;
         answer = reply;
     }
     if (special && address >= 0xB1 && address <= 0xB5) {
