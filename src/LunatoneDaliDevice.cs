@@ -1437,11 +1437,12 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <returns></returns>
     private string GetSelectedInterfaceType()
     {
-        if (!string.IsNullOrWhiteSpace(SelectedInterface) && SelectedInterface.Contains((char)ConstantTable.GetValue(32)))
+        var separator = (char)ConstantTable.GetValue(32);
+        if (!string.IsNullOrWhiteSpace(SelectedInterface) && SelectedInterface.Contains(separator))
         {
             // Takes the port after the separator ("key:port") as the device serial passed to
             // OpenDevice.
-            return SelectedInterface.Split((char)ConstantTable.GetValue(32))[1];
+            return SelectedInterface.Split(separator)[1];
         }
 
         return string.Empty;
@@ -1705,9 +1706,10 @@ internal class LunatoneDaliDevice : CommLayerBase
 
             // With a separator, only the part before it is checked as the interface type; otherwise
             // the whole value must match a map value or key.
-            if (SelectedInterface.Contains((char)ConstantTable.GetValue(32)))
+            var separator = (char)ConstantTable.GetValue(32);
+            if (SelectedInterface.Contains(separator))
             {
-                var selectedItfType = SelectedInterface.Split((char)ConstantTable.GetValue(32))[0];
+                var selectedItfType = SelectedInterface.Split(separator)[0];
 
                 return GetKnownInterfaces().Any(x => x.Key.Equals(selectedItfType));
             }
