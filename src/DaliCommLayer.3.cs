@@ -52,7 +52,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                 break;
             case MessageType.SetHardware:
                 ExecuteCommand(message);
-                cd = new CommunicationData { Result = CommunicationResult.Success };
+                // A disconnected backend runs nothing, so the message keeps Undefined.
+                cd = new CommunicationData { Result = _comm.IsConnected ? CommunicationResult.Success : CommunicationResult.Unimplemented };
                 break;
             default:
                 // A command without data still needs one argument byte, so a single zero byte is
@@ -445,8 +446,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     private void ExecuteCommand(CommunicationMessage message)
     {
-        // When the backend is disconnected only Undefined is set here. Send still overwrites it
-        // with Success afterwards.
+        // When the backend is disconnected only Undefined is set here, and Send keeps it.
         if (!_comm.IsConnected)
         {
             message.Result = Result.Undefined;

@@ -128,15 +128,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                 CommunicationData data;
 
                 // The manufacturer and device bytes read here select which entries the memory bank
-                // database supplies; this read's result is not checked before its bytes are
-                // indexed.
+                // database supplies.
                 data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(2), (byte)ConstantTable.GetValue(4));
                 byte manufacturerId = data.Data[ConstantTable.GetValue(11)];
                 byte deviceId = data.Data[ConstantTable.GetValue(2)];
 
-                // If the database does not list this bank for the reported pair, a fixed fallback
-                // pair is used for every later lookup in this method.
-                if (!_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.GetValue(22), manufacturerId, deviceId))
+                // If the read failed or the database does not list this bank for the reported pair,
+                // a fixed fallback pair is used for every later lookup in this method.
+                if (data.Result != CommunicationResult.Success || !_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(ConstantTable.GetValue(22), manufacturerId, deviceId))
                 {
                     manufacturerId = (byte)ConstantTable.GetValue(1);
                     deviceId = (byte)ConstantTable.GetValue(23);
@@ -168,9 +167,11 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
                     // Read hardware version
                     data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(2), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), (byte)ConstantTable.GetValue(26), (byte)ConstantTable.GetValue(3));
-                    // Unlike the identifier read, this read is used without checking its result.
-                    info.HardwareVersionMajor = data.Data[ConstantTable.GetValue(2)];
-                    info.HardwareVersionMinor = data.Data[ConstantTable.GetValue(1)];
+                    if (data.Result == CommunicationResult.Success)
+                    {
+                        info.HardwareVersionMajor = data.Data[ConstantTable.GetValue(2)];
+                        info.HardwareVersionMinor = data.Data[ConstantTable.GetValue(1)];
+                    }
                 }
                 else
                 {
@@ -210,9 +211,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                 {
                     // Read firmware release level
                     data = _comm.Read(daliAddress.Address, MemoryBankConverter.ConvertMemorybankNumber((ushort)ConstantTable.GetValue(22), deviceUses8BitShortAddress, node.SupportsSubMemoryBanks), Convert.ToByte(manufacturerParameterValues.Offset), Convert.ToByte(manufacturerParameterValues.BytesToRead));
-                    // This checks only that data is not null, not the result, so a failed read
-                    // with data present still sets the release level.
-                    if (data != null)
+                    if (data.Result == CommunicationResult.Success)
                     {
                         var parameterValue = data.Data[ConstantTable.GetValue(2)];
                         // The single byte is taken as a character code and stored as a

@@ -151,6 +151,10 @@ public class JobTests
             Assert.Same(message, bus.Send(message));
             Assert.Equal(Result.Success, message.Result);
             Assert.Equal(new byte[] { 5 }, ShortAddresses(bus));
+
+            // Disconnected, the message is not run and says so.
+            bus.Handler.Disconnect();
+            Assert.Equal(Result.Undefined, bus.Send(message).Result);
         }
     }
 
@@ -440,6 +444,19 @@ public class JobTests
             Assert.Equal(0x0407, info.FirmwareRevision);
             Assert.Equal("B", info.FirmwareReleaseLevel);
             Assert.True(info.PropertiesRead);
+        }
+        // Banks that end before the hardware version and the release level leave those unset.
+        using (var bus = new SimulatedBus("0x3A1F00 0 6 0x08 0x0000 0:2000CF00000000000002011122334455667788 0x3200:4500000101033132333435363738393031320407"))
+        {
+            var device = Device(0);
+            var info = (DaliNodeInfo)device.NodeInfo;
+            info.SupportedDaliVersionMajor = 2;
+
+            bus.Handler.ReadNodeProperties(device);
+
+            Assert.Equal(new byte?[] { null, null }, new[] { info.HardwareVersionMajor, info.HardwareVersionMinor });
+            Assert.Equal(0x0407, info.FirmwareRevision);
+            Assert.Null(info.FirmwareReleaseLevel);
         }
     }
 
