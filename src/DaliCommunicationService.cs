@@ -131,7 +131,8 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     /// <summary>
     /// Only one blink loop runs at a time. A running loop is told to stop and joined before the new
     /// thread starts, so the earlier loop restores its own fixture's level first. The stop is seen
-    /// only after a full on/off cycle, so this call can wait up to about one second.
+    /// only after a full on/off cycle, so this call can wait up to about one second. A loop counts
+    /// as running from the call that starts it.
     /// </summary>
     public void Blink(byte shortAddress)
     {
@@ -140,6 +141,8 @@ internal class DaliCommunicationService : IDaliCommunicationModule
             _stopBlinking = true;
             _blinkThread.Join();
         }
+        _blinking = true;
+        _stopBlinking = false;
         _blinkThread = new Thread(() => BlinkLoop(shortAddress));
         _blinkThread.Start();
     }
@@ -200,8 +203,6 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     {
         // The level is read before any toggling so it can be restored at the end. That restore
         // also runs when the loop is stopped early.
-        _blinking = true;
-        _stopBlinking = false;
         CommunicationData returnValueCommunication = CommandSend(shortAddress, QUERY_ACTUAL_LEVEL, 0x00);
         byte previousLevel = returnValueCommunication.Data[0];
         // Five cycles of 500 ms on and 500 ms off make a blink of about five seconds.

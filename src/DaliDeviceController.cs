@@ -91,7 +91,7 @@ internal class DaliDeviceController : MemoryBankModule {
 
 		// Location writes start only after the enable command succeeds.
 		if (results == DaliResults.OK) {
-			for (var i = 0; (i < data.Length); i++)
+			for (var i = 0; (i < data.Length) && (results == DaliResults.OK); i++)
 			{
 				var dataByte = data[i];
 				daliObject = new Dali_WRITE_MEMORY_LOCATION();
@@ -99,8 +99,8 @@ internal class DaliDeviceController : MemoryBankModule {
 			}
 		}
 
-		// Result reflects only the enable command or the last byte written. Data echoes the input
-		// array unchanged.
+		// Writing stops at the first failed byte, so Result holds the enable command's or that
+		// byte's failure, or OK. Data echoes the input array unchanged.
 		communicationData.Result = DaliResultHelper.GetResultsEnum(results);
 		return communicationData;
 	}
@@ -150,8 +150,8 @@ internal class DaliDeviceController : MemoryBankModule {
 		}
 
 		if (sendDtr2) {
-			// Each cached value is updated before its command is sent. A failed send therefore
-			// still leaves it cached until ResetDataTransferRegister.
+			// Each cached value is updated before its command is sent; a failed send forgets
+			// them all below.
 			if (result == DaliResults.OK) {
 				_dtr2 = memBankLow;
 				daliObject = new Dali_DATA_TRANSFER_REGISTER_2();
@@ -163,8 +163,11 @@ internal class DaliDeviceController : MemoryBankModule {
 			_dtr = addressLow;
 			daliObject = new Dali_DATA_TRANSFER_REGISTER();
             result = daliCommunicationModule.SendCommand(shortAddress, daliObject, addressLow);
-			return result;
 		}
+		// After a failed send the device's registers are unknown, so every register is sent again
+		// next time.
+		if (result != DaliResults.OK)
+			ResetDataTransferRegister();
 		return result;
 	}
 }
