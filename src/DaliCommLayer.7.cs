@@ -44,7 +44,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         if (!originGroup.Nodes.Contains(node) || destinationGroup.Nodes.Contains(node))
             return false;
         // The device leaves the origin group on the bus before joining the destination. If the add
-        // then fails, the device is left in neither group, both on the bus and in the layout.
+        // then fails, the device is put back into the origin group.
         var result = RemoveDeviceFromGroup(node.Address as DaliAddress, originGroup.Address as DaliAddress);
         if (!result)
             return false;
@@ -53,6 +53,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         result = AddDeviceToGroup(node.Address as DaliAddress, destinationGroup.Address as DaliAddress);
         if (result)                            //succeeded to move on the network
             destinationGroup.AddNode(node);
+        else if (AddDeviceToGroup(node.Address as DaliAddress, originGroup.Address as DaliAddress))
+            originGroup.AddNode(node);
         RaiseCommissioningResult(result);
         // This returns true only when both the removal and the add succeeded.
         return result;  //return true indicates that success only on the device
@@ -86,12 +88,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             }
             devices.Add(device);
         }
+        // If a check on the group's members failed, no device leaves the group.
+        if (!result)
+            return false;
         // The bus removals run on a separate thread, so this method returns before any device has
         // left the group. The outcome is reported later through RaiseRevealResult.
         var thread = new System.Threading.Thread(() => SyncGroupDevices(group, devices));
         thread.Start();
-        // This result only reflects the checks on the group's members. If a check failed, only the
-        // devices collected before that point are handed to the thread.
+        // This result only reflects the checks on the group's members.
         return result;
     }
 
@@ -177,10 +181,12 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     i++;
                 }
             }
-            // When cancellation is requested, the devices already read are kept and the loop
-            // stops. The groups built so far still replace the old ones below.
+            // When cancellation is requested, the loop stops and the old groups are kept.
             if (_cancellationToken.IsCancellationRequested)
-                break;
+            {
+                rootNode.ResumeEvents();
+                return false;
+            }
         }
         // Existing groups are replaced only after every device has been read. Events stay
         // suspended until the new set is in place, so listeners see a single change.

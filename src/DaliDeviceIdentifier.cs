@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using NetworkLayout;
 using DaliCommunicationModule;
 
@@ -76,9 +78,8 @@ internal static class DaliDeviceIdentifier
         // it decides master or slave for some versions.
         data = comm.Read(shortAddress, INPUT_SELECTOR_MB, INPUT_SELECTOR_ADDRESS, 1);
         var inputSelect = data.Data[0];
-        // The version and revision are joined before naming, so "1.4" plus revision "ABCD" arrives
-        // as "1.4.ABCD". Only the family 0, sub-family 2 branch uses that string.
-        node.Name = GetBatteryNodeName(familyType, subFamilyType, version + "." + revision, inputSelect);
+        // The version alone is named, as "1.4"; only the family 0, sub-family 2 branch uses it.
+        node.Name = GetBatteryNodeName(familyType, subFamilyType, version, inputSelect);
         node.Version = version;
         // Name and version are assigned before the check. On any failed identification read, they
         // are then overwritten with the no-device name and the ERROR state.
@@ -119,8 +120,7 @@ internal static class DaliDeviceIdentifier
     }
 
     /// <summary>
-    /// Any version string not listed here, including one that carries a revision suffix, falls
-    /// through to the no-device name.
+    /// Any version string not listed here falls through to the no-device name.
     /// </summary>
     private static string GetBatteryNodeFamilyName(string version, int inputSelect)
     {
@@ -238,12 +238,9 @@ internal static class DaliDeviceIdentifier
         replacings.Add("îù", "ù");
         replacings.Add("îß", "ß");
         
-        // Each pair is applied in turn to the running output. A later key only sees text that
-        // earlier replacements have left.
-        foreach(var map in replacings)
-        {
-            output = output.Replace(map.Key, map.Value);
-        }
+        // One pass over the input, the longest key first at each place, so the single character does
+        // not split a pair and no replaced text is replaced again.
+        output = Regex.Replace(output, string.Join("|", replacings.Keys.OrderByDescending(k => k.Length)), map => replacings[map.Value]);
         return output;
     }
 }

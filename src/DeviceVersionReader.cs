@@ -66,9 +66,9 @@ internal static class DeviceVersionReader
         }
         if (familyType == 0x00 && subFamilyType == 0x01)
         {
-            // Both parts must exceed their limits: 2.1 qualifies, while 2.0 and 1.5 fall back to
-            // the other name.
-            if (versionMaj > 1 && versionMin > 0)
+            // Versions above 2.0 qualify: 2.1 and 3.0 do, while 2.0 and 1.5 fall back to the other
+            // name.
+            if (versionMaj > 2 || (versionMaj == 2 && versionMin > 0))
             {
                 return ResourceStrings.GetString(40220);
             }

@@ -101,6 +101,24 @@ public class RuleTests
         }
     }
 
+    /// <summary>A send that fails while the cache changes to bank 0 leaves the gear's DTR1 unknown; the next read
+    /// of bank 0 sends it again instead of reading the bank that DTR1 then selects.</summary>
+    [Fact]
+    public void MemoryTransferSendsTheBankRegistersAgainAfterAFailedSend()
+    {
+        using (new SimulatedBus("0x300000 5 6 0x08 0x0000 0:1A0000000000 0x3200:450000010103"))
+        {
+            var module = ConnectedModule();
+            Assert.Equal(CommunicationResult.Success, module.Read(5, 0x3200, 4, 1).Result);
+            module.Disconnect();
+            Assert.NotEqual(CommunicationResult.Success, module.Read(5, 0x0000, 5, 1).Result);
+            module.Connect();
+            module.CommandSend(255, 0x111, 0x64);
+
+            Assert.Equal(CommunicationResult.Success, module.Read(5, 0x0000, 5, 1).Result);
+        }
+    }
+
     [Theory]
     [InlineData(DaliResults.OK, CommunicationResult.Success)]
     [InlineData(DaliResults.NoDataAvail, CommunicationResult.NoDataAvail)]
@@ -241,15 +259,30 @@ public class RuleTests
     [InlineData("0", 0, 3, 1, 0, "@Min")]
     [InlineData("0", 9, 9, 1, 0, "Unknown")]
     [InlineData("2", 0, 1, 2, 1, "40220")]
+    [InlineData("2", 0, 1, 3, 0, "40220")]
     [InlineData("2", 0, 1, 1, 5, "40204")]
     [InlineData("2", 1, 2, 1, 0, "40211")]
     [InlineData("6", 1, 4, 1, 0, "EMERGENCY ON/OFF")]
     [InlineData("6", 0, 1, 1, 0, "DEVICE TYPE 0")]
-    [InlineData("6", 0, 2, 1, 4, "No device")]
+    [InlineData("6", 0, 2, 1, 4, "WELRIREX 840025")]
     [InlineData("51", 10, 10, 1, 0, "33772")]
     [InlineData("51", 10, 9, 1, 0, "33742")]
     public void DeviceReadersNameTheGearByFamilySubFamilyAndVersion(string types, int family, int subFamily, int major, int minor, string name)
     {
         Assert.Equal(name, Identify(types, "1", Bank0(family, subFamily, major, minor, deviceType: 1)).Name);
+    }
+
+    /// <summary>An outdoor unit (its identification bank answers) has the letters its name was stored with
+    /// replaced once, a pair before the single character.</summary>
+    [Fact]
+    public void OutdoorNamesHaveTheirWrongLettersReplacedOnce()
+    {
+        var name = new byte[10];
+        System.Text.Encoding.Default.GetBytes("B\u00EE\u00E9\u00EE\u00EE").CopyTo(name, 0);
+        var outdoorBank = " 0xCF02:000000" + BitConverter.ToString(name).Replace("-", "") + "312E302E3000";
+
+        var node = Identify("6", "1", Bank0(0, 0, 1, 0, deviceType: 1) + outdoorBank);
+
+        Assert.Equal("B\u00E9\u00EE", node.Name);
     }
 }
