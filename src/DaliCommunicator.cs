@@ -808,7 +808,7 @@ internal class DaliCommunicator : CommLayerBase
         DaliResults responseData;
 
         // The default address is changed for the duration of the search and put back after the
-        // final TERMINATE.
+        // final TERMINATE, or before the TERMINATE that follows a failed COMPARE.
         oldDefault = DaliObjectBase.DefaultAddress;
         DaliObjectBase.DefaultAddress = (Byte)ConstantTable.GetValue(64);
 
@@ -861,7 +861,11 @@ internal class DaliCommunicator : CommLayerBase
                 responseData = new Dali_COMPARE().Read(_dali, 0);
 
                 if(responseData == (DaliResults)ConstantTable.GetValue(0))
+                {
+                    DaliObjectBase.DefaultAddress = oldDefault;
+                    new Dali_TERMINATE().Write(_dali);
                     return false;
+                }
 
                 Boolean addressBitIsZero = (responseData == DaliResults.NoDataAvail);
 
@@ -954,15 +958,15 @@ internal class DaliCommunicator : CommLayerBase
 
         // Each found address is checked by asking for its random address, H first and then M and L
         // only while there is no answer. Devices that answer get DTR 0xFF stored as their short
-        // address, which clears it. They are then dropped from the list and searched again
-        // recursively. The recursion stops once a check finds no answering device.
+        // address, which clears it. They are then dropped from the list and searched again once,
+        // without these checks.
         if(extraSafe)
         {
             List<DaliAddress> newArray = new List<DaliAddress>();
 
             foreach(DaliAddress address in newShortAddress)
             {
-                DaliUtils.SetData(new Dali_INITIALISE(), (Byte)((Byte)address & 0x01))
+                DaliUtils.SetData(new Dali_INITIALISE(), (Byte)((Byte)address | 0x01))
                          .Write(_dali);
 
                 new Dali_RANDOMISE().Write(_dali);
@@ -1020,7 +1024,7 @@ internal class DaliCommunicator : CommLayerBase
 
                 DaliAddress[] retryList;
 
-                if(BroadcastInitialize(true, out retryList))
+                if(BroadcastInitialize(false, out retryList))
                 {
                     newShortAddress.AddRange(retryList);
 

@@ -87,7 +87,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         // No port (the serial) after the separator in SelectedInterface leaves the device closed.
         if (string.IsNullOrWhiteSpace(GetSelectedInterfaceType()))
         {
-            IsConnected = false;
+            DisconnectBus();
             return;
         }
 
@@ -355,8 +355,9 @@ internal class LunatoneDaliDevice : CommLayerBase
         }
         catch (Exception ex)
         {
-            // Any exception during commissioning yields an empty list, the same as "nothing
-            // found"; the bus may then be left in an initialise state.
+            // Any exception during commissioning is logged and yields an empty list; the bus may
+            // then be left in an initialise state.
+            OnLoggingEventHandler(ex.Message);
             return new List<byte>();
         }
 
@@ -385,6 +386,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         }
         catch (Exception ex)
         {
+            OnLoggingEventHandler(ex.Message);
             return new List<byte>();
         }
 
@@ -422,9 +424,9 @@ internal class LunatoneDaliDevice : CommLayerBase
     {
         var defaultAddress = DaliObjectBase.DefaultAddress;
 
-        // Replaces the shared DaliObjectBase.DefaultAddress for the whole run; because this is
-        // static state, other users of DaliObjectBase see the changed value while commissioning
-        // runs.
+        // Replaces the shared DaliObjectBase.DefaultAddress for the run and puts it back at every
+        // exit; because this is static state, other users of DaliObjectBase see the changed value
+        // while commissioning runs.
         DaliObjectBase.DefaultAddress = (byte)ConstantTable.GetValue(64);
 
         var result = false;
@@ -489,6 +491,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                 if ((int)daliResult == ConstantTable.GetValue(0))
                 {
                     OnLoggingEventHandler(ResourceStrings.GetString(34339));
+                    DaliObjectBase.DefaultAddress = defaultAddress;
                     return false;
                 }
 
@@ -515,6 +518,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                         }
                         else if (MessageBox.Show(ResourceStrings.GetString(34656), ResourceStrings.GetString(34676), MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
+                            DaliObjectBase.DefaultAddress = defaultAddress;
                             return false;
                         }
                     }
@@ -552,6 +556,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                     if ((int)daliResult == ConstantTable.GetValue(0))
                     {
                         OnLoggingEventHandler(ResourceStrings.GetString(34339));
+                        DaliObjectBase.DefaultAddress = defaultAddress;
                         return false;
                     }
 
@@ -587,6 +592,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                         if ((int)daliResult == ConstantTable.GetValue(0))
                         {
                             OnLoggingEventHandler(ResourceStrings.GetString(34339));
+                            DaliObjectBase.DefaultAddress = defaultAddress;
                             return false;
                         }
 
@@ -601,11 +607,11 @@ internal class LunatoneDaliDevice : CommLayerBase
                     // stops.
                     SetSearchAddress(searchAddress);
 
-                    DaliCmd((byte)ADDRESS_BYTE_COMMAND_COMPARE, new Dali_COMPARE(), ref response);
+                    daliResult = DaliCmd((byte)ADDRESS_BYTE_COMMAND_COMPARE, new Dali_COMPARE(), ref response);
 
-                    // The reply byte is not reset before this COMPARE, so a value left over from
-                    // an earlier reply is what gets checked when nothing answers.
-                    if (response != 255)
+                    // A failed COMPARE counts as no confirm, so a reply byte left over from an
+                    // earlier reply is not checked.
+                    if (daliResult != DaliResults.OK || response != 255)
                     {
                         searching = false;
 
@@ -654,6 +660,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                             if (dialogResult == DialogResult.Cancel)
                             {
                                 OnLoggingEventHandler(ResourceStrings.GetString(32856));
+                                DaliObjectBase.DefaultAddress = defaultAddress;
                                 return false;
                             }
 
@@ -728,12 +735,11 @@ internal class LunatoneDaliDevice : CommLayerBase
                 }
 
                 DaliCmd((byte)ADDRESS_BYTE_COMMAND_TERMINATE, new Dali_TERMINATE(), (byte)0);
-
-                // The default address is restored only on this path; when there is no control
-                // gear, no new devices, or an early return, the changed value stays in place.
-                DaliObjectBase.DefaultAddress = defaultAddress;
             }
         }
+
+        // Also restored when there is no control gear or no new devices.
+        DaliObjectBase.DefaultAddress = defaultAddress;
 
         // Verification pass: each found address is selected by INITIALISE with its own address
         // byte and RANDOMISE, then its random address is read back. A device that does not answer
@@ -744,7 +750,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
             foreach (var address in foundAddresses)
             {
-                DaliCmd((byte)ADDRESS_BYTE_COMMAND_INITIALISE, new Dali_INITIALISE(), (byte)((byte)address & 1));
+                DaliCmd((byte)ADDRESS_BYTE_COMMAND_INITIALISE, new Dali_INITIALISE(), (byte)((byte)address | 1));
                 DaliCmd((byte)ADDRESS_BYTE_COMMAND_RANDOMISE, new Dali_RANDOMISE(), null);
 
                 daliResult = DaliCmd((byte)address, new Dali_QUERY_RANDOM_ADDRESS_H(), ref response);
@@ -877,6 +883,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                 if ((int)daliResult == ConstantTable.GetValue(0))
                 {
                     OnLoggingEventHandler(ResourceStrings.GetString(33592));
+                    DaliObjectBase.DefaultAddress = defaultAddress;
                     return false;
                 }
 
@@ -955,7 +962,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
             foreach (var address in foundAddresses)
             {
-                DaliCmd((byte)ADDRESS_BYTE_COMMAND_INITIALISE, new Dali_INITIALISE(), (byte)((byte)address & 1));
+                DaliCmd((byte)ADDRESS_BYTE_COMMAND_INITIALISE, new Dali_INITIALISE(), (byte)((byte)address | 1));
                 DaliCmd((byte)ADDRESS_BYTE_COMMAND_RANDOMISE, new Dali_RANDOMISE(), null);
 
                 daliResult = DaliCmd((byte)address, new Dali_QUERY_RANDOM_ADDRESS_H(), ref response);
@@ -1014,9 +1021,9 @@ internal class LunatoneDaliDevice : CommLayerBase
 
                 DaliAddress[] retryAddresses;
 
-                // Retries with extraSafe set and no user prompt; if a device keeps failing
-                // verification, this recursion has no bound.
-                if (DaliBusCommission(true, out retryAddresses))
+                // Retries once, with no user prompt and without this verification, so a device that
+                // keeps failing it does not recurse further.
+                if (DaliBusCommission(false, out retryAddresses))
                 {
                     foundAddresses.AddRange(retryAddresses);
                     result = true;

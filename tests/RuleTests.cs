@@ -69,6 +69,19 @@ public class RuleTests
     }
 
     [Fact]
+    public void LunatoneCommissioningOnABusWithoutGearPutsTheDriversDefaultAddressBack()
+    {
+        using (var bus = new SimulatedBus(SimulatedBus.LunatoneInterface, "00000001", new string[0]))
+        {
+            var defaultAddress = DaliObjectBase.DefaultAddress;
+
+            bus.Handler.CommissionAllDevices();
+
+            Assert.Equal(defaultAddress, DaliObjectBase.DefaultAddress);
+        }
+    }
+
+    [Fact]
     public void GearSharingAShortAddressCountAsSeveral()
     {
         using (var bus = new SimulatedBus("0x300000 5 6 0x08 0x0000", "0x400000 5 6 0x08 0x0000"))
