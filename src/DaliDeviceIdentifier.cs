@@ -70,8 +70,6 @@ internal static class DaliDeviceIdentifier
         version = "" + major + "." + minor;
         data = comm.Read(shortAddress, DALIMB0, REVISION_ADDRESS, 4);
         resultOk &= (data.Result == CommunicationResult.Success);
-        // Each of the four revision bytes is cast directly to one char.
-        string revision = string.Empty + (char)data.Data[0] + (char)data.Data[1] + (char)data.Data[2] + (char)data.Data[3];
         ((DaliNodeInfo)node.NodeInfo).FamilyType = familyType;
         ((DaliNodeInfo)node.NodeInfo).SubFamilyType = subFamilyType;
         // The input selector read does not feed resultOk. Only its first byte is passed on, where
