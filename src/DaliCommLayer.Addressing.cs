@@ -34,8 +34,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     public event EventHandler<BooleanResultEventArgs> CompleteResetDone
     {
-        add { SubscribeHandler(ref booleanResultHandler, value); }
-        remove { UnsubscribeHandler(ref booleanResultHandler, value); }
+        add { SubscribeHandler(ref completeResetDoneHandler, value); }
+        remove { UnsubscribeHandler(ref completeResetDoneHandler, value); }
     }
 
     public void SetAddress(NetworkNode nodeToSet, NetworkAddress addressToSet)
@@ -117,14 +117,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         addressSetDone?.Invoke(this, new ResultEventArgs(result, null, null));
     }
 
-    private void RaiseDeviceDone(bool result)
+    private void RaiseAddressReset(bool result)
     {
         addressResetHandler?.Invoke(this, new ResultEventArgs(result, null, null));
     }
 
-    private void RaiseWriteDone(bool result)
+    private void RaiseAllAddressesReset(bool result)
     {
-        addressingResultHandler?.Invoke(this, new ResultEventArgs(result, null, null));
+        allAddressesResetHandler?.Invoke(this, new ResultEventArgs(result, null, null));
     }
 
     public void ScanByRandomAddressAndCommission(byte customAddress = 0xff)

@@ -497,9 +497,9 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         RaiseSniffingData(args);
     }
 
-    private void OnDiscoverStatus(object sender, DiscoverEventArgs e)
+    private void OnCommissioningStatus(object sender, DiscoverEventArgs e)
     {
-        var handler = DiscoverStatus;
+        var handler = commissioningStatusHandler;
         if (handler != null)
             handler(this, new DiscoverStatusEventArgs(e.StatusMessage, e.NumberOfDevicesFound));
     }

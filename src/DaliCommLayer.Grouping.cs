@@ -23,9 +23,9 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         var result = RemoveDeviceFromGroup(node.Address as DaliAddress, group.Address as DaliAddress);
         if (result)                            //succeeded to move on the network
             group.RemoveNode(node);
-        RaiseAddressingResult(result);
+        RaiseDeviceRemovedFromGroup(result);
         // This returns true once the request was sent, whatever the bus answered. The bus outcome
-        // goes to listeners through RaiseAddressingResult.
+        // goes to listeners through RaiseDeviceRemovedFromGroup.
         return true;    //return true now as the function completed
     }
 
@@ -55,7 +55,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             destinationGroup.AddNode(node);
         else if (AddDeviceToGroup(node.Address as DaliAddress, originGroup.Address as DaliAddress))
             originGroup.AddNode(node);
-        RaiseCommissioningResult(result);
+        RaiseDeviceAddedToGroup(result);
         // This returns true only when both the removal and the add succeeded.
         return result;  //return true indicates that success only on the device
     }
@@ -92,7 +92,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         if (!result)
             return false;
         // The bus removals run on a separate thread, so this method returns before any device has
-        // left the group. The outcome is reported later through RaiseRevealResult.
+        // left the group. The outcome is reported later through RaiseGroupRemoved.
         var thread = new System.Threading.Thread(() => SyncGroupDevices(group, devices));
         thread.Start();
         // This result only reflects the checks on the group's members.
@@ -145,7 +145,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
                     group.RemoveNode(device);
             }
         }
-        RaiseRevealResult(result);
+        RaiseGroupRemoved(result);
     }
 
     private bool LoadGroupsFromDevices(NetworkNode rootNode)
@@ -333,7 +333,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /******************************* Events Handling*********************************/
     #region Event Handling
     //EventHandling
-    private void RaiseResult(bool result)
+    private void RaiseGroupsQueried(bool result)
     {
         // The handler is copied to a local first so that an unsubscribe on another thread cannot
         // null it between the check and the call.

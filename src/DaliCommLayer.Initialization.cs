@@ -13,8 +13,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     public event EventHandler<StringEventArgs> UpdateProgress
     {
-        add { AddEventHandler(ref stringEventHandler, value); }
-        remove { RemoveEventHandler(ref stringEventHandler, value); }
+        add { AddEventHandler(ref updateProgressHandler, value); }
+        remove { RemoveEventHandler(ref updateProgressHandler, value); }
     }
 
     public event EventHandler<ConnectionEventArgs> ConnectionStatusChanged
@@ -75,7 +75,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // Nodes without a DALI address send nothing and report failure straight away.
         if (daliAddress == null)
         {
-            RaiseStatusEvent(false);
+            RaiseCommInitializationDone(false);
             return;
         }
 
@@ -105,7 +105,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // The data register is reset on every successful path, after any factory-mode commands,
         // before success is reported.
         _comm.ResetDtr();
-        RaiseStatusEvent(true);
+        RaiseCommInitializationDone(true);
     }
 
     /// <see cref="ICommunicationInterface.FinalizeCommunication(NetworkNode)"/>
@@ -116,13 +116,13 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         // Without a DALI address nothing is sent and failure is reported.
         if (daliAddress == null)
         {
-            RaiseCommStatusEvent(false);
+            RaiseCommFinalizationDone(false);
             return;
         }
 
         _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(9), (byte)0);
         _comm.CommandSend(daliAddress.Address, ConstantTable.GetValue(9), (byte)0);
-        RaiseCommStatusEvent(true);
+        RaiseCommFinalizationDone(true);
     }
 
     #endregion

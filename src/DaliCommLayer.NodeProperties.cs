@@ -19,14 +19,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     #region Private methods
 
     /// <summary>
-    /// Raises the commissioning result.
+    /// Raises DeviceAddedToGroup.
     /// </summary>
     /// <param name="result">The result.</param>
-    private void RaiseCommissioningResult(bool result)
+    private void RaiseDeviceAddedToGroup(bool result)
     {
         // The delegate is copied to a local first so a concurrent unsubscribe between the null
         // check and the call cannot leave it null when invoked.
-        var handler = commissioningResult;
+        var handler = deviceAddedToGroupHandler;
         if (handler == null)
         {
             return;
@@ -38,12 +38,12 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     }
 
     /// <summary>
-    /// Raises the addressing result.
+    /// Raises DeviceRemovedFromGroup.
     /// </summary>
     /// <param name="result">The result.</param>
-    private void RaiseAddressingResult(bool result)
+    private void RaiseDeviceRemovedFromGroup(bool result)
     {
-        var handler = addressingResult;
+        var handler = deviceRemovedFromGroupHandler;
         if (handler == null)
         {
             return;
@@ -53,12 +53,12 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     }
 
     /// <summary>
-    /// Raises the reveal result.
+    /// Raises GroupRemoved.
     /// </summary>
     /// <param name="result">The result.</param>
-    private void RaiseRevealResult(bool result)
+    private void RaiseGroupRemoved(bool result)
     {
-        var handler = discoverResultHandler;
+        var handler = groupRemovedHandler;
         if (handler == null)
         {
             return;
@@ -81,25 +81,25 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
             // The add and remove loops swap the handler without a lock:
             // Interlocked.CompareExchange stores the new delegate only if the field still holds
             // the one just read, otherwise the loop retries with the value another thread wrote.
-            EventHandler<EventArgs> current = genericEventHandler;
+            EventHandler<EventArgs> current = nodePropertiesChangedHandler;
             EventHandler<EventArgs> previous;
             do
             {
                 previous = current;
                 EventHandler<EventArgs> combined = (EventHandler<EventArgs>)Delegate.Combine(previous, value);
-                current = Interlocked.CompareExchange(ref genericEventHandler, combined, previous);
+                current = Interlocked.CompareExchange(ref nodePropertiesChangedHandler, combined, previous);
             }
             while (!ReferenceEquals(current, previous));
         }
         remove
         {
-            EventHandler<EventArgs> current = genericEventHandler;
+            EventHandler<EventArgs> current = nodePropertiesChangedHandler;
             EventHandler<EventArgs> previous;
             do
             {
                 previous = current;
                 EventHandler<EventArgs> reduced = (EventHandler<EventArgs>)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref genericEventHandler, reduced, previous);
+                current = Interlocked.CompareExchange(ref nodePropertiesChangedHandler, reduced, previous);
             }
             while (!ReferenceEquals(current, previous));
         }
@@ -269,7 +269,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// </summary>
     private void RaiseNodePropertiesChanged()
     {
-        var handler = genericEventHandler;
+        var handler = nodePropertiesChangedHandler;
         if (handler == null)
         {
             return;

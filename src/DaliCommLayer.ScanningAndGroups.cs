@@ -61,7 +61,7 @@ internal sealed partial class DaliCommLayer : ICommissioning,
         _cancellationToken.IsCancellationRequested = false;
 
         var success = _comm.CompleteReset();
-        OnBooleanResultReady(success);
+        OnCompleteResetDone(success);
     }
 
 
@@ -136,11 +136,11 @@ internal sealed partial class DaliCommLayer : ICommissioning,
     }
 
 
-    private void OnBooleanResultReady(bool success)
+    private void OnCompleteResetDone(bool success)
     {
-        if (booleanResultHandler != null)
+        if (completeResetDoneHandler != null)
         {
-            booleanResultHandler(this, new BooleanResultEventArgs(success));
+            completeResetDoneHandler(this, new BooleanResultEventArgs(success));
         }
     }
 
@@ -279,30 +279,28 @@ internal sealed partial class DaliCommLayer : ICommissioning,
     /// </summary>
     public event EventHandler<ResultEventArgs> DeviceAddedToGroup
     {
-        // DeviceAddedToGroup stores its handlers in commissioningResult, which
-        // RaiseCommissioningResult uses, and not in a field named after the event.
         add
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = commissioningResult;
+            EventHandler<ResultEventArgs> curr = deviceAddedToGroupHandler;
 
             do
 
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref commissioningResult , (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref deviceAddedToGroupHandler , (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
             } while (curr != prev);
         }
         remove
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = commissioningResult ;
+            EventHandler<ResultEventArgs> curr = deviceAddedToGroupHandler ;
 
             do
 
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref commissioningResult , (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref deviceAddedToGroupHandler , (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
             } while (curr != prev);
         }
     }
@@ -312,27 +310,26 @@ internal sealed partial class DaliCommLayer : ICommissioning,
     /// </summary>
     public event EventHandler<ResultEventArgs> DeviceRemovedFromGroup
     {
-        // DeviceRemovedFromGroup stores its handlers in addressingResult.
         add
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = addressingResult;
+            EventHandler<ResultEventArgs> curr = deviceRemovedFromGroupHandler;
 
             do
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref addressingResult, (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref deviceRemovedFromGroupHandler, (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
             } while (curr != prev);
         }
         remove
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = addressingResult;
+            EventHandler<ResultEventArgs> curr = deviceRemovedFromGroupHandler;
 
             do
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref addressingResult, (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref deviceRemovedFromGroupHandler, (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
             } while (curr != prev);
         }
     }
@@ -342,29 +339,28 @@ internal sealed partial class DaliCommLayer : ICommissioning,
     /// </summary>
     public event EventHandler<ResultEventArgs> GroupRemoved
     {
-        // GroupRemoved stores its handlers in discoverResultHandler.
         add
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = discoverResultHandler;
+            EventHandler<ResultEventArgs> curr = groupRemovedHandler;
 
             do
 
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref discoverResultHandler, (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref groupRemovedHandler, (EventHandler<ResultEventArgs>)Delegate.Combine(prev, value), prev);
             } while (curr != prev);
         }
         remove
         {
             EventHandler<ResultEventArgs> prev;
-            EventHandler<ResultEventArgs> curr = discoverResultHandler;
+            EventHandler<ResultEventArgs> curr = groupRemovedHandler;
 
             do
 
             {
                 prev = curr;
-                curr = Interlocked.CompareExchange(ref discoverResultHandler, (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
+                curr = Interlocked.CompareExchange(ref groupRemovedHandler, (EventHandler<ResultEventArgs>)Delegate.Remove(prev, value), prev);
             } while (curr != prev);
         }
     }
@@ -391,7 +387,7 @@ internal sealed partial class DaliCommLayer : ICommissioning,
         // value.
         var result = LoadGroupsFromDevices(node);
 
-        RaiseResult(result);
+        RaiseGroupsQueried(result);
 
         return result;
     }
@@ -448,9 +444,9 @@ internal sealed partial class DaliCommLayer : ICommissioning,
         }
 
         // Unlike AddToGroup, this method returns true whenever it got this far, even if adding to
-        // the group failed. The real outcome reaches listeners only through the commissioning
-        // result event.
-        RaiseCommissioningResult(result);
+        // the group failed. The real outcome reaches listeners only through
+        // DeviceAddedToGroup.
+        RaiseDeviceAddedToGroup(result);
 
         return true;
     }
@@ -501,7 +497,7 @@ internal sealed partial class DaliCommLayer : ICommissioning,
             group.AddNode(node);
         }
 
-        RaiseCommissioningResult(success);
+        RaiseDeviceAddedToGroup(success);
 
         return success;
     }

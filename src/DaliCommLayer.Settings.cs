@@ -26,8 +26,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// </summary>
     public event EventHandler<ResultEventArgs> AllAddressesReset
     {
-        add { addressingResultHandler += value; }
-        remove { addressingResultHandler -= value; }
+        add { allAddressesResetHandler += value; }
+        remove { allAddressesResetHandler -= value; }
     }
 
     public event EventHandler<ResultEventArgs> AddressReset
@@ -257,7 +257,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <summary>
     /// </summary>
     /// <param name="result"></param>
-    private void RaiseStatusEvent(bool result)
+    private void RaiseCommInitializationDone(bool result)
     {
         var handler = commInitializationHandler;
         if (handler != null)
@@ -269,7 +269,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <summary>
     /// </summary>
     /// <param name="result"></param>
-    private void RaiseCommStatusEvent(bool result)
+    private void RaiseCommFinalizationDone(bool result)
     {
         var handler = commFinalizationHandler;
         if (handler != null)

@@ -14,7 +14,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// RaiseCommissioningResult.
     /// </summary>
     private EventHandler<CommissioningResultEventArgs> CommissioningResult;
-    private EventHandler<DiscoverStatusEventArgs> DiscoverStatus;
+    private EventHandler<DiscoverStatusEventArgs> commissioningStatusHandler;
 
     private const string DALI_BUSTER2 = "DALI_BUSTER2";
     private const int INITIALISE = 0x00000102;
@@ -36,19 +36,19 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     private EventHandler<StatusEventArgs> commInitializationHandler;
     private EventHandler<StatusEventArgs> commFinalizationHandler;
     private EventHandler CommunicationFinished;
-    private EventHandler<StringEventArgs> stringEventHandler;
+    private EventHandler<StringEventArgs> updateProgressHandler;
     private EventHandler<ConnectionEventArgs> ConnectionChanged;
     private EventHandler<LogEventArgs> LogReceived;
     private EventHandler<SniffingDataEventArgs> sniffingDataHandler;
     private EventHandler deviceInitDoneHandler;
-    private EventHandler<Utility.EventArgs.ResultEventArgs> addressingResultHandler;
+    private EventHandler<Utility.EventArgs.ResultEventArgs> allAddressesResetHandler;
     private EventHandler<Utility.EventArgs.ResultEventArgs> addressResetHandler;
     private EventHandler<Utility.EventArgs.ResultEventArgs> addressSetDone;
     private EventHandler<DiscoverStatusEventArgs> discoverStatus;
     private EventHandler<ScanByShortAddressEventArgs> scanShortAddressHandler;
     private EventHandler<ScanByRandomAddressAndCommissionEventArgs> randomScanCommissioned;
     private EventHandler<ScanSingleDeviceAndCommissionEventArgs> scanSingleDeviceHandler;
-    private EventHandler<BooleanResultEventArgs> booleanResultHandler;
+    private EventHandler<BooleanResultEventArgs> completeResetDoneHandler;
     private EventHandler<NetworkStatusEventArgs> networkStatusChecked;
 
     private const int QUERY_GROUPS_0_7 = 0xC0;
@@ -59,9 +59,9 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     private const byte GROUP_15_ADDRESS = 79;
 
     private EventHandler<Utility.EventArgs.ResultEventArgs> groupsQueriedHandler;
-    private EventHandler<Utility.EventArgs.ResultEventArgs> commissioningResult;
-    private EventHandler<Utility.EventArgs.ResultEventArgs> addressingResult;
-    private EventHandler<Utility.EventArgs.ResultEventArgs> discoverResultHandler;
+    private EventHandler<Utility.EventArgs.ResultEventArgs> deviceAddedToGroupHandler;
+    private EventHandler<Utility.EventArgs.ResultEventArgs> deviceRemovedFromGroupHandler;
+    private EventHandler<Utility.EventArgs.ResultEventArgs> groupRemovedHandler;
 
     private const byte MB0 = 0;
     private const byte MB_ADDRESS_SERIALNUMBER = 11;
@@ -73,7 +73,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     private const byte MB_CONTROLS_PRODUCT_IDENTIFICATION_INITIAL_MAJOR_VERSION = 1;
     private const byte MB_CONTROLS_PRODUCT_IDENTIFICATION_INITIAL_MINOR_VERSION = 69;
 
-    private EventHandler<EventArgs> genericEventHandler;
+    private EventHandler<EventArgs> nodePropertiesChangedHandler;
 
     internal DaliCommLayer(IMemoryBanksDatabaseHandler memoryBanksDatabaseHandler, IDaliCommunicationModule comm, Utility.Types.CancellationToken cancellationToken)
     {
@@ -86,7 +86,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
         _comm.OnLoggingEvent += OnLogMessage;
         _comm.OnSniffingDataEvent += OnSniffingData;
         _comm.OnDiscoverEvent += OnDiscoverStatusChanged;
-        _comm.OnCommissioningEvent += OnDiscoverStatus;
+        _comm.OnCommissioningEvent += OnCommissioningStatus;
     }
 
     public event EventHandler<CommissioningResultEventArgs> CommissioningDone
@@ -97,8 +97,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     public event EventHandler<DiscoverStatusEventArgs> CommissioningStatusEvent
     {
-        add { DiscoverStatus += value; }
-        remove { DiscoverStatus -= value; }
+        add { commissioningStatusHandler += value; }
+        remove { commissioningStatusHandler -= value; }
     }
 
     /// <summary>
