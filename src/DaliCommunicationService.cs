@@ -93,27 +93,27 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     public byte? ScanSingleDeviceByShortAddress() { return _discovery.FindShortAddressOfDevice(); }
     public byte? CommissionSingleDevice()
     {
-        return _discovery.FirstAvailableShortAddress();
+        return _discovery.CommissionSingleDevice();
     }
 
     public List<byte> CommissionAllDevices()
     {
-        return _discovery.DiscoverShortAddresses();
+        return _discovery.CommissionAllDevices();
     }
 
     public List<byte> CommissionUncommissionedDevices()
     {
-        return _discovery.DiscoverNewShortAddresses();
+        return _discovery.CommissionUncommissionedDevices();
     }
 
     public List<byte> CommissionUncommissionedDevicesAndDevicesOnShortAddress(List<byte> shortAddresses)
     {
-        return _discovery.ResetShortAddresses(shortAddresses);
+        return _discovery.CommissionUncommissionedDevicesAndDevicesOnShortAddress(shortAddresses);
     }
 
     public bool CompleteReset()
     {
-        return _discovery.HasDeviceOnBus();
+        return _discovery.CompleteReset();
     }
 
     public Commands GetCommands() { return _daliIoHandlers.First(x => x.Detected).GetCommands(); }

@@ -37,7 +37,7 @@ internal class DaliDeviceDiscovery
     /// Both commands below are always sent, but only the reset result decides the early return. The
     /// short-address result is then compared with the table value used for "none" elsewhere.
     /// </summary>
-    public bool HasDeviceOnBus()
+    public bool CompleteReset()
     {
         if (!_daliIoHandlers.First((CommLayerBase x) => x.Detected).IsConnected)
         {
@@ -108,8 +108,7 @@ internal class DaliDeviceDiscovery
         {
             if ((int)item.Value == ConstantTable.GetValue(1))
             {
-                byte? result = item.Key;
-                return result;
+                return item.Key;
             }
         }
         return null;
@@ -119,7 +118,7 @@ internal class DaliDeviceDiscovery
     /// Commissions only one device. The item is picked by a table index, so it should be kept in
     /// range of what CommissionOneDevice returns.
     /// </summary>
-    public byte? FirstAvailableShortAddress()
+    public byte? CommissionSingleDevice()
     {
         List<byte> list = CommissionShortAddresses(ConstantTable.GetValue(1) != 0, ConstantTable.GetValue(2) != 0);
         if (!list.Any())
@@ -129,27 +128,27 @@ internal class DaliDeviceDiscovery
         return list[ConstantTable.GetValue(2)];
     }
 
-    public List<byte> DiscoverShortAddresses()
+    public List<byte> CommissionAllDevices()
     {
         return CommissionShortAddresses(ConstantTable.GetValue(2) != 0, ConstantTable.GetValue(2) != 0);
     }
 
-    public List<byte> DiscoverNewShortAddresses()
+    public List<byte> CommissionUncommissionedDevices()
     {
         return CommissionShortAddresses(ConstantTable.GetValue(2) != 0, ConstantTable.GetValue(1) != 0);
     }
 
     /// <summary>
-    /// Each address is cleared one by one with its results ignored. Afterwards the whole bus is
-    /// recommissioned with existing addresses replaced.
+    /// Each address is cleared one by one with its results ignored. Afterwards the devices without a
+    /// short address, the cleared ones among them, are commissioned.
     /// </summary>
-    public List<byte> ResetShortAddresses(List<byte> shortAddresses)
+    public List<byte> CommissionUncommissionedDevicesAndDevicesOnShortAddress(List<byte> shortAddresses)
     {
         foreach (byte shortAddress in shortAddresses)
         {
             ResetShortAddress(shortAddress);
         }
-        return DiscoverNewShortAddresses();
+        return CommissionUncommissionedDevices();
     }
 
     private DiscoveredDevices DiscoverDevices(bool stopAfterOneDevice)
@@ -160,8 +159,8 @@ internal class DaliDeviceDiscovery
             return DiscoveredDevices.None;
         }
         RaiseDiscoverEvent(ConstantTable.GetValue(2));
-        Dictionary<byte, NumberOfDevices> dictionary = new Dictionary<byte, NumberOfDevices>();
-        int num = ConstantTable.GetValue(2);
+        Dictionary<byte, NumberOfDevices> devicesByShortAddress = new Dictionary<byte, NumberOfDevices>();
+        int devicesFound = ConstantTable.GetValue(2);
         // Cancellation only ends the address loop. The missing-short-address query below still
         // runs on the partial result.
         foreach (byte daliAddress in GetDeviceAddresses())
@@ -176,31 +175,31 @@ internal class DaliDeviceDiscovery
             // collisions are counted as found too.
             if (daliResults == 0 || daliResults == (DaliResults)ConstantTable.GetValue(70))
             {
-                num += ConstantTable.GetValue(1);
-                RaiseDiscoverEvent(num);
+                devicesFound += ConstantTable.GetValue(1);
+                RaiseDiscoverEvent(devicesFound);
             }
             if (daliResults == (DaliResults)ConstantTable.GetValue(70))
             {
-                dictionary[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(3);
+                devicesByShortAddress[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(3);
                 continue;
             }
             if (daliResults != 0)
             {
                 continue;
             }
-            DaliResults daliResults2 = CheckRandomAddress(daliAddress);
-            if (daliResults2 == 0)
+            DaliResults randomAddressResult = CheckRandomAddress(daliAddress);
+            if (randomAddressResult == 0)
             {
-                dictionary[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(1);
+                devicesByShortAddress[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(1);
                 // In single-device mode this returns at the first address whose random address
                 // reads back cleanly, skipping the missing-address query.
                 if (stopAfterOneDevice)
                 {
-                    return new DiscoveredDevices(dictionary, (NumberOfDevices)ConstantTable.GetValue(2));
+                    return new DiscoveredDevices(devicesByShortAddress, (NumberOfDevices)ConstantTable.GetValue(2));
                 }
                 continue;
             }
-            dictionary[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(3);
+            devicesByShortAddress[daliAddress] = (NumberOfDevices)ConstantTable.GetValue(3);
         }
         // In single-device mode, reaching this point means no device qualified, so an empty
         // dictionary is returned.
@@ -211,27 +210,27 @@ internal class DaliDeviceDiscovery
         byte shortAddressToReset = (byte)ConstantTable.GetValue(2);
         // This query goes to one fixed address and maps the answer into three outcomes: table-70
         // result, zero, or anything else.
-        DaliResults daliResults3 = handler.QueryDevice((byte)ConstantTable.GetValue(16), new Dali_QUERY_MISSING_SHORT_ADDRESS(), ref shortAddressToReset);
-        NumberOfDevices value;
-        if (daliResults3 == (DaliResults)ConstantTable.GetValue(70))
+        DaliResults missingShortAddressResult = handler.QueryDevice((byte)ConstantTable.GetValue(16), new Dali_QUERY_MISSING_SHORT_ADDRESS(), ref shortAddressToReset);
+        NumberOfDevices devicesWithoutShortAddress;
+        if (missingShortAddressResult == (DaliResults)ConstantTable.GetValue(70))
         {
-            value = (NumberOfDevices)ConstantTable.GetValue(3);
+            devicesWithoutShortAddress = (NumberOfDevices)ConstantTable.GetValue(3);
         }
-        else if (daliResults3 == 0)
+        else if (missingShortAddressResult == 0)
         {
-            value = (NumberOfDevices)ConstantTable.GetValue(1);
+            devicesWithoutShortAddress = (NumberOfDevices)ConstantTable.GetValue(1);
         }
         else
         {
-            value = (NumberOfDevices)ConstantTable.GetValue(2);
+            devicesWithoutShortAddress = (NumberOfDevices)ConstantTable.GetValue(2);
         }
         // If no short address answered but the fixed-address query gave zero and the memory bank
         // reads back, one device is recorded under that fixed address.
-        if (!dictionary.Any() && value == 0 && IsMemoryBankReadable())
+        if (!devicesByShortAddress.Any() && devicesWithoutShortAddress == 0 && IsMemoryBankReadable())
         {
-            dictionary.Add((byte)ConstantTable.GetValue(16), (NumberOfDevices)ConstantTable.GetValue(1));
+            devicesByShortAddress.Add((byte)ConstantTable.GetValue(16), (NumberOfDevices)ConstantTable.GetValue(1));
         }
-        return new DiscoveredDevices(dictionary, value);
+        return new DiscoveredDevices(devicesByShortAddress, devicesWithoutShortAddress);
     }
 
     private List<byte> CommissionShortAddresses(bool stopAfterCommissioningOneDevice, bool keepExistingShortAddresses = false)
@@ -290,33 +289,33 @@ internal class DaliDeviceDiscovery
     {
         CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         byte queryResult = (byte)ConstantTable.GetValue(2);
-        DaliResults daliResults = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_H(), ref queryResult);
+        DaliResults highResult = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_H(), ref queryResult);
         // A raw value of -1 is turned into NoDataAvail before any other check.
-        if ((int)daliResults == -1)
+        if ((int)highResult == -1)
         {
             return DaliResults.NoDataAvail;
         }
-        if (daliResults == (DaliResults)ConstantTable.GetValue(70))
+        if (highResult == (DaliResults)ConstantTable.GetValue(70))
         {
             return (DaliResults)ConstantTable.GetValue(70);
         }
-        if (daliResults == (DaliResults)ConstantTable.GetValue(0) || daliResults == (DaliResults)ConstantTable.GetValue(71) || daliResults == (DaliResults)ConstantTable.GetValue(72))
+        if (highResult == (DaliResults)ConstantTable.GetValue(0) || highResult == (DaliResults)ConstantTable.GetValue(71) || highResult == (DaliResults)ConstantTable.GetValue(72))
         {
             return (DaliResults)ConstantTable.GetValue(0);
         }
         byte queryResult1 = (byte)ConstantTable.GetValue(2);
-        DaliResults daliResults2 = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_M(), ref queryResult1);
-        if (daliResults2 == (DaliResults)ConstantTable.GetValue(70))
+        DaliResults middleResult = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_M(), ref queryResult1);
+        if (middleResult == (DaliResults)ConstantTable.GetValue(70))
         {
             return (DaliResults)ConstantTable.GetValue(70);
         }
-        if (daliResults2 == (DaliResults)ConstantTable.GetValue(0) || daliResults2 == (DaliResults)ConstantTable.GetValue(71) || daliResults2 == (DaliResults)ConstantTable.GetValue(72))
+        if (middleResult == (DaliResults)ConstantTable.GetValue(0) || middleResult == (DaliResults)ConstantTable.GetValue(71) || middleResult == (DaliResults)ConstantTable.GetValue(72))
         {
             return (DaliResults)ConstantTable.GetValue(0);
         }
         byte queryResult2 = (byte)ConstantTable.GetValue(2);
-        DaliResults daliResults3 = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_L(), ref queryResult2);
-        if (daliResults != 0 || daliResults2 != 0 || daliResults3 != 0)
+        DaliResults lowResult = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_L(), ref queryResult2);
+        if (highResult != 0 || middleResult != 0 || lowResult != 0)
         {
             return (DaliResults)ConstantTable.GetValue(0);
         }
@@ -373,9 +372,9 @@ internal class DaliDeviceDiscovery
         CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
         // DTR0 is loaded first because SET SHORT ADDRESS takes its new value from DTR0. Both sends
         // always run, and either failing gives the generic failure.
-        DaliResults daliResults = handler.SendCommand(shortAddressToReset, new Dali_DATA_TRANSFER_REGISTER(), (byte)ConstantTable.GetValue(16));
-        DaliResults daliResults2 = handler.SendCommand(shortAddressToReset, new Dali_STORE_DTR_AS_SHORT_ADDRESS(), (byte)ConstantTable.GetValue(2));
-        if (daliResults != 0 || daliResults2 != 0)
+        DaliResults dtrResult = handler.SendCommand(shortAddressToReset, new Dali_DATA_TRANSFER_REGISTER(), (byte)ConstantTable.GetValue(16));
+        DaliResults storeResult = handler.SendCommand(shortAddressToReset, new Dali_STORE_DTR_AS_SHORT_ADDRESS(), (byte)ConstantTable.GetValue(2));
+        if (dtrResult != 0 || storeResult != 0)
         {
             return (DaliResults)ConstantTable.GetValue(0);
         }
