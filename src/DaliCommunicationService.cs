@@ -58,13 +58,13 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     public void ShowSettingsWindow() { _daliIoHandlers.First(x => x.Detected).ShowSettingsWindow(); }
     public Dictionary<string, string> GetAvailableInterfaces()
     {
-        var availablePorts = new Dictionary<string, string>();
+        var availableInterfaces = new Dictionary<string, string>();
         // Union drops identical key/value pairs. If two handlers report the same key with
         // different values, ToDictionary throws ArgumentException. With no handlers the result is
         // empty.
         foreach (var daliIoHandler in _daliIoHandlers)
-            availablePorts = availablePorts.Union(daliIoHandler.GetKnownInterfaces()).ToDictionary(k => k.Key, v => v.Value);
-        return availablePorts;
+            availableInterfaces = availableInterfaces.Union(daliIoHandler.GetKnownInterfaces()).ToDictionary(k => k.Key, v => v.Value);
+        return availableInterfaces;
     }
 
     /// <summary>
@@ -77,9 +77,9 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     /// Every handler is disconnected, not only the detected one.
     /// </summary>
     public void Disconnect() { _daliIoHandlers.ForEach(x => x.DisconnectBus()); }
-    public CommunicationData CommandSend(byte shortAddress, int cmdId, byte data) {CommunicationData returnValue = _command.SendDaliCommand(shortAddress, cmdId, data); return returnValue;}
-    public CommunicationData Read(byte shortAddress, ushort memoryBank, byte address, byte nrOfBytes) {CommunicationData returnValue = _mbModule.ReadMemoryBank(shortAddress, memoryBank, address, nrOfBytes); return returnValue;}
-    public CommunicationData Write(byte shortAddress, ushort memoryBank, byte address, byte[] data) {CommunicationData returnValue = _mbModule.WriteMemorybank(shortAddress, memoryBank, address, data); return returnValue;}
+    public CommunicationData CommandSend(byte shortAddress, int cmdId, byte data) { return _command.SendDaliCommand(shortAddress, cmdId, data); }
+    public CommunicationData Read(byte shortAddress, ushort memoryBank, byte address, byte nrOfBytes) { return _mbModule.ReadMemoryBank(shortAddress, memoryBank, address, nrOfBytes); }
+    public CommunicationData Write(byte shortAddress, ushort memoryBank, byte address, byte[] data) { return _mbModule.WriteMemorybank(shortAddress, memoryBank, address, data); }
     public void ResetDtr() { _mbModule.ResetDataTransferRegister(); }
     /// <summary>
     /// The default 255 is the broadcast address, so the probe covers the whole bus.
@@ -149,32 +149,26 @@ internal class DaliCommunicationService : IDaliCommunicationModule
 
     public CommunicationData RemoveFromGroup(byte shortAddress, int groupNumber)
     {
-        byte sa = shortAddress;
         // Short addresses are 0 to 63 and groups are 0 to 15. Both are checked before anything is
         // sent on the bus.
-        if(sa > 63)
+        if (shortAddress > 63)
             throw new ArgumentOutOfRangeException("shortAddress", DaliResources.DaliText4);
         if (groupNumber < 0 || groupNumber > 15)
             throw new ArgumentOutOfRangeException("groupNumber", DaliResources.DaliText3);
 
-        int gA = GetArg1Group(groupNumber);
         //send remove command
-        CommunicationData removeCommand = CommandSend(shortAddress, gA, 0x00);
-        return removeCommand;
+        return CommandSend(shortAddress, GetRemoveFromGroupCommand(groupNumber), 0x00);
     }
 
     public CommunicationData AddToGroup(byte shortAddress, int groupNumber)
     {
-        byte sa = shortAddress;
-        if (sa > 63)
+        if (shortAddress > 63)
             throw new ArgumentOutOfRangeException("shortAddress", DaliResources.DaliText4);
         if (groupNumber < 0 || groupNumber > 15)
             throw new ArgumentOutOfRangeException("groupNumber", DaliResources.DaliText3);
 
-        int gA = GetArg0Group(groupNumber);
         //send add command
-        CommunicationData removeCommand = CommandSend(shortAddress, gA, 0x00);
-        return removeCommand;
+        return CommandSend(shortAddress, GetAddToGroupCommand(groupNumber), 0x00);
     }
 
     public void SetGlitchFilter(bool enabled)
@@ -194,23 +188,22 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     /// <summary>
     /// Group commands are a base plus the group number. Add uses 96 to 111, so group 3 gives 99.
     /// </summary>
-    private static int GetArg0Group(int groupNumber) { return 96 + groupNumber; }
+    private static int GetAddToGroupCommand(int groupNumber) { return ADD_TO_GROUP_0_CMD + groupNumber; }
     /// <summary>
     /// Remove uses 112 to 127, so group 3 gives 115.
     /// </summary>
-    private static int GetArg1Group(int groupNumber) { return 112 + groupNumber; }
+    private static int GetRemoveFromGroupCommand(int groupNumber) { return REMOVE_FROM_GROUP_0_CMD + groupNumber; }
     private void BlinkLoop(byte shortAddress)
     {
         // The level is read before any toggling so it can be restored at the end. That restore
         // also runs when the loop is stopped early.
-        CommunicationData returnValueCommunication = CommandSend(shortAddress, QUERY_ACTUAL_LEVEL, 0x00);
-        byte previousLevel = returnValueCommunication.Data[0];
+        byte previousLevel = CommandSend(shortAddress, QUERY_ACTUAL_LEVEL, 0x00).Data[0];
         // Five cycles of 500 ms on and 500 ms off make a blink of about five seconds.
         for (int i = 0; i < 5; i++)
         {
-            CommandSend(shortAddress, 0x05, 0x00);
+            CommandSend(shortAddress, MAX_LEVEL_COMMAND, 0x00);
             Thread.Sleep(500);
-            CommandSend(shortAddress, 0x06, 0x00);
+            CommandSend(shortAddress, MIN_LEVEL_COMMAND, 0x00);
             Thread.Sleep(500);
             if (_stopBlinking)
                 break;
@@ -256,6 +249,6 @@ internal class DaliCommunicationService : IDaliCommunicationModule
     private void BlinkBroadcast()
     {
         // 0xFF is the broadcast address, so every fixture on the bus blinks together.
-        BlinkLoop(0xFF);
+        BlinkLoop(BROADCAST_ADDRESS);
     }
 }
