@@ -150,7 +150,7 @@ internal class DaliCommunicator : CommLayerBase
     /// that row. The columns are id, name, type and address. A frame that cannot be converted
     /// yields a row with id 0 and placeholder texts, so callers always get a row.
     /// </summary>
-    private DataRow m_ReturnDataRowFromDali(Byte addr, Byte cmd)
+    private DataRow DecodeForwardFrame(Byte addr, Byte cmd)
     {
         IDaliObject daliObject;
         DataTable table = new DataTable(ResourceStrings.GetString(35416));
@@ -196,7 +196,7 @@ internal class DaliCommunicator : CommLayerBase
     /// when that object is the DaliBuster2 variant, and is 1 in every other case, including when no
     /// bus is connected.
     /// </summary>
-    private Int32 m_ReturnCorrectDeviceId()
+    private Int32 GetDeviceId()
     {
         if(_dali == null) return 1;
 
@@ -210,7 +210,7 @@ internal class DaliCommunicator : CommLayerBase
     /// DaliBuster2Dali, otherwise the cast throws. StartSniffing guarantees this only as far as
     /// SnifferAvailable does.
     /// </summary>
-    private void m_DaliForwardframes()
+    private void SniffForwardFrames()
     {
         DataRow matchingCommand = default;
 
@@ -262,7 +262,7 @@ internal class DaliCommunicator : CommLayerBase
                     else
                     {
                         newValues.IsAnswer    = ResourceStrings.GetString(35778);
-                        matchingCommand       = m_ReturnDataRowFromDali(frame.Data0, frame.Data1);
+                        matchingCommand       = DecodeForwardFrame(frame.Data0, frame.Data1);
                         newValues.CommandName = matchingCommand.Field<String>(ResourceStrings.GetString(35376));
 
                         Int32 commandId = matchingCommand.Field<Int32>(ResourceStrings.GetString(35401));
@@ -425,7 +425,7 @@ internal class DaliCommunicator : CommLayerBase
         // hardware itself. If the dialog is cancelled, the bus stays stopped.
         if(_dali != null)
         {
-            BusResults res = _dali.Stop();
+            _dali.Stop();
         }
 
         DialogResult dr = Dialogs.DaliSelectionDialog(_settingsFile, ref _dali);
@@ -532,7 +532,7 @@ internal class DaliCommunicator : CommLayerBase
     {
         if(_dali != null)
         {
-            BusResults res = _dali.Stop();
+            _dali.Stop();
 
             _dali = null;
         }
@@ -552,13 +552,11 @@ internal class DaliCommunicator : CommLayerBase
     {
         if(_dali != null)
         {
-            IDaliObject tempCmd = cmd;
-
             // Callers pass a short address (0 based). The bus frame needs the long form, see
             // DaliLongAddress.
             Byte address = DaliLongAddress(shortAddress);
 
-            tempCmd.Address = address;
+            cmd.Address = address;
 
             DaliResults result;
 
@@ -628,7 +626,7 @@ internal class DaliCommunicator : CommLayerBase
 
         _sniffing = true;
 
-        _snifThread = new Thread(m_DaliForwardframes);
+        _snifThread = new Thread(SniffForwardFrames);
 
         _snifThread.Start();
 
@@ -648,25 +646,25 @@ internal class DaliCommunicator : CommLayerBase
     {
         if(on)
             DaliBuster2CommStack
-               .Instance(m_ReturnCorrectDeviceId())
+               .Instance(GetDeviceId())
                .WriteByte((Byte)ConstantTable.GetValue(33), 0, 0, 1);
         else
             DaliBuster2CommStack
-               .Instance(m_ReturnCorrectDeviceId())
+               .Instance(GetDeviceId())
                .WriteByte((Byte)ConstantTable.GetValue(33), 0, 0, 0);
     }
 
     public void SetGlitchFilter(Boolean on)
     {
         // The boolean is written as 0 or 1.
-        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).WriteUInt32((Byte)ConstantTable.GetValue(34), 0, 8, Convert.ToUInt32(on));
+        DaliBuster2CommStack.Instance(GetDeviceId()).WriteUInt32((Byte)ConstantTable.GetValue(34), 0, 8, Convert.ToUInt32(on));
     }
 
     public String GetApplicationName()
     {
         String hardwareInfo;
 
-        Boolean result = DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).ReadString(16, 0, 0, out hardwareInfo);
+        Boolean result = DaliBuster2CommStack.Instance(GetDeviceId()).ReadString(16, 0, 0, out hardwareInfo);
 
         // One reserved device answer is replaced by a fixed name, and an empty answer is reported
         // as null.
@@ -680,15 +678,11 @@ internal class DaliCommunicator : CommLayerBase
 
     public String GetApplicationUniqueId(Int32? id = null)
     {
-        Int32? tempID;
-
-        tempID = id ?? m_ReturnCorrectDeviceId();
-
         try
         {
             // The serial number is cut at the first NUL character. A null answer from the stack
             // surfaces as a NullReferenceException and is returned as null.
-            return DaliBuster2CommStack.GetSerialNumber(tempID.Value).Split('\0')[0];
+            return DaliBuster2CommStack.GetSerialNumber(id ?? GetDeviceId()).Split('\0')[0];
         }
         catch (NullReferenceException)
         {
@@ -700,7 +694,7 @@ internal class DaliCommunicator : CommLayerBase
     {
         String hardwareInfo;
 
-        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).ReadString(16, 0, 1, out hardwareInfo);
+        DaliBuster2CommStack.Instance(GetDeviceId()).ReadString(16, 0, 1, out hardwareInfo);
 
         return hardwareInfo;
     }
@@ -711,7 +705,7 @@ internal class DaliCommunicator : CommLayerBase
 
         Byte? data = null;
 
-        DaliBuster2CommStack.Instance(m_ReturnCorrectDeviceId()).ReadByte(16, 0, (Byte)ConstantTable.GetValue(12), out res);
+        DaliBuster2CommStack.Instance(GetDeviceId()).ReadByte(16, 0, (Byte)ConstantTable.GetValue(12), out res);
 
         // A status byte of 0 is reported as null, the same as no data.
         if(res > 0)
@@ -957,12 +951,12 @@ internal class DaliCommunicator : CommLayerBase
         DaliObjectBase.DefaultAddress = oldDefault;
 
         // Each found address is checked by asking for its random address, H first and then M and L
-        // only while there is no answer. Devices that answer get DTR 0xFF stored as their short
+        // only while it answers. Devices that do not answer get DTR 0xFF stored as their short
         // address, which clears it. They are then dropped from the list and searched again once,
         // without these checks.
         if(extraSafe)
         {
-            List<DaliAddress> newArray = new List<DaliAddress>();
+            List<DaliAddress> unansweredAddresses = new List<DaliAddress>();
 
             foreach(DaliAddress address in newShortAddress)
             {
@@ -977,9 +971,9 @@ internal class DaliCommunicator : CommLayerBase
                 if(responseData == (DaliResults)ConstantTable.GetValue(0))
                     return false;
 
-                Boolean answered = responseData != 0;
+                Boolean noAnswer = responseData != 0;
 
-                if(!answered)
+                if(!noAnswer)
                 {
                     responseData = DaliUtils.SetAddress(new Dali_QUERY_RANDOM_ADDRESS_M(), (Byte)address)
                                             .Read(_dali, 0);
@@ -987,10 +981,10 @@ internal class DaliCommunicator : CommLayerBase
                     if(responseData == (DaliResults)ConstantTable.GetValue(0))
                         return false;
 
-                    answered = responseData != 0;
+                    noAnswer = responseData != 0;
                 }
 
-                if(!answered)
+                if(!noAnswer)
                 {
                     responseData = DaliUtils.SetAddress(new Dali_QUERY_RANDOM_ADDRESS_L(), (Byte)address)
                                             .Read(_dali, 0);
@@ -998,18 +992,18 @@ internal class DaliCommunicator : CommLayerBase
                     if(responseData == (DaliResults)ConstantTable.GetValue(0))
                         return false;
 
-                    answered = responseData != 0;
+                    noAnswer = responseData != 0;
                 }
 
-                if(answered)
-                    newArray.Add(address);
+                if(noAnswer)
+                    unansweredAddresses.Add(address);
 
                 new Dali_TERMINATE().Write(_dali);
             }
 
-            if(newArray.Count > 0)
+            if(unansweredAddresses.Count > 0)
             {
-                foreach(DaliAddress address in newArray)
+                foreach(DaliAddress address in unansweredAddresses)
                 {
                     DaliUtils.SetData(new Dali_DATA_TRANSFER_REGISTER(), 0xff).Write(_dali);
                     DaliUtils.SetAddress(new Dali_STORE_DTR_AS_SHORT_ADDRESS(), (Byte)address).Write(_dali);
