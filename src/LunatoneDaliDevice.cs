@@ -85,7 +85,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     public void ConnectToBus()
     {
         // No port (the serial) after the separator in SelectedInterface leaves the device closed.
-        if (string.IsNullOrWhiteSpace(GetSelectedInterfaceType()))
+        if (string.IsNullOrWhiteSpace(GetSelectedSerialNumber()))
         {
             DisconnectBus();
             return;
@@ -95,7 +95,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         // selection.
         DisconnectBus();
 
-        IsConnected = LunaToneNative.OpenDevice(GetSelectedInterfaceType());
+        IsConnected = LunaToneNative.OpenDevice(GetSelectedSerialNumber());
 
         // Bus power is switched on right after open; SetBusPower does nothing if OpenDevice
         // failed.
@@ -177,7 +177,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
             // Commands with no DaliCommands counterpart, or with no DaliUtils object, are left out
             // of the table.
-            if (!EnumFromString(lunatoneCmdValue, out daliCommandValue))
+            if (!EnumFromValue(lunatoneCmdValue, out daliCommandValue))
             {
                 continue;
             }
@@ -202,7 +202,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                               ParameterCodeTable.ParameterCodes.ContainsKey(daliCmd) ? 2 : 1);
         }
 
-        return GetCommands(commands);
+        return CreateCommands(commands);
     }
 
     /// <summary>
@@ -301,7 +301,7 @@ internal class LunatoneDaliDevice : CommLayerBase
             return string.Empty;
         }
 
-        return GetSelectedInterfaceType();
+        return GetSelectedSerialNumber();
     }
 
     /// <summary>
@@ -316,11 +316,11 @@ internal class LunatoneDaliDevice : CommLayerBase
             return string.Empty;
         }
 
-        var stackTrace = new StringBuilder();
+        var version = new StringBuilder();
 
-        LunaToneNative.GetDllVersionString(stackTrace);
+        LunaToneNative.GetDllVersionString(version);
 
-        return stackTrace.ToString();
+        return version.ToString();
     }
 
     /// <summary>
@@ -362,7 +362,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         }
 
         // Converts address bytes to plain short addresses 0..63, e.g. byte 11 becomes 5.
-        var addresses = shortAddressList.Select(ConvertToByteAddressFromDaliAddress).ToList();
+        var addresses = shortAddressList.Select(ConvertToShortAddress).ToList();
 
         return addresses;
     }
@@ -390,7 +390,7 @@ internal class LunatoneDaliDevice : CommLayerBase
             return new List<byte>();
         }
 
-        var addresses = shortAddressList.Select(ConvertToByteAddressFromDaliAddress).ToList();
+        var addresses = shortAddressList.Select(ConvertToShortAddress).ToList();
 
         return addresses;
     }
@@ -692,7 +692,7 @@ internal class LunatoneDaliDevice : CommLayerBase
                     // short address 5 is sent as 11.
                     DaliCmd((byte)ADDRESS_BYTE_COMMAND_PROGRAM_SHORT_ADDRESS, new Dali_PROGRAM_SHORT_ADDRESS(), (byte)(shortAddressByte + 1));
 
-                    daliResult = DaliCmd("Read", (byte)ADDRESS_BYTE_COMMAND_QUERY_SHORT_ADDRESS, new Dali_QUERY_SHORT_ADDRESS(), shortAddressByte, ref response);
+                    daliResult = DaliCmd(HANDLE_COMMAND_READ, (byte)ADDRESS_BYTE_COMMAND_QUERY_SHORT_ADDRESS, new Dali_QUERY_SHORT_ADDRESS(), shortAddressByte, ref response);
 
                     if (daliResult == DaliResults.OK)
                     {
@@ -923,7 +923,7 @@ internal class LunatoneDaliDevice : CommLayerBase
             // for PROGRAM_SHORT_ADDRESS.
             DaliCmd((byte)ADDRESS_BYTE_COMMAND_PROGRAM_SHORT_ADDRESS, new Dali_PROGRAM_SHORT_ADDRESS(), (byte)1);
 
-            daliResult = DaliCmd("Read", (byte)ADDRESS_BYTE_COMMAND_QUERY_SHORT_ADDRESS, new Dali_QUERY_SHORT_ADDRESS(), (byte)0, ref response);
+            daliResult = DaliCmd(HANDLE_COMMAND_READ, (byte)ADDRESS_BYTE_COMMAND_QUERY_SHORT_ADDRESS, new Dali_QUERY_SHORT_ADDRESS(), (byte)0, ref response);
 
             if (daliResult == DaliResults.OK)
             {
@@ -1274,7 +1274,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// </summary>
     /// <param name="commands"></param>
     /// <returns></returns>
-    private static CommLayerInterface.DaliCommands GetCommands(DataTable commands)
+    private static CommLayerInterface.DaliCommands CreateCommands(DataTable commands)
     {
         var daliCommands = new CommLayerInterface.DaliCommands(commands);
 
@@ -1318,7 +1318,7 @@ internal class LunatoneDaliDevice : CommLayerBase
         return daliCommands;
     }
 
-    private static byte ConvertToByteAddressFromDaliAddress(DaliAddress address)
+    private static byte ConvertToShortAddress(DaliAddress address)
     {
         // Masks the address byte and drops the low select bit, e.g. byte 11 gives short address 5.
         return (byte)(((byte)address & ConstantTable.GetValue(62)) >> 1);
@@ -1339,7 +1339,7 @@ internal class LunatoneDaliDevice : CommLayerBase
             case 1:
                 return (DaliResults)ConstantTable.GetValue(70);
             case 2:
-                if (action.Equals("Read"))
+                if (action.Equals(HANDLE_COMMAND_READ))
                 {
                     return DaliResults.NoDataAvail;
                 }
@@ -1371,14 +1371,14 @@ internal class LunatoneDaliDevice : CommLayerBase
                 return true;
             }
         }
-        catch (NotSupportedException ex)
+        catch (NotSupportedException)
         {
 
         }
 
-        // On failure the out value is set through the int overload with 0, which resolves to the
+        // On failure the out value is set through EnumFromValue with 0, which resolves to the
         // enum name for 0; if 0 is not defined, the value is the type's default.
-        EnumFromString(0, out enumValue);
+        EnumFromValue(0, out enumValue);
 
         return false;
     }
@@ -1397,7 +1397,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
             enumString = (string)ecConv.ConvertTo(enumValue, typeof(string));
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             var ecConv = new EnumConverter(typeof(T));
 
@@ -1413,7 +1413,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <param name="enumValue"></param>
     /// <param name="enumItem"></param>
     /// <returns></returns>
-    private bool EnumFromString<T>(int enumValue, out T enumItem)
+    private bool EnumFromValue<T>(int enumValue, out T enumItem)
     {
         var absValue = enumValue;
 
@@ -1442,7 +1442,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// 
     /// </summary>
     /// <returns></returns>
-    private string GetSelectedInterfaceType()
+    private string GetSelectedSerialNumber()
     {
         var separator = (char)ConstantTable.GetValue(32);
         if (!string.IsNullOrWhiteSpace(SelectedInterface) && SelectedInterface.Contains(separator))
@@ -1464,7 +1464,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     /// <returns></returns>
     private DaliResults DaliCmd(byte address, IDaliObject cmd, ref byte readByte)
     {
-        return DaliCmd("Read", address, cmd, default(byte?), ref readByte);
+        return DaliCmd(HANDLE_COMMAND_READ, address, cmd, default(byte?), ref readByte);
     }
 
     /// <summary>
@@ -1478,7 +1478,7 @@ internal class LunatoneDaliDevice : CommLayerBase
     {
         var dummy = (byte)0;
 
-        return DaliCmd("Write", address, cmd, writeByte, ref dummy);
+        return DaliCmd(HANDLE_COMMAND_WRITE, address, cmd, writeByte, ref dummy);
     }
 
     /// <summary>
@@ -1507,7 +1507,7 @@ internal class LunatoneDaliDevice : CommLayerBase
 
         // Commands are mapped by name between DaliCommands and LunaToneDaliCommands; a command
         // with no counterpart is logged and returns an error without touching the bus.
-        if (!EnumFromString((int)daliCommand, out lunatoneCommand))
+        if (!EnumFromValue((int)daliCommand, out lunatoneCommand))
         {
             OnLoggingEventHandler(action, (DaliResults)ConstantTable.GetValue(72), lunatoneCommand, address, cmd.SendTwice);
 
