@@ -1,4 +1,5 @@
 using CommLayerInterface;
+using DaliCommunicationModule;
 using NetworkLayout;
 using System;
 using System.Collections.Generic;
@@ -102,14 +103,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
         var daliResponse = _comm.CommandSend(addressToSendTo, ConstantTable.GetValue(6), dataByte);
 
-        if ((int)daliResponse.Result == 0)
+        if (daliResponse.Result == CommunicationResult.Success)
         {
             // The second command goes out only when the first one succeeded, and the method
             // returns the result of the last command sent, so true means both steps were accepted.
             daliResponse = _comm.CommandSend(addressToSendTo, (byte)ConstantTable.GetValue(7), 0);
         }
 
-        return (int)daliResponse.Result == 0;
+        return daliResponse.Result == CommunicationResult.Success;
     }
 
     private void RaiseAddressSetDone(bool result)

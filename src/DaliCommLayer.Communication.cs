@@ -179,14 +179,14 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
 
     public List<string> GetDeviceAddresses()
     {
-        List<string> lAdrresses = new List<string>();
+        List<string> addresses = new List<string>();
 
         // Produces 80 names, A0 to A63 followed by G0 to G15, so index i of the list is short
         // address i for i below 64.
-        lAdrresses.AddRange(Enumerable.Range(0, 64).Select(i => "A" + ((byte)i).ToString()).ToList());
-        lAdrresses.AddRange(Enumerable.Range(0, 16).Select(i => "G" + ((byte)i).ToString()).ToList());
+        addresses.AddRange(Enumerable.Range(0, MAX_CHANNELS).Select(i => "A" + i));
+        addresses.AddRange(Enumerable.Range(0, NUMBER_OF_GROUPS).Select(i => "G" + i));
 
-        return lAdrresses;
+        return addresses;
     }
 
     /// <summary>

@@ -203,7 +203,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     private Dictionary<int, NetworkNode> CreateGroupNodes()
     {
         var networkNodes = new Dictionary<int, NetworkNode>();
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < NUMBER_OF_GROUPS; i++)
         {
             var node = new NetworkNode(ProtocolType.DALI); 
             node.Address = new DaliAddress(GroupNumberToShortAddress(i)); 
@@ -239,9 +239,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <param name="groupAddress"></param>
     private bool AddDeviceToGroup(DaliAddress deviceAddress, DaliAddress groupAddress)
     {
-        var e = deviceAddress.Address;
         var groupNumber = ShortAddressToGroupNumber(groupAddress.Address);
-        var data = _comm.AddToGroup(e, groupNumber);
+        var data = _comm.AddToGroup(deviceAddress.Address, groupNumber);
 
         return data.Result == CommunicationResult.Success;
     }
@@ -252,9 +251,8 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <param name="groupAddress"></param>
     private bool RemoveDeviceFromGroup(DaliAddress deviceAddress, DaliAddress groupAddress)
     {
-        var e = deviceAddress.Address;
         var groupNumber = ShortAddressToGroupNumber(groupAddress.Address);
-        var data = _comm.RemoveFromGroup(e, groupNumber);
+        var data = _comm.RemoveFromGroup(deviceAddress.Address, groupNumber);
 
         return data.Result == CommunicationResult.Success;
     }
@@ -268,10 +266,10 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <returns></returns>
     private int GetGroupNumber(NetworkNode node)
     {
-        var NodeAddress = node.Address as DaliAddress;
-        if (NodeAddress == null)
+        var nodeAddress = node.Address as DaliAddress;
+        if (nodeAddress == null)
             throw new ArgumentNullException();
-        return ShortAddressToGroupNumber(NodeAddress.Address);
+        return ShortAddressToGroupNumber(nodeAddress.Address);
     }
     /// <summary>
     /// Finds the first unused group number and returns true, if availeable, or the group number that should have been 
@@ -283,7 +281,7 @@ internal sealed partial class DaliCommLayer : ICommissioning, ICommunicationInte
     /// <returns></returns>
     private bool TryGetFreeGroupNumber(out int groupNumber)
     {
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < NUMBER_OF_GROUPS; i++)
         {
             byte group = GroupNumberToShortAddress(i);
             // A group address that times out on QueryReply has no device answering to it, so that
