@@ -26,11 +26,11 @@ internal class DaliCommandSender : CommandModule
 		{
 			// A query passes data by ref, so the byte read back from the device replaces the one
 			// supplied and is what gets returned.
-			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.Detected).QueryDevice(shortAddress, daliObjectFromIdentifier, ref data);
+			daliResults = this._comm.First(x => x.Detected).QueryDevice(shortAddress, daliObjectFromIdentifier, ref data);
 		}
 		else
 		{
-			daliResults = this._comm.First<CommLayerBase>((CommLayerBase x) => x.Detected).SendCommand(shortAddress, daliObjectFromIdentifier, data);
+			daliResults = this._comm.First(x => x.Detected).SendCommand(shortAddress, daliObjectFromIdentifier, data);
 		}
 		CommunicationData communicationData = new CommunicationData();
 		byte[] dataBytes = new byte[ConstantTable.GetValue(1)];

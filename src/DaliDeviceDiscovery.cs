@@ -39,7 +39,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     public bool CompleteReset()
     {
-        if (!_daliIoHandlers.First((CommLayerBase x) => x.Detected).IsConnected)
+        if (!_daliIoHandlers.First(x => x.Detected).IsConnected)
         {
             return ConstantTable.GetValue(2) != 0;
         }
@@ -61,7 +61,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     public NumberOfDevices ProbeNumberOfDevices(byte customAddress = 255)
     {
-        if (!_daliIoHandlers.First((CommLayerBase x) => x.Detected).IsConnected)
+        if (!_daliIoHandlers.First(x => x.Detected).IsConnected)
         {
             return (NumberOfDevices)ConstantTable.GetValue(2);
         }
@@ -153,7 +153,7 @@ internal class DaliDeviceDiscovery
 
     private DiscoveredDevices DiscoverDevices(bool stopAfterOneDevice)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
+        CommLayerBase handler = _daliIoHandlers.First(x => x.Detected);
         if (!handler.IsConnected)
         {
             return DiscoveredDevices.None;
@@ -235,7 +235,7 @@ internal class DaliDeviceDiscovery
 
     private List<byte> CommissionShortAddresses(bool stopAfterCommissioningOneDevice, bool keepExistingShortAddresses = false)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
+        CommLayerBase handler = _daliIoHandlers.First(x => x.Detected);
         if (!handler.IsConnected)
         {
             return new List<byte>();
@@ -271,7 +271,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     private DaliResults Randomise(byte address)
     {
-        DaliResults daliResults = _daliIoHandlers.First((CommLayerBase x) => x.Detected).SendCommand(address, new Dali_RANDOMISE(), (byte)ConstantTable.GetValue(2));
+        DaliResults daliResults = _daliIoHandlers.First(x => x.Detected).SendCommand(address, new Dali_RANDOMISE(), (byte)ConstantTable.GetValue(2));
         WaitForBus();
         if (daliResults != 0)
         {
@@ -287,7 +287,7 @@ internal class DaliDeviceDiscovery
     /// </summary>
     private DaliResults CheckRandomAddress(byte daliAddress)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
+        CommLayerBase handler = _daliIoHandlers.First(x => x.Detected);
         byte queryResult = (byte)ConstantTable.GetValue(2);
         DaliResults highResult = handler.QueryDevice(daliAddress, new Dali_QUERY_RANDOM_ADDRESS_H(), ref queryResult);
         // A raw value of -1 is turned into NoDataAvail before any other check.
@@ -369,7 +369,7 @@ internal class DaliDeviceDiscovery
 
     private DaliResults ResetShortAddress(byte shortAddressToReset)
     {
-        CommLayerBase handler = _daliIoHandlers.First((CommLayerBase x) => x.Detected);
+        CommLayerBase handler = _daliIoHandlers.First(x => x.Detected);
         // DTR0 is loaded first because SET SHORT ADDRESS takes its new value from DTR0. Both sends
         // always run, and either failing gives the generic failure.
         DaliResults dtrResult = handler.SendCommand(shortAddressToReset, new Dali_DATA_TRANSFER_REGISTER(), (byte)ConstantTable.GetValue(16));
@@ -383,7 +383,7 @@ internal class DaliDeviceDiscovery
 
     private DaliResults SendReset(byte shortAddress)
     {
-        DaliResults result = _daliIoHandlers.First((CommLayerBase x) => x.Detected).SendCommand(shortAddress, new Dali_RESET(), (byte)ConstantTable.GetValue(2));
+        DaliResults result = _daliIoHandlers.First(x => x.Detected).SendCommand(shortAddress, new Dali_RESET(), (byte)ConstantTable.GetValue(2));
         WaitForBus();
         return result;
     }

@@ -23,34 +23,34 @@ internal static class DaliNodeInfoLoader
 
     public static void ReadDeviceInfo(NetworkLayout.DeviceNode node, IDaliCommunicationModule comm)
     {
-        byte DA;
+        byte deviceAddress;
         int familyType;
         int subFamilyType;
         int majorV;
         int minorV;
 
         CommunicationData result;
-        bool succ = true;
-        DA = ((DaliAddress)node.Address).Address;
+        bool success = true;
+        deviceAddress = ((DaliAddress)node.Address).Address;
 
-        result = comm.Read(DA, DALIMB0, DEVICE_FAMILY_TYPE_ADDRESS, 1);
+        result = comm.Read(deviceAddress, DALIMB0, DEVICE_FAMILY_TYPE_ADDRESS, 1);
         // Failures are accumulated rather than returning early, so all four reads always run and
         // the node is still filled in before the error check.
-        succ &= result.Result == CommunicationResult.Success;
+        success &= result.Result == CommunicationResult.Success;
         // Data[0] is read even when the read failed, so the stored value may not reflect the
         // device.
         familyType = result.Data[0];
 
-        result = comm.Read(DA, DALIMB0, DEVICE_FAMILY_SUBTYPE_ADDRESS, 1);
-        succ &= result.Result == CommunicationResult.Success;
+        result = comm.Read(deviceAddress, DALIMB0, DEVICE_FAMILY_SUBTYPE_ADDRESS, 1);
+        success &= result.Result == CommunicationResult.Success;
         subFamilyType = result.Data[0];
 
-        result = comm.Read(DA, DALIMB0, VERSION_MAJOR_ADDRESS, 1);
-        succ &= result.Result == CommunicationResult.Success;
+        result = comm.Read(deviceAddress, DALIMB0, VERSION_MAJOR_ADDRESS, 1);
+        success &= result.Result == CommunicationResult.Success;
         majorV = result.Data[0];
 
-        result = comm.Read(DA, DALIMB0, VERSION_MINOR_ADDRESS, 1);
-        succ &= result.Result == CommunicationResult.Success;
+        result = comm.Read(deviceAddress, DALIMB0, VERSION_MINOR_ADDRESS, 1);
+        success &= result.Result == CommunicationResult.Success;
         minorV = result.Data[0];
 
         ((NodeInfo)(DaliNodeInfo)node.NodeInfo).FamilyType = familyType;
@@ -70,7 +70,7 @@ internal static class DaliNodeInfoLoader
         node.Version = majorV + ResourceStrings.GetString(33697) + minorV;
 
         // Runs last so an unsupported-device name and Error state override whatever was set above.
-        if (!succ)
+        if (!success)
         {
             node.Name = ResourceStrings.GetString(33703);
             node.State = NetworkState.Error;

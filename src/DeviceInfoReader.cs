@@ -25,11 +25,11 @@ internal static class DeviceInfoReader
         // Each result is folded into success without an early return, so all four reads are always
         // attempted.
         success &= data.Result == CommunicationResult.Success;
-        int familyType =(int) data.Data[0];
+        int familyType = data.Data[0];
         
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_SUBTYPE_ADDRESS, (byte)BlockLength._1BYTES);
         success &= data.Result == CommunicationResult.Success;
-        int subFamilyType = (int)data.Data[0];
+        int subFamilyType = data.Data[0];
 
         // The name comes from family and subfamily only; firmware version has no effect on it.
         string name = FindName(familyType, subFamilyType);

@@ -25,11 +25,11 @@ internal static class DeviceVersionReader
         // Failures accumulate with &=, so every read still runs and one bad result is enough to
         // mark the device unknown.
         success &= data.Result == CommunicationResult.Success;
-        int familyType =(int) data.Data[0];
+        int familyType = data.Data[0];
         
         data = comm.Read(deviceAddress, DALIMB0, FAMILY_SUBTYPE_ADDRESS, (byte)BlockLength._1BYTES);
         success &= data.Result == CommunicationResult.Success;
-        int subFamilyType = (int)data.Data[0];
+        int subFamilyType = data.Data[0];
 
         string version;
         data = comm.Read(deviceAddress, DALIMB0, VERSION_ADDRESS, 4);
@@ -39,7 +39,7 @@ internal static class DeviceVersionReader
         version = ResourceStrings.GetString(40254) + data.Data[1] + "." + data.Data[2];
 
         // The name is worked out even on failure, but is used only when every read succeeded.
-        string name = FindName(familyType, subFamilyType, (int)data.Data[1], (int)data.Data[2]);
+        string name = FindName(familyType, subFamilyType, data.Data[1], data.Data[2]);
 
         // Version and family values are stored whatever the outcome, so a failed read leaves the
         // raw data bytes in place.
