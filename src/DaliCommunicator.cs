@@ -798,7 +798,7 @@ internal class DaliCommunicator : CommLayerBase
         
         List<DaliAddress> newShortAddress;
 
-        IDaliObject commandDate;
+        IDaliObject command;
         DaliResults responseData;
 
         // The default address is changed for the duration of the search and put back after the
@@ -831,26 +831,26 @@ internal class DaliCommunicator : CommLayerBase
 
                 aNum &= (UInt32)(~(1 << i));
 
-                commandDate = new Dali_SEARCH_ADDRESS_H
+                command = new Dali_SEARCH_ADDRESS_H
                               {
                                   Data = (Byte)((aNum >> 16) & 0xff)
                               };
 
-                commandDate.Write(_dali);
+                command.Write(_dali);
 
-                commandDate = new Dali_SEARCH_ADDRESS_M
+                command = new Dali_SEARCH_ADDRESS_M
                               {
                                   Data = (Byte)((aNum >> 8) & 0xff)
                               };
 
-                commandDate.Write(_dali);
+                command.Write(_dali);
 
-                commandDate = new Dali_SEARCH_ADDRESS_L
+                command = new Dali_SEARCH_ADDRESS_L
                               {
                                   Data = (Byte)(aNum & 0xff)
                               };
 
-                commandDate.Write(_dali);
+                command.Write(_dali);
 
                 responseData = new Dali_COMPARE().Read(_dali, 0);
 
@@ -867,34 +867,34 @@ internal class DaliCommunicator : CommLayerBase
                     aNum |= (UInt32)(1 << i);
             }
             
-            commandDate = new Dali_SEARCH_ADDRESS_H
+            command = new Dali_SEARCH_ADDRESS_H
                           {
                               Data = (Byte)((aNum >> 16) & 0xff)
                           };
 
-            commandDate.Write(_dali);
+            command.Write(_dali);
 
-            commandDate = new Dali_SEARCH_ADDRESS_M
+            command = new Dali_SEARCH_ADDRESS_M
                           {
                               Data = (Byte)((aNum >> 8) & 0xff)
                           };
 
-            commandDate.Write(_dali);
+            command.Write(_dali);
 
-            commandDate = new Dali_SEARCH_ADDRESS_L
+            command = new Dali_SEARCH_ADDRESS_L
                           {
                               Data = (Byte)(aNum & 0xff)
                           };
 
-            commandDate.Write(_dali);
+            command.Write(_dali);
 
-            commandDate = new Dali_COMPARE();
+            command = new Dali_COMPARE();
 
-            responseData = commandDate.Read(_dali, 0);
+            responseData = command.Read(_dali, 0);
 
             // The confirming COMPARE must answer 0xFF. Anything else means no single device sits
             // at aNum, so the search stops.
-            if(responseData != 0 || commandDate.Value != 0xFF)
+            if(responseData != 0 || command.Value != 0xFF)
             {
                 running = false;
             }
@@ -912,15 +912,15 @@ internal class DaliCommunicator : CommLayerBase
                     DaliUtils.SetData(new Dali_PROGRAM_SHORT_ADDRESS(), 0)
                              .Write(_dali);
 
-                    commandDate = new Dali_QUERY_SHORT_ADDRESS();
+                    command = new Dali_QUERY_SHORT_ADDRESS();
 
-                    responseData = DaliUtils.SetData(commandDate, 0)
+                    responseData = DaliUtils.SetData(command, 0)
                                             .Read(_dali, 0);
 
                     // A short-address answer that still has bits set in the masked range means
                     // programming did not take effect, so no address is recorded.
                     if(responseData == 0)
-                        if((commandDate.Value & ConstantTable.GetValue(62)) != 0)
+                        if((command.Value & ConstantTable.GetValue(62)) != 0)
                             same = true;
                         else
                         {
