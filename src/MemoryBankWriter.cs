@@ -3,7 +3,6 @@ using DatabaseHandler;
 using NetworkLayout;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -70,10 +69,6 @@ internal class MemoryBankWriter
 	/// <param name="comm"></param>
 	internal void ReadNodeDetails(DeviceNode node, IDaliCommunicationModule comm)
 	{
-		Stopwatch sw = new Stopwatch();
-		sw.Reset();
-		sw.Start();
-
 		// Get the supported dali information
 		GetSupportedDaliVersion(node, comm);
 
@@ -131,7 +126,6 @@ internal class MemoryBankWriter
 		// the outcome.
 		node.NameRead = true;
 		node.VersionRead = true;
-		sw.Stop();
 	}
 
 	/// <summary>
